@@ -1,0 +1,7 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Misc.XeroAccounting.Models;
+
+public record XeroTaxMappingSearchModel : BaseSearchModel
+{
+}
