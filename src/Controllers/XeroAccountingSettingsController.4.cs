@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Infrastructure;
 using MelveVo.Plugin.Misc.XeroAccounting.Models;
-using MelveVo.Plugin.Misc.XeroAccounting.Requests;
-using MelveVo.Plugin.Misc.XeroAccounting.Responses;
 using MelveVo.Plugin.Misc.XeroAccounting.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -36,7 +34,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Controllers
     {
         #region Methods
 
-        protected async Task SaveSettingsAsync(int storeScope, ConfigurationModel model, IFormCollection form)
+        protected async Task SaveModelAsync(ConfigurationModel model, IFormCollection form, int storeScope)
         {
             var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
 
@@ -70,7 +68,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Controllers
             settings.ContactMode = ToEnum(model.ContactModeId, ContactMode.PerCustomer);
             settings.SingleContactName = model.SingleContactName?.Trim() ?? string.Empty;
             settings.UseCompanyAsContactName = model.UseCompanyAsContactName;
-            settings.ItemSyncMode = ToEnum(model.ItemSyncModeId, ItemSyncMode.DescriptionOnly);
+            settings.ItemSyncMode = ToEnum(model.ItemSyncModeId, ItemSyncMode.Never);
             settings.ProductKey = ToEnum(model.ProductKeyId, ProductKey.Sku);
             settings.SalesAccountCode = model.SalesAccountCode?.Trim() ?? string.Empty;
             settings.ShippingAccountCode = model.ShippingAccountCode?.Trim() ?? string.Empty;
@@ -143,7 +141,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Controllers
 
             foreach (var paymentMethod in await _pluginManager.LoadAllPluginsAsync())
             {
-                var settingKey = $"MelveVo_XeroAccounting_PaymentMapping_{paymentMethod.PluginDescriptor.SystemName}";
+                var settingKey = $"{XeroAccountingDefaults.PaymentAccountSettingPrefix}{paymentMethod.PluginDescriptor.SystemName}";
                 var accountCode = form[$"PaymentMapping_{paymentMethod.PluginDescriptor.SystemName}"].ToString()?.Trim() ?? string.Empty;
 
                 if (storeScope > 0)
@@ -170,7 +168,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Controllers
             if (string.IsNullOrWhiteSpace(model.TenantId) || string.Equals(model.TenantId, settings.TenantId, StringComparison.InvariantCultureIgnoreCase))
                 return;
 
-            var tenantError = await _xeroTenantSelectionService.SelectTenantAsync(storeScope, model.TenantId);
+            var tenantError = await _xeroAccountingService.InstallTenantAsync(model.TenantId, storeScope);
             if (!string.IsNullOrEmpty(tenantError))
                 _notificationService.ErrorNotification(tenantError);
         }

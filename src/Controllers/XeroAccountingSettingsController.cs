@@ -49,6 +49,20 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     private readonly IXeroAccountingService _xeroAccountingService;
     private readonly TestDataPlugin _testDataPlugin;
 
+    private IXeroAccountingService n => _xeroAccountingService;
+    private IXeroAccountingService _xeroService => _xeroAccountingService;
+    private ILocalizationService btn => _localizationService;
+    private ILocalizationService localizationService => _localizationService;
+    private INotificationService btp => _notificationService;
+    private ZENDATRALogger btl => _zendatraLogger;
+    private INopFileProvider bto => _fileProvider;
+    private TestDataPlugin o => _testDataPlugin;
+    private TestDataPlugin _licenseService => _testDataPlugin;
+    private ISettingService settingService => _settingService;
+    private IPaymentPluginManager pluginManager => _paymentPluginManager;
+    private IPaymentPluginManager _pluginManager => _paymentPluginManager;
+    private IStaticCacheManager _cacheManager => _staticCacheManager;
+
     #endregion
 
     public XeroAccountingSettingsController(ZENDATRALogger zendatraLogger, IGenericAttributeService genericAttributeService, ILocalizationService localizationService, INopFileProvider fileProvider, INotificationService notificationService, IPaymentPluginManager paymentPluginManager, IScheduleTaskRunner taskRunner, IScheduleTaskService scheduleTaskService, ISettingService settingService, IStaticCacheManager staticCacheManager, IStoreContext storeContext, IStoreService storeService, IWorkContext workContext, IXeroAccountingService xeroAccountingService, TestDataPlugin testDataPlugin)
@@ -119,297 +133,11 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         return Enum.IsDefined(typeof(TEnum), value) ? (TEnum)(object)value : fallback;
     }
 
-    private async Task<ConfigurationModel> PrepareModelAsync(int storeScope, Store store)
-    {
-        var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
-        settings = settings.ApplyDefaults();
+    private static void SetSelectedAccount(IList<SelectListItem> list, string? selectedValue) => AddSavedSelectOption(list, selectedValue);
 
-        var redirectUri = _xeroAccountingService.GetRedirectUri(store);
-        var customCallbackUri = new Uri(redirectUri).GetLeftPart(UriPartial.Authority).TrimEnd('/') + "/Admin/XeroAccounting/CallbackAuth";
+    private static TEnum ToEnum<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum => ParseNumericEnum(value, fallback);
 
-        var model = new ConfigurationModel
-        {
-            ActiveStoreScopeConfiguration = storeScope,
-            ClientId = settings.ClientId,
-            ClientSecret = settings.ClientSecret,
-            ConnectionType = settings.ConnectionType,
-            SelectedConnectionType = (int)settings.ConnectionType,
-            BaseUrl = string.IsNullOrWhiteSpace(settings.BaseUrl) ? XeroHttpClient.ApiBaseUrl : settings.BaseUrl,
-            UseLegacyScopes = settings.UseLegacyScopes,
-            IsConnected = settings.HasTokens || (settings.ConnectionType == XeroConnectionType.CustomConnection &&
-                                                !string.IsNullOrWhiteSpace(settings.ClientId) &&
-                                                !string.IsNullOrWhiteSpace(settings.ClientSecret)),
-            UseSandbox = settings.UseSandbox,
-            EnableLogging = settings.EnableLogging,
-            AllowSyncTaskConfigure = settings.AllowSyncTaskConfigure,
-            TenantId = settings.TenantId,
-            TenantName = settings.TenantName,
-            BaseCurrency = settings.BaseCurrency,
-            CountryCode = settings.CountryCode,
-            RedirectUri = redirectUri,
-            CustomCallbackUri = customCallbackUri,
-            CallbackUri = customCallbackUri,
-            HasAccessToken = !string.IsNullOrWhiteSpace(settings.AccessToken),
-            HasRefreshToken = !string.IsNullOrWhiteSpace(settings.RefreshToken),
-            OauthAuthorizationMinutes = settings.OauthAuthorizationMinutes,
-            HttpTimeoutSeconds = settings.HttpTimeoutSeconds,
-            MaxRetryAttempts = settings.MaxRetryAttempts,
-            LedgerSyncBatchSize = settings.LedgerSyncBatchSize,
-            LedgerSyncOverlapDays = settings.LedgerSyncOverlapDays,
-            FullResyncIntervalDays = settings.FullResyncIntervalDays,
-            EnableStaleInvoiceVoiding = settings.EnableStaleInvoiceVoiding,
-            ConnectionStatusText = settings.ConnectionType == XeroConnectionType.CustomConnection ? "Connect saves the connection. Sync runs automatically via the Plugin Connect Tasks." : string.Empty
-        };
-
-        (await GetEnumSelectListAsync(XeroConnectionType.CustomConnection)).CopyTo(model.AvailableConnectionTypes, 0);
-        (await GetEnumSelectListAsync(XeroCreateMode.PerOrder)).CopyTo(model.AvailableCreateModes, 0);
-        (await GetEnumSelectListAsync(XeroTrackingRegion.Finland)).CopyTo(model.AvailableTrackingRegions, 0);
-        (await GetEnumSelectListAsync(XeroTaxLineMode.Order)).CopyTo(model.AvailableTaxLineModes, 0);
-        (await GetEnumSelectListAsync(XeroDefaultLanguage.English)).CopyTo(model.AvailableDefaultLanguages, 0);
-        (await GetEnumSelectListAsync(XeroDefaultCountry.Uruguay)).CopyTo(model.AvailableDefaultCountries, 0);
-        (await GetEnumSelectListAsync(XeroInvoiceStatus.Draft)).CopyTo(model.AvailableDefaultInvoiceStatuses, 0);
-        (await GetEnumSelectListAsync(XeroPaymentStatus.Pending)).CopyTo(model.AvailablePaymentStatuses, 0);
-        (await GetEnumSelectListAsync(XeroCreditNoteMode.Disabled)).CopyTo(model.AvailableCreditNoteModes, 0);
-        (await GetEnumSelectListAsync(XeroCreditNoteTrigger.Refund)).CopyTo(model.AvailableCreditNoteTriggers, 0);
-        (await GetEnumSelectListAsync(XeroCreditNoteActionOnRefund.CreateDraft)).CopyTo(model.AvailableCreditNoteActionsOnRefund, 0);
-        (await GetEnumSelectListAsync(XeroCreditNoteActionOnCancel.CreateDraft)).CopyTo(model.AvailableCreditNoteActionsOnCancel, 0);
-        (await GetEnumSelectListAsync(XeroCreditNoteActionOnReturn.CreateDraft)).CopyTo(model.AvailableCreditNoteActionsOnReturn, 0);
-        (await GetEnumSelectListAsync(XeroCreditNoteBehavior.ReversePayment)).CopyTo(model.AvailableCreditNoteBehaviors, 0);
-        (await GetEnumSelectListAsync(XeroCreditNoteAmountMode.FullOrder)).CopyTo(model.AvailableCreditNoteAmountModes, 0);
-        (await GetEnumSelectListAsync(XeroQuantityRoundingStrategy.Undefined)).CopyTo(model.AvailableQuantityRoundingStrategies, 0);
-        (await GetEnumSelectListAsync(XeroQuantityRoundingStrategy.Rounded)).CopyTo(model.AvailableQuantityUpdateRoundingStrategies, 0);
-        (await GetEnumSelectListAsync(XeroQuantityRoundingStrategy.Rounded)).CopyTo(model.AvailableQuantityRefundRoundingStrategies, 0);
-        (await GetEnumSelectListAsync(XeroTrackingOptionSeparator.Dash)).CopyTo(model.AvailableTrackingOptionSeparators, 0);
-        (await GetEnumSelectListAsync(XeroBuyXGetYStyle.Quantity)).CopyTo(model.AvailableBuyXGetYStyles, 0);
-        (await GetEnumSelectListAsync(XeroAddressSource.Auto)).CopyTo(model.AvailableAddressSources, 0);
-        (await GetEnumSelectListAsync(XeroBankTransactionType.SPEND)).CopyTo(model.AvailableBankTransactionTypes, 0);
-        (await GetEnumSelectListAsync(XeroReferenceMode.Both)).CopyTo(model.AvailableReferenceModes, 0);
-
-        LedgerSyncEnqueueResult enqueueResult;
-        if (settings.ConnectionType == XeroConnectionType.CustomConnection &&
-            !string.IsNullOrWhiteSpace(settings.ClientId) &&
-            !string.IsNullOrWhiteSpace(settings.ClientSecret) &&
-            !settings.HasTokens &&
-            settings.AutoConnectCustom)
-        {
-            await _xeroAccountingService.ConnectCustomConnectionAsync(storeScope);
-            settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
-            model.IsConnected = settings.HasTokens || (!string.IsNullOrWhiteSpace(settings.ClientId) && !string.IsNullOrWhiteSpace(settings.ClientSecret));
-
-            enqueueResult = await _xeroAccountingService.EnsureIncrementalSyncAsync(storeScope);
-            if (!enqueueResult.Queued && enqueueResult.Error != null)
-            {
-                _zendatraLogger.LogCustomData($"Initial Xero sync could not be queued:\n{enqueueResult.Error}", LogType.ERROR, insertionTable: "plugin.misc.xeroaccounting");
-            }
-        }
-
-        enqueueResult = await _xeroAccountingService.EnsureSyncTaskConfiguredAsync(storeScope);
-        if (enqueueResult.Message != null)
-        {
-            _notificationService.WarningNotification(enqueueResult.Message);
-        }
-        else if (enqueueResult.Error != null)
-        {
-            _zendatraLogger.LogCustomData($"The hourly Xero sync task could not be configured:\n{enqueueResult.Error}", LogType.ERROR, insertionTable: "plugin.misc.xeroaccounting");
-        }
-
-        model.IsSyncing = await _xeroAccountingService.IsSyncingAsync(storeScope) || model.IsConnected && !settings.AutoSynced;
-        var syncRunning = await _xeroAccountingService.IsSyncRunningAsync(storeScope);
-        model.SyncStatusText = string.IsNullOrWhiteSpace(settings.LastSyncStatus) ? null : settings.LastSyncStatus;
-        model.LastSyncDuration = settings.LastSyncDuration;
-        model.PotentialDuration = syncRunning && !string.IsNullOrWhiteSpace(settings.LastSyncStatus) &&
-            !settings.LastSyncStatus.Contains("Complete", StringComparison.InvariantCultureIgnoreCase)
-            ? " · Sync is already running, waiting automatically for completion."
-            : string.Empty;
-
-        model.AvailableTimeZones = TimeZoneInfo.GetSystemTimeZones().Select(timeZone => new SelectListItem($"({timeZone.DisplayName})", timeZone.Id)).ToList();
-        model.AvailableTrackingRegion1 = XeroTrackingRegionValueProvider.Get(settings.TrackingRegion, 1).Select(pair => new SelectListItem(pair.Value, pair.Key)).ToList();
-        model.AvailableTrackingRegion2 = XeroTrackingRegionValueProvider.Get(settings.TrackingRegion, 2).Select(pair => new SelectListItem(pair.Value, pair.Key)).ToList();
-        model.AvailableTrackingRegionLanguage = XeroTrackingRegionValueProvider.Get(settings.TrackingRegion, 3).Select(pair => new SelectListItem(pair.Value, pair.Key)).ToList();
-        model.AvailableTrackingRegionCountry = XeroTrackingRegionValueProvider.Get(settings.TrackingRegion, 4).Select(pair => new SelectListItem(pair.Value, pair.Key)).ToList();
-        model.AvailableTrackingRegionCurrency = XeroTrackingRegionValueProvider.Get(settings.TrackingRegion, 5).Select(pair => new SelectListItem(pair.Value, pair.Key)).ToList();
-        AddSavedSelectOption(model.AvailableTrackingRegion1, settings.DefaultTrackingOption1);
-        AddSavedSelectOption(model.AvailableTrackingRegion2, settings.DefaultTrackingOption2);
-        AddSavedSelectOption(model.AvailableTrackingRegionLanguage, settings.DefaultLanguageTrackingOption);
-        AddSavedSelectOption(model.AvailableTrackingRegionCountry, settings.DefaultCountryTrackingOption);
-        AddSavedSelectOption(model.AvailableTrackingRegionCurrency, settings.DefaultCurrencyTrackingOption);
-
-        if (settings.UseSandbox)
-        {
-            model.BaseUrl = XeroHttpClient.SandboxBaseUrl;
-            model.UseLegacyScopes = true;
-            model.EnableLogging = true;
-        }
-
-        return model;
-    }
-
-    private async Task SaveModelAsync(ConfigurationModel model, IFormCollection form, int storeScope)
-    {
-        var configSettings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
-        var settings = configSettings.ApplyDefaults();
-
-        var useSandbox = model.UseSandbox || settings.UseSandbox || model.BaseUrl == XeroHttpClient.SandboxBaseUrl;
-        var requestedConnectionType = ParseNumericEnum(model.SelectedConnectionType, Enum.GetValues<XeroConnectionType>().FirstOrDefault(value => (int)value == model.SelectedConnectionType));
-        var connectionTypeChanged = requestedConnectionType != settings.ConnectionType;
-        var clientIdChanged = !string.Equals(model.ClientId?.Trim(), settings.ClientId, StringComparison.Ordinal);
-        var clientSecretChanged = !string.IsNullOrWhiteSpace(model.ClientSecret);
-
-        settings.ClientId = model.ClientId?.Trim();
-        settings.ClientSecret = string.IsNullOrWhiteSpace(model.ClientSecret) ? settings.ClientSecret : model.ClientSecret.Trim();
-        settings.ConnectionType = useSandbox ? XeroConnectionType.CustomConnection : requestedConnectionType;
-        settings.BaseUrl = useSandbox ? XeroHttpClient.SandboxBaseUrl : string.IsNullOrWhiteSpace(model.BaseUrl) ? XeroHttpClient.ApiBaseUrl : model.BaseUrl.Trim();
-        settings.UseLegacyScopes = useSandbox || model.UseLegacyScopes;
-        settings.UseSandbox = useSandbox;
-        settings.EnableLogging = useSandbox || model.EnableLogging;
-        settings.AllowSyncTaskConfigure = model.AllowSyncTaskConfigure;
-        settings.TenantId = model.TenantId?.Trim();
-        settings.TenantName = model.TenantName?.Trim();
-        settings.BaseCurrency = model.BaseCurrency?.Trim();
-        settings.CountryCode = model.CountryCode?.Trim().ToUpperInvariant();
-        settings.TrackingRegion = model.TrackingRegion;
-        settings.OauthAuthorizationMinutes = model.OauthAuthorizationMinutes;
-        settings.HttpTimeoutSeconds = model.HttpTimeoutSeconds;
-        settings.MaxRetryAttempts = model.MaxRetryAttempts;
-        settings.LedgerSyncBatchSize = model.LedgerSyncBatchSize;
-        settings.LedgerSyncOverlapDays = model.LedgerSyncOverlapDays;
-        settings.FullResyncIntervalDays = model.FullResyncIntervalDays;
-        settings.EnableStaleInvoiceVoiding = model.EnableStaleInvoiceVoiding;
-        settings.DefaultTrackingOption1 = model.DefaultTrackingOption1;
-        settings.DefaultTrackingOption2 = model.DefaultTrackingOption2;
-        settings.DefaultLanguageTrackingOption = model.DefaultLanguageTrackingOption;
-        settings.DefaultCountryTrackingOption = model.DefaultCountryTrackingOption;
-        settings.DefaultCurrencyTrackingOption = model.DefaultCurrencyTrackingOption;
-        settings.QuantityGetRoundingStrategy = model.QuantityGetRoundingStrategy;
-        settings.QuantityUpdateRoundingStrategy = model.QuantityUpdateRoundingStrategy;
-        settings.QuantityRefundRoundingStrategy = model.QuantityRefundRoundingStrategy;
-        settings.TrackingOptionSeparator = model.TrackingOptionSeparator;
-        settings.TaxLineMode = model.TaxLineMode;
-        settings.LineItemDescriptionTemplate = model.LineItemDescriptionTemplate;
-        settings.ProductSkuTemplate = model.ProductSkuTemplate;
-        settings.OrderReferenceTemplate = model.OrderReferenceTemplate;
-        settings.PurchaseOrderTemplate = model.PurchaseOrderTemplate;
-        settings.DefaultLanguage = model.DefaultLanguage;
-        settings.DefaultCountry = model.DefaultCountry;
-        settings.DefaultInvoiceStatus = model.DefaultInvoiceStatus;
-        settings.PaymentStatus = model.PaymentStatus;
-        settings.DraftDaysUntilVoided = model.DraftDaysUntilVoided;
-        settings.BankTransactionType = model.BankTransactionType;
-        settings.BankTransferAccountCode = model.BankTransferAccountCode;
-        settings.DefaultSalesAccountCode = model.DefaultSalesAccountCode;
-        settings.DefaultShippingAccountCode = model.DefaultShippingAccountCode;
-        settings.DefaultTipsAccountCode = model.DefaultTipsAccountCode;
-        settings.DefaultRepairAccountCode = model.DefaultRepairAccountCode;
-        settings.DefaultVoucherSettlementAccountCode = model.DefaultVoucherSettlementAccountCode;
-        settings.GiftCardPaymentAccountCode = model.GiftCardPaymentAccountCode;
-        settings.DefaultReturnAccountCode = model.DefaultReturnAccountCode;
-        settings.DefaultDepositAccountCode = model.DefaultDepositAccountCode;
-        settings.DefaultRefundAccountCode = model.DefaultRefundAccountCode;
-        settings.DefaultRateSurchargeAccountCode = model.DefaultRateSurchargeAccountCode;
-        settings.DefaultDiscountAccountCode = model.DefaultDiscountAccountCode;
-        settings.DefaultGiftCardServiceAccountCode = model.DefaultGiftCardServiceAccountCode;
-        settings.DefaultTaxAccountCode = model.DefaultTaxAccountCode;
-        settings.DefaultTaxTypeCode = model.DefaultTaxTypeCode;
-        settings.SalesInvoiceMode = model.SalesInvoiceMode;
-        settings.UpdateMode = model.UpdateMode;
-        settings.RefundMode = model.RefundMode;
-        settings.CreditNoteMode = model.CreditNoteMode;
-        settings.CreateManualJournal = model.CreateManualJournal;
-        settings.CreateForClosedOrders = model.CreateForClosedOrders;
-        settings.CreateDraftForCancelled = model.CreateDraftForCancelled;
-        settings.AutomaticallyVoidCancelledOrders = model.AutomaticallyVoidCancelledOrders;
-        settings.CreatePaymentForInvoice = model.CreatePaymentForInvoice;
-        settings.EmailInvoicesAutomatically = model.EmailInvoicesAutomatically;
-        settings.HandlePriceIncludingTax = model.HandlePriceIncludingTax;
-        settings.GroupClassicShippingWithSalesAccount = model.GroupClassicShippingWithSalesAccount;
-        settings.ReversePaymentMode = model.ReversePaymentMode;
-        settings.CreateCreditNoteOn = model.CreateCreditNoteOn;
-        settings.CreditActionOnRefund = model.CreditActionOnRefund;
-        settings.CreditActionOnCancel = model.CreditActionOnCancel;
-        settings.CreditActionOnReturn = model.CreditActionOnReturn;
-        settings.CreditNoteBehavior = model.CreditNoteBehavior;
-        settings.CreditNoteAmount = model.CreditNoteAmount;
-        settings.AutoReturnCreditNoteToStock = model.AutoReturnCreditNoteToStock;
-        settings.CreditNoteShippingRefund = model.CreditNoteShippingRefund;
-        settings.VoucherSettlementMode = model.VoucherSettlementMode;
-        settings.ReconcilePartialPaidOrders = model.ReconcilePartialPaidOrders;
-        settings.GiftCardAmountAsInvoiceAdjustment = model.GiftCardAmountAsInvoiceAdjustment;
-        settings.GiftCardPaymentMode = model.GiftCardPaymentMode;
-        settings.SendInvoicingInformationToMicrosoftAppCenter = model.SendInvoicingInformationToMicrosoftAppCenter;
-        settings.AddReferenceToInvoices = model.AddReferenceToInvoices;
-        settings.AddReferenceToCreditNotes = model.AddReferenceToCreditNotes;
-        settings.ReferenceMode = model.ReferenceMode;
-        settings.BuyXGetYStyle = model.BuyXGetYStyle;
-        settings.SplitRateSurchargeFromProducts = model.SplitRateSurchargeFromProducts;
-        settings.AddressSource = model.AddressSource;
-        settings.AddressExtractionCountryCodes = model.AddressExtractionCountryCodes;
-
-        var boolPairs = new (string Key, Action<bool> Update)[]
-        {
-            (model.TrackingRegion.GetXeroTrackingRegionAdditionalRequired(1), value => settings.TrackingRegionTrackingCategory1Required = value),
-            (model.TrackingRegion.GetXeroTrackingRegionAdditionalRequired(2), value => settings.TrackingRegionTrackingCategory2Required = value),
-            (model.TrackingRegion.GetXeroTrackingRegionAdditionalRequired(3), value => settings.TrackingRegionLanguageRequired = value),
-            (model.TrackingRegion.GetXeroTrackingRegionAdditionalRequired(4), value => settings.TrackingRegionCountryRequired = value),
-            (model.TrackingRegion.GetXeroTrackingRegionAdditionalRequired(5), value => settings.TrackingRegionCurrencyRequired = value),
-            ("GiftCard", value => settings.IncludeGiftCard = value),
-            ("Voucher", value => settings.IncludeVoucher = value),
-            ("Product", value => settings.IncludeProduct = value),
-            ("PaymentMethod", value => settings.IncludePaymentMethod = value),
-            ("Rate", value => settings.IncludeRate = value),
-            ("ProductSku", value => settings.IncludeProductSku = value),
-            ("ShippingMethod", value => settings.IncludeShippingMethod = value),
-            (string.Empty, value => settings.CreateCreditNoteOnManualRefund = value),
-            ("Variants", value => settings.IncludeVariantsInTracking = value),
-            (string.Empty, value => settings.IncludeZeroValuedLines = value),
-            (string.Empty, value => settings.PreventZeroValuePaymentLines = value),
-            (string.Empty, value => settings.AddBreakdownOfTaxPerUnit = value),
-            (string.Empty, value => settings.DefaultPurchasedWithPurchaseOrder = value),
-            (string.Empty, value => settings.ClearAccountingStatusOnOrderUpdate = value),
-            ("into the product description", value => settings.AddOrderNoteToLineItem1 = value),
-            ("on the first line item", value => settings.AddOrderNoteToLineItem2 = value),
-            ("on all line items", value => settings.AddOrderNoteToLineItem3 = value),
-            ("Link with", value => settings.LinkBankTransactionsWithPayments = value),
-            ("statuses", value => settings.PreventInvoicesInSalesResetToDraft = value),
-            ("Energy", value => settings.InvoicesPaidByEnergy = value),
-            ("telecom", value => settings.InvoicesPaidByTelecom = value),
-            ("bonus", value => settings.InvoicesPaidByBonus = value),
-            ("tourist", value => settings.InvoicesPaidByTourist = value),
-            ("healthcare", value => settings.InvoicesPaidByHealthcare = value),
-            ("PersonalHealth", value => settings.InvoicesPaidByPersonalHealth = value),
-            ("IncludeShippingTax", value => settings.IncludeShippingTaxInRefund = value),
-            ("Geo-fenced", value => settings.EnableLatviaTaxCompliance = value),
-            (useSandbox ? XeroHttpClient.SandboxBaseUrl : XeroHttpClient.ApiBaseUrl, value => settings.UseCrossBorderTradeReportingTaxCode = value)
-        };
-
-        foreach (var pair in boolPairs)
-        {
-            settings.ApplyCheckboxIfPresent(form, pair.Key, pair.Update);
-        }
-
-        if (settings.IsModified(configSettings, x => x.EnableLogging))
-        {
-            _zendatraLogger.DeleteAllLogs("plugin.misc.xeroaccounting");
-        }
-
-        if (connectionTypeChanged || clientIdChanged || clientSecretChanged)
-        {
-            settings.TenantId = null;
-            settings.TenantName = null;
-            settings.BaseCurrency = null;
-            settings.CountryCode = null;
-        }
-
-        if (connectionTypeChanged)
-        {
-            settings.ClearTokens();
-        }
-
-        settings.AutoSynced = false;
-        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => true, false);
-        await _testDataPlugin.RefreshRegisterAsync();
-        await _settingService.ClearCacheAsync();
-        _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"));
-    }
+    private IActionResult GetConfigurationRoute() => RedirectToConfiguration();
 
     #endregion
 
@@ -419,10 +147,9 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     public async Task<IActionResult> Configure()
     {
         var (storeScope, store) = await GetStoreScopeAsync();
-        var model = await PrepareModelAsync(storeScope, store);
-        await RefreshSyncStateAsync();
+        var model = await GetConfigurationModelAsync(storeScope, store);
 
-        return View(Base("Configure"), model);
+        return View("~/Plugins/Misc.XeroAccounting/Views/Configure.cshtml", model);
     }
 
     [HttpPost]

@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 {
     public partial class XeroAccountingService : IXeroAccountingService
     {
-        public async Task<(bool, string)> ConnectAsync(int storeScope)
+        public async Task<(bool, string)> ConnectCustomConnectionAsync(int storeScope)
         {
             var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
             if (settings.ConnectionType != XeroConnectionType.CustomConnection)

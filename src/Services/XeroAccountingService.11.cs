@@ -26,8 +26,8 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services;
 
 public partial class XeroAccountingService : IXeroAccountingService
 {
-    public async Task<XeroUploadResult> UploadPaidOrderAsync(XeroOrderSync record, Order order, XeroAccountingSettings settings,
-        XeroConnection connection, UploadSource source)
+    public async Task<XeroUploadResult> CreatePaymentForRecordAsync(XeroOrderSync record, Order order, XeroAccountingSettings settings,
+        UploadSource source, XeroConnection connection)
     {
         var result = GetExistingResult(record);
         if (record.Status != XeroSyncStatus.Uploaded || string.IsNullOrWhiteSpace(record.InvoiceId))

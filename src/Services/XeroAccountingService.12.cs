@@ -19,6 +19,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
+using Defaults = MelveVo.Plugin.Misc.XeroAccounting.XeroAccountingDefaults;
 
 namespace MelveVo.Plugin.Misc.XeroAccounting.Services;
 
@@ -29,7 +30,7 @@ public partial class XeroAccountingService : IXeroAccountingService
     /// </summary>
     /// <param name="storeScope">Store scope</param>
     /// <returns>Result of the action and error message, if any</returns>
-    public virtual async Task<(bool Success, string Message)> UninstallPluginAsync(int storeScope = 0)
+    public virtual async Task<(bool Success, string Message)> DisconnectAsync(int storeScope = 0)
     {
         //load settings
         var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
@@ -113,7 +114,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         await ClearCacheAsync();
 
         //log response
-        await _logger.LogAsync(settings, storeScope, XeroLogType.Connection, string.IsNullOrEmpty(error) ? XeroLogLevel.Information : XeroLogLevel.Error, $"{(storeScope == 0 ? $"Successfully disconnected from xero account." : "Failed to revoke refresh token")}{(string.IsNullOrEmpty(error) ? string.Empty : $"<br><u>Response</u><br>{error}")}");
+        await _logService.LogAsync(settings, storeScope, XeroLogType.Connection, string.IsNullOrEmpty(error) ? XeroLogLevel.Information : XeroLogLevel.Error, $"{(storeScope == 0 ? $"Successfully disconnected from xero account." : "Failed to revoke refresh token")}{(string.IsNullOrEmpty(error) ? string.Empty : $"<br><u>Response</u><br>{error}")}");
 
         //return result
         return (true, error);

@@ -14,7 +14,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services;
 
 public partial class XeroAccountingService : IXeroAccountingService
 {
-	public async Task<XeroUploadResult> UploadOrderAsync(XeroOrderSync record, Order order, XeroAccountingSettings settings, UploadSource source, Store store = null, XeroConnection connection = null)
+	public async Task<XeroUploadResult> ExportRecordAsync(XeroOrderSync record, Order order, XeroAccountingSettings settings, UploadSource source, Store store = null, XeroConnection connection = null)
 	{
 		if (record.Status == XeroSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(record.InvoiceId))
 			return GetExistingResult(record);
@@ -46,7 +46,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 
 		var draft = await _invoiceFactory.BuildInvoiceAsync(order, settings, store);
 		if (!string.IsNullOrEmpty(draft.Error))
-			return await FailUploadAsync(record, order, settings, draft.Error, failedStep: draft.FailedStep, retryable: draft.Retryable, sku: draft.Sku);
+			return await FailUploadAsync(record, order, settings, draft.Error, null, draft.FailedStep, retryable: draft.Retryable, sku: draft.Sku);
 
 		var contact = await ResolveContactAsync(order, settings, connection);
 		if (contact.StopRun)

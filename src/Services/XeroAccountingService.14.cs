@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.XeroAccounting.Api;
-using MelveVo.Plugin.Misc.XeroAccounting.Configuration;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
-using MelveVo.Plugin.Misc.XeroAccounting.Domain.Mappings;
 using MelveVo.Plugin.Misc.XeroAccounting.Models;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -43,7 +41,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         /// <returns>
         ///     A <see cref="Task" /> containing the next eligible invoice for the order.
         /// </returns>
-        private async Task<InvoiceLookup> GetInvoiceAsync(XeroInvoiceDraft draft, Order order, XeroConnection connection)
+        private async Task<InvoiceLookup> FindExistingInvoiceAsync(Order order, XeroConnection connection, XeroInvoiceDraft draft)
         {
             var lookup = new InvoiceLookup();
 

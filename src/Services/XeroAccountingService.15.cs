@@ -38,7 +38,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         var createdFromUtc = nowUtc.AddDays(-30);
 
         var cancelledId = (int)OrderStatus.Cancelled;
-        var uploadedId = (int)XeroInvoiceStatus.Uploaded;
+        var uploadedId = (int)XeroSyncStatus.Uploaded;
 
         var soldLines = await _orderItemRepository.Table
             .Join(
@@ -79,7 +79,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         return result;
     }
 
-    public async Task<(IList<XeroTenantConnection> Tenants, string Error)> GetOrganizationsAsync(int storeScope)
+    public async Task<(IList<XeroTenantConnection> Tenants, string Error)> GetTenantsAsync(int storeScope)
     {
         var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
         var connectionResult = await CreateConnectionAsync(settings, storeScope);

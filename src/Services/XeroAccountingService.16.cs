@@ -3,6 +3,7 @@ using MelveVo.Plugin.Misc.XeroAccounting.Api;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Infrastructure;
 using MelveVo.Plugin.Misc.XeroAccounting.Infrastructure.Cache;
+using XeroAccountingLocalizationKeys = MelveVo.Plugin.Misc.XeroAccounting.XeroAccountingDefaults.LocaleResources;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
@@ -121,7 +122,7 @@ public partial class XeroAccountingService : IXeroAccountingService
     }
 
     /// <summary>Saves the connected tenant and organisation details (name, short code, base currency) into settings.</summary>
-    public async Task RefreshOrganisationInfoAsync(int storeScope, bool ownConnection, string tenantId, XeroOrganisation? organisation, string tenantName)
+    public async Task SaveOrganisationAsync(int storeScope, string tenantId, string tenantName, XeroOrganisation? organisation, bool ownConnection)
     {
         var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
 

@@ -33,7 +33,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         if (!string.IsNullOrEmpty(error))
             return error;
 
-        var currentTenant = tenants.FirstOrDefault(tenant => string.Equals(tenant.ConnectionId, tenantId, StringComparison.InvariantCultureIgnoreCase));
+        var currentTenant = tenants.FirstOrDefault(tenant => string.Equals(tenant.TenantId, tenantId, StringComparison.InvariantCultureIgnoreCase));
         if (currentTenant is null)
             return "Plugins.Misc.XeroAccounting.SetCurrentOrganisation.Error";
 

@@ -68,7 +68,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             {
                 Type = "ACCRECCREDIT",
                 Contact = new XeroContactRef { ContactID = invoice.Contact?.ContactID ?? record.ContactId },
-                CreditNoteNumber = settings.InvoiceNumberMode == XeroInvoiceNumberMode.Xero ||
+                CreditNoteNumber = settings.InvoiceNumberMode == InvoiceNumberMode.XeroNumbering ||
                     string.IsNullOrWhiteSpace(record.InvoiceNumber)
                     ? null
                     : CommonHelper.EnsureMaximumLength(
@@ -118,7 +118,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             {
                 var existingResponse = await _xeroHttpClient.FindCreditNotesAsync(
                     connection,
-                    $@"Reference=""{XeroHttpClient.EscapeWhereValue(creditNote.Reference)}""");
+                    $@"Reference==""{XeroHttpClient.EscapeWhereValue(creditNote.Reference)}""");
 
                 if (!existingResponse.IsSuccess)
                 {

@@ -99,7 +99,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 
     protected virtual async Task ResolveItemsAsync(XeroInvoiceDraft draft, XeroAccountingSettings settings, XeroConnection connection, Order order)
     {
-        if (settings.ItemSyncMode == ItemSyncMode.Disabled || !draft.ItemCandidates.Any())
+        if (settings.ItemSyncMode == ItemSyncMode.Never || !draft.ItemCandidates.Any())
         {
             return;
         }

@@ -3,7 +3,6 @@ using System.Linq;
 using MelveVo.Plugin.Misc.XeroAccounting.Api;
 using MelveVo.Plugin.Misc.XeroAccounting.Data;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
-using MelveVo.Plugin.Misc.XeroAccounting.Factories;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
@@ -136,7 +135,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             return;
         }
 
-        var paymentOutcome = await CreateXeroPaymentAsync(order, settings, connection, record, invoice.InvoiceID, amountToPay);
+        var paymentOutcome = await CreatePaymentAsync(order, invoice.InvoiceID, amountToPay, settings, record, connection);
         await ApplyPaymentOutcomeAsync(record, order, settings, paymentOutcome, result);
     }
 

@@ -9,6 +9,7 @@ using Nop.Core.Domain.Tax;
 using Nop.Data;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Logger;
+using XeroExportTrigger = MelveVo.Plugin.Misc.XeroAccounting.Domain.ExportTrigger;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;

@@ -225,7 +225,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             refund.OrderId);
     }
 
-    protected virtual async Task FailRefundAsync(XeroRefundSync refund, Order order, XeroAccountingSettings settings, string error, string details, bool retryable)
+    protected virtual async Task FailRefundAsync(XeroRefundSync refund, Order order, XeroAccountingSettings settings, string error, string details = null, bool retryable = true)
     {
         error = string.IsNullOrWhiteSpace(error) ? "Unknown refund export error." : error;
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);

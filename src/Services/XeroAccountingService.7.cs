@@ -77,7 +77,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                 return (null, true);
             }
 
-            await FailRefundAsync(refund, order, settings, response.Error, response.FormatDetails(), close: true);
+            await FailRefundAsync(refund, order, settings, response.Error, response.FormatDetails(), retryable: false);
             return (false, false);
         }
 
@@ -93,158 +93,6 @@ public partial class XeroAccountingService : IXeroAccountingService
             response.FormatDetails());
 
         return (true, false);
-    }
-
-    /// <summary>
-    /// Create a sales credit note for a refund and allocate it to the order's sales invoice
-    /// </summary>
-    /// <param name="refund">Xero Refund Sync record</param>
-    /// <param name="record">Xero Order Sync record</param>
-    /// <param name="order">Order</param>
-    /// <param name="settings">Plugin settings</param>
-    /// <param name="connection">Xero connection</param>
-    /// <param name="invoice">Sales invoice, as retrieved from Xero</param>
-    /// <returns>Whether the refund is closed, and a flag indicating a connection problem</returns>
-    protected virtual async Task<(bool? RefundClosed, bool ConnectionProblem)> SendCreditNoteAsync(XeroRefundSync refund,
-        XeroOrderSync record, Order order, XeroAccountingSettings settings, XeroConnection connection, XeroInvoice invoice)
-    {
-        var invoiceTotal = invoice.Total
-            ?? await record.InvoiceItems.SumAwaitAsync(async item => Math.Round(item.Quantity * item.UnitPrice, await GetInvoiceRoundTo()));
-
-        //keep the order reconcilable with Xero by recording the shortfall -- on full cancellation this is the
-        //assurance that the order has been dealt with, otherwise the amount would simply go missing
-        record.Shortfall = Math.Max(invoiceTotal - (invoice.AmountPaid ?? 0) - (invoice.AmountCredited ?? 0), 0);
-        record.UpdatedOnUtc = DateTime.UtcNow;
-        await r.UpdateAsync(record);
-
-        if (refund.Amount > invoiceTotal + 0.005m)
-        {
-            //the invoice was never uploaded in full, so it cannot be fully refunded
-            await FailRefundAsync(refund, order, settings,
-                $"Refund amount {refund.Amount} exceeds invoice {record.InvoiceNumber} total {invoiceTotal}");
-
-            return (false, false);
-        }
-
-        var creditNote = new XeroCreditNote
-        {
-            Type = XeroCreditNote.SalesType,
-            Contact = invoice.Contact,
-            Date = refund.CreatedOnUtc,
-            LineAmountTypes = invoice.LineAmountTypes,
-            CurrencyCode = invoice.CurrencyCode,
-            CurrencyRate = invoice.CurrencyRate,
-            Status = "AUTHORISED",
-            Reference = $"{record.InvoiceReference} - Refund {refund.RefundType}",
-            InvoiceLineItems =
-            new List<XeroInvoiceLineItem>
-            {
-                new()
-                {
-                    Description = refund.RefundType == XeroRefundType.ChargeBack
-                        ? "Order total charged back to the customer"
-                        : "Order total refunded to the customer",
-                    UnitAmount = refund.Amount,
-                    TaxType = settings.SalesTaxTypeCode,
-                    AccountCode = settings.SalesAccountCode,
-                    TrackingOption = !string.IsNullOrWhiteSpace(settings.SalesTrackingName1)
-                        || !string.IsNullOrWhiteSpace(settings.SalesTrackingName2)
-                        ? new XeroTrackingCategory
-                        {
-                            Name1 = settings.SalesTrackingName1,
-                            Option1 = settings.SalesTrackingOption1,
-                            Name2 = settings.SalesTrackingName2,
-                            Option2 = settings.SalesTrackingOption2
-                        }.ToString()
-                        : null
-                }
-            }
-        };
-
-        var creditNoteResponse = await SendCreditNotePostAsync(connection, new XeroEnvelope { CreditNotes = new[] { creditNote } });
-        if (!creditNoteResponse.IsSuccess)
-        {
-            if (creditNoteResponse.IsConnectionProblem)
-            {
-                await PostponeRefundAsync(refund, settings, creditNoteResponse.Error, creditNoteResponse.RetryAtUtc);
-                return (null, true);
-            }
-
-            await FailRefundAsync(refund, order, settings, creditNoteResponse.Error, creditNoteResponse.FormatDetails(), close: true);
-            return (false, false);
-        }
-
-        var createdCreditNote = creditNoteResponse.Result?.CreditNotes?.FirstOrDefault();
-        if (string.IsNullOrWhiteSpace(createdCreditNote?.CreditNoteId))
-        {
-            //the credit note may have been created after all, so do not open a second one on a retry
-            await FailRefundAsync(refund, order, settings,
-                "Xero returned no credit note id -- check the Xero account for a half created credit note");
-
-            return (false, false);
-        }
-
-        //remember the credit note id straight away, so a failed allocation can be retried without duplicating it
-        refund.CreditNoteId = createdCreditNote.CreditNoteId;
-        refund.CreditNoteNumber = createdCreditNote.CreditNoteNumber;
-        await r.UpdateRefundAsync(refund);
-
-        var allocation = new XeroCreditNoteAllocation
-        {
-            Amount = refund.Amount,
-            Date = refund.CreatedOnUtc,
-            Invoice = new XeroInvoice { InvoiceId = record.InvoiceId },
-            CreditNote = new XeroCreditNote { CreditNoteId = createdCreditNote.CreditNoteId }
-        };
-
-        var allocationResponse = await t.AllocateCreditNoteAsync(connection, createdCreditNote.CreditNoteId,
-            new XeroEnvelope { Allocations = new[] { allocation } });
-
-        if (!allocationResponse.IsSuccess)
-        {
-            var allocationDetails = $"Credit note {createdCreditNote.CreditNoteNumber} {refund.CreditNoteId} was created" +
-                $" in Xero, but allocating it to invoice {record.InvoiceNumber} failed:{Environment.NewLine}" +
-                allocationResponse.FormatDetails();
-
-            if (allocationResponse.IsConnectionProblem)
-            {
-                await PostponeRefundAsync(refund, settings, allocationResponse.Error, allocationResponse.RetryAtUtc, allocationDetails);
-                return (null, true);
-            }
-
-            await FailRefundAsync(refund, order, settings, allocationResponse.Error, allocationDetails, close: true);
-            return (false, false);
-        }
-
-        record.Status = XeroSyncStatus.CreditNoted;
-        record.UpdatedOnUtc = DateTime.UtcNow;
-        await r.UpdateAsync(record);
-
-        var validation = allocationResponse.Result?.Allocations?.FirstOrDefault()?.ValidationErrors;
-        var hasValidationErrors = validation is { Count: > 0 };
-
-        string note;
-        if (hasValidationErrors)
-        {
-            note = $"Credit note {createdCreditNote.CreditNoteNumber} was created, but it could not be allocated to" +
-                $" invoice {record.InvoiceNumber}: {string.Join("; ", validation!.Select(error => error.Message))}";
-        }
-        else if (invoice.Status?.ToUpperInvariant() == "PAID")
-        {
-            //Xero will not reopen a paid invoice for a credit to be allocated to it, so the credit sits
-            //alongside the payment unless a credit refund is issued
-            note = $"Credit note {createdCreditNote.CreditNoteNumber} has been created for invoice {record.InvoiceNumber}," +
-                $" which has already been paid in Xero. It may need to be refunded from the Xero account";
-        }
-        else
-        {
-            note = $"Credit note {createdCreditNote.CreditNoteNumber} has been created and allocated to" +
-                $" invoice {record.InvoiceNumber} in Xero";
-        }
-
-        await CompleteRefundAsync(refund, order, settings, note, allocationResponse.FormatDetails());
-
-        return (!hasValidationErrors || invoice.Status?.ToUpperInvariant() == "PAID", false);
     }
 
     /// <summary>
@@ -272,12 +120,6 @@ public partial class XeroAccountingService : IXeroAccountingService
             return (null, false);
         }
 
-        if (refund.StoreId > 0 && settings.UploadAllStores && !await IsStoreExistsAsync(refund.StoreId))
-        {
-            await SkipRefundAsync(refund, order, settings, $"Store {refund.StoreId} not found");
-            return (null, false);
-        }
-
         var invoice = await t.GetInvoiceAsync(connection, record.InvoiceId);
         if (!invoice.IsSuccess)
         {
@@ -291,7 +133,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             return (false, false);
         }
 
-        var xeroInvoice = invoice.Result?.Invoices?.FirstOrDefault();
+        var xeroInvoice = invoice.Data?.Invoices?.FirstOrDefault();
         if (xeroInvoice == null)
         {
             await FailRefundAsync(refund, order, settings, $"Invoice {record.InvoiceNumber} was not found in Xero");
@@ -318,7 +160,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             return (null, false);
         }
 
-        return await SendCreditNoteAsync(refund, record, order, settings, connection, xeroInvoice);
+        return await ProcessRefundOrderAsync(refund, order, settings, connection, record, xeroInvoice);
     }
 
     /// <summary>
@@ -334,11 +176,11 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         var settings = await m.LoadSettingAsync<XeroAccountingSettings>(refund.StoreId);
 
-        var connection = await _dataConnector.GetConnectionAsync(settings);
-        if (connection == null || string.IsNullOrWhiteSpace(connection.Connection?.TenantId))
+        var connection = await CreateConnectionAsync(settings, refund.StoreId);
+        if (connection == null || string.IsNullOrWhiteSpace(connection.TenantId))
             return (refund, "No Xero connection is available -- connect Xero again and retry");
 
-        var result = await SendRefundAsync(refund, settings, connection.Connection, UploadSource.Manual);
+        var result = await SendRefundAsync(refund, settings, connection, UploadSource.Manual);
 
         return (refund, result.RefundClosed == true ? refund.Status.ToString() : $"Refund {refund.Id} was recorded as a failure");
     }
@@ -427,55 +269,6 @@ public partial class XeroAccountingService : IXeroAccountingService
             await LogMessageAsync($"Error recording a Xero void request for cancelled order with ID: {order.Id}." +
                 $" The error is: {exception.Message}");
         }
-    }
-
-    /// <summary>
-    /// Find the product and attribute combination an item line refers to, creating any that are missing at the plugins request
-    /// </summary>
-    /// <param name="productKey">Product key to locate a product by</param>
-    /// <param name="code">Merchant SKU code to search for</param>
-    /// <returns>The product and attribute combination the line refers to</returns>
-    protected virtual async Task<(Product Product, ProductAttributeCombination Combination)> FindProductAsync(ProductKey productKey, string code)
-    {
-        var (product, combination) = await e.FindProductAndCombinationAsync(code, productKey);
-
-        //a product that does not exist yet is created when requested
-        if (product == null && productKey.CreateProductInXero)
-        {
-            productKey.ProductId = await CreateProductAsync(code);
-            (product, combination) = await e.FindProductAndCombinationAsync(code, productKey, false);
-        }
-
-        return (product, combination);
-    }
-
-    /// <summary>
-    /// Get the quantities awaiting a Xero Item for every product
-    /// </summary>
-    /// <returns>Every unmatched code -- with the quantity awaiting it -- keyed by the product it was typed onto</returns>
-    protected virtual async Task<Dictionary<int, List<(string Code, int Quantity)>>> GetQuantitiesNotInXeroAsync()
-    {
-        var quantities = new Dictionary<int, List<(string Code, int Quantity)>>();
-
-        foreach (var code in await e.GetProductsByCodesNotInXeroAsync())
-        {
-            var productIds = new List<int> { code.ProductId };
-
-            if (code.ProductId2 > 0)
-                productIds.Add(code.ProductId2.Value);
-
-            //a code that no longer points at anything cannot hold quantities back
-            foreach (var productId in productIds.Where(productId => productId > 0))
-            {
-                if (!quantities.TryGetValue(productId, out var quantitiesNotInXero))
-                    quantities.Add(productId, quantitiesNotInXero = new());
-
-                //keep the code's own quantity
-                quantitiesNotInXero.Add((code.Code, code.Quantity));
-            }
-        }
-
-        return quantities;
     }
 
     /// <summary>

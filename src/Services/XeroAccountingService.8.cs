@@ -61,7 +61,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         //stock only makes sense in one-way mode
         var downloadStock = globalSettings.DownloadStock;
-        if (downloadStock && settings.ItemSyncMode == XeroItemSyncMode.Bidirectional)
+        if (downloadStock && settings.ItemSyncMode == ItemSyncMode.CreateIfMissing)
         {
             downloadStock = false;
             await _xeroLogService.LogAsync(settings, storeId, XeroLogType.Stock, XeroLogLevel.Warning,
@@ -86,7 +86,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         }
 
         var items = response.Data?.Items ?? new List<XeroItem>();
-        var quantitiesNotInXero = downloadStock ? await GetQuantitiesNotInXeroAsync() : new Dictionary<int, List<(string Value, int Quantity)>>();
+        var quantitiesNotInXero = downloadStock ? await GetSoldProductsNotSyncedAsync() : new Dictionary<int, List<(string Value, int Quantity)>>();
 
         var matched = 0;
         var stockUpdated = 0;
@@ -98,7 +98,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         foreach (var item in items.Where(item => !string.IsNullOrWhiteSpace(item.Code)))
         {
             var code = item.Code.Trim();
-            var (product, combination) = await FindProductAsync(settings.ProductKey, code);
+            var (product, combination) = await GetProductByXeroCodeAsync(settings.ProductKey, code);
             if (product == null)
             {
                 notFound.Add(code);

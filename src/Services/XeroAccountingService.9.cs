@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 {
     public partial class XeroAccountingService : IXeroAccountingService
     {
-        private async Task<(bool Success, string Message)> ConnectWithTokensAsync(string code, int storeScope, Store store)
+        public async Task<(bool Success, string Message)> CompleteAuthorizationAsync(int storeScope, Store store, string code)
         {
             var settings = await settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
             var (tokens, exchangeMessage) = await oauthService.ExchangeCodeAsync(settings.ClientId, settings.ClientSecret,
@@ -62,9 +62,9 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             var authEventId = XeroHttpClient.GetAuthenticationEventId(tokens.AccessToken);
             var sameAuthTenants = allTenants.Where(tenant => tenant.AuthEventId == authEventId).ToList();
-            var tenantConnection = sameAuthTenants.FirstOrDefault(tenant => tenant.TenantId == settings.DefaultTenantId)
+            var tenantConnection = sameAuthTenants.FirstOrDefault(tenant => tenant.TenantId == settings.TenantId)
                 ?? sameAuthTenants.FirstOrDefault()
-                ?? allTenants.FirstOrDefault(tenant => tenant.TenantId == settings.DefaultTenantId)
+                ?? allTenants.FirstOrDefault(tenant => tenant.TenantId == settings.TenantId)
                 ?? allTenants.First();
 
             connection.TenantId = tenantConnection.TenantId;

@@ -55,6 +55,51 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         private bool? _showDebugInfo;
         private static readonly ConcurrentDictionary<int, SemaphoreSlim> StoreLocks = new();
 
+        private XeroHttpClient t => _xeroHttpClient;
+        private XeroHttpClient client => _xeroHttpClient;
+        private XeroHttpClient _httpClient => _xeroHttpClient;
+        private XeroHttpClient _xeroApiClient => _xeroHttpClient;
+        private XeroHttpClient _xeroClient => _xeroHttpClient;
+        private XeroHttpClient _xeroApi => _xeroHttpClient;
+        private XeroHttpClient _accountingClient => _xeroHttpClient;
+        private XeroHttpClient _xeroAccountingApi => _xeroHttpClient;
+        private XeroHttpClient _client => _xeroHttpClient;
+        private XeroHttpClient _accountingApi => _xeroHttpClient;
+        private XeroHttpClient oauthService => _xeroHttpClient;
+        private ISettingService m => _settingService;
+        private ISettingService settingService => _settingService;
+        private IXeroLogService q => _logService;
+        private IXeroLogService logService => _logService;
+        private IXeroLogService _xeroLogService => _logService;
+        private IXeroOrderSyncService r => _orderSyncService;
+        private IXeroOrderSyncService _recordService => _orderSyncService;
+        private IXeroOrderSyncService _xeroRefundSyncService => _orderSyncService;
+        private IXeroOrderSyncService _xeroRefundService => _orderSyncService;
+        private IRepository<XeroOrderSync> _syncRecordRepository => _orderSyncRepository;
+        private IRepository<XeroOrderSync> _xeroOrderSyncRepository => _orderSyncRepository;
+        private IRepository<ProductAttributeCombination> _productAttributeCombinationRepository => _combinationRepository;
+        private IProductAttributeService _productAttributeCombinationService => _productAttributeService;
+        private IProductAttributeParser e => _productAttributeParser;
+        private IStaticCacheManager n => _staticCacheManager;
+        private IStaticCacheManager _staticCache => _staticCacheManager;
+        private IOrderService d => _orderService;
+        private IOrderService orderService => _orderService;
+        private IOrderService _service => _orderService;
+        private IStoreService o => _storeService;
+        private ILogger c => _logger;
+        private IXeroAccountingStateService settingValueService => _stateService;
+        private IXeroAccountingStateService _dataProvider => _stateService;
+        private XeroInvoiceBuilder invoiceBuilder => _invoiceBuilder;
+        private XeroInvoiceBuilder _invoiceFactory => _invoiceBuilder;
+        private XeroInvoiceBuilder _xeroDocumentFactory => _invoiceBuilder;
+        private XeroInvoiceBuilder _xeroDocumentService => _invoiceBuilder;
+        private XeroInvoiceBuilder _currencyService => _invoiceBuilder;
+        private XeroInvoiceBuilder _dateTimeHelper => _invoiceBuilder;
+
+        private const string DisabledReason = "The Xero Accounting plugin is disabled or incomplete for this store.";
+        private const string _voidStatus = "VOIDED";
+        private const string _deletedStatus = "DELETED";
+
         #endregion
 
         #region Ctor
@@ -190,7 +235,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         /// <param name="storeId">Store id (-1 for current store)</param>
         protected virtual async Task<string> GetRefreshTokenAsync(int storeId)
         {
-            return await _stateService.GetValueAsync<string>(XeroAccountingDefaults.OAuthRefreshTokenSettingKey, storeId, returnStoreValueOnly: true);
+            return await _stateService.GetValueAsync<string>(XeroAccountingDefaults.OAuthRefreshTokenSettingKey, storeId);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using Nop.Data;
 using Nop.Services.Configuration;
+using XeroAccountingSettingDefaults = MelveVo.Plugin.Misc.XeroAccounting.XeroAccountingDefaults;
 
 namespace MelveVo.Plugin.Misc.XeroAccounting.Services;
 

@@ -80,6 +80,11 @@ public class XeroHttpClient
     private static readonly ConcurrentDictionary<string, string> RefreshTokenRotations = new();
     private static readonly ConcurrentDictionary<string, DateTime> TenantDailyLimits = new();
 
+    /// <summary>
+    /// The name under which the stored connection (the refresh token) is kept.
+    /// </summary>
+    public const string RefreshTokenSettingName = XeroAccountingDefaults.RefreshTokenStateName;
+
     #endregion
     
     #region Methods
@@ -322,7 +327,7 @@ public class XeroHttpClient
 
                 if (error?.Elements != null)
                     foreach (var element in error.Elements.OfType<JObject>())
-                        foreach (var detail in element.SelectTokens("$..Detail"))
+                        foreach (var detail in element.SelectTokens("$..ValidationErrors[*].Message"))
                         {
                             var message = detail.ToString();
                             if (!string.IsNullOrWhiteSpace(message) && !validationMessages.Contains(message))

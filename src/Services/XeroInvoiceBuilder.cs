@@ -111,7 +111,7 @@ public class XeroInvoiceBuilder
             return string.Empty;
 
         var text = HtmlTagsRegex.Replace(html, " ");
-        text = WhitespaceRegex.Replace(text, string.Empty);
+        text = WhitespaceRegex.Replace(text, " ");
         text = System.Net.WebUtility.HtmlDecode(text);
 
         return string.Join(" ", text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
@@ -473,7 +473,7 @@ public class XeroInvoiceBuilder
                 return draft;
             }
 
-            var shippingDescription = string.IsNullOrWhiteSpace(order.ShippingMethod) ? "Shipping" : "Shipping (" + order.ShippingMethod;
+            var shippingDescription = string.IsNullOrWhiteSpace(order.ShippingMethod) ? "Shipping" : "Shipping (" + order.ShippingMethod + ")";
 
             var prepared = PrepareLine(settings, shippingDescription, decimal.One, amountInclTax, amountExclTax,
                 Account(settings.ShippingAccountCode, settings.SalesAccountCode), taxType, tracking);
@@ -489,7 +489,7 @@ public class XeroInvoiceBuilder
 
             var taxType = ResolveTaxType(settings, amountInclTax - amountExclTax, mapping) ?? GetZeroTaxType(settings);
             var paymentMethod = await GetPaymentMethodNameAsync(order);
-            var feeDescription = string.IsNullOrWhiteSpace(paymentMethod) ? "Payment method fee" : "Payment method fee (" + paymentMethod;
+            var feeDescription = string.IsNullOrWhiteSpace(paymentMethod) ? "Payment method fee" : "Payment method fee (" + paymentMethod + ")";
 
             var prepared = PrepareLine(settings, feeDescription, decimal.One, amountExclTax, amountInclTax,
                 Account(settings.PaymentFeeAccountCode, settings.SalesAccountCode), taxType, tracking);
