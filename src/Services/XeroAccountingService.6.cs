@@ -281,7 +281,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             .FirstOrDefault()?.TaxType
         ?? (string.IsNullOrWhiteSpace(settings.ZeroTaxType) ? XeroAccountingDefaults.DefaultZeroTaxType : settings.ZeroTaxType.Trim());
 
-    protected virtual async Task CompleteRefundAsync(XeroRefundSync refund, Order order, XeroAccountingSettings settings, string message, string details, string warning = null)
+    protected virtual async Task CompleteRefundAsync(XeroRefundSync refund, Order order, XeroAccountingSettings settings, string message, string details = null, string warning = null)
     {
         refund.Status = XeroRefundStatus.Created;
         refund.Attempts = 0;
