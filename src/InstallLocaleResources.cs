@@ -143,5 +143,13 @@ public static class InstallLocaleResources
         await EngineContext.Current.Resolve<ILocalizationService>().AddOrUpdateLocaleResourceAsync(Resources);
     }
 
+    /// <summary>
+    /// Remove the resources
+    /// </summary>
+    public static async Task UninstallAsync()
+    {
+        await EngineContext.Current.Resolve<ILocalizationService>().DeleteLocaleResourcesAsync(Resources.Keys.ToList());
+    }
+
     #endregion
 }

@@ -1,6 +1,9 @@
+using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using Nop.Core;
+using Nop.Core.Domain.ScheduleTasks;
 using Nop.Services.Configuration;
 using Nop.Services.Plugins;
+using Nop.Services.ScheduleTasks;
 
 namespace MelveVo.Plugin.Misc.XeroAccounting;
 
@@ -11,6 +14,7 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin
 {
     #region Fields
 
+    private readonly IScheduleTaskService _scheduleTaskService;
     private readonly ISettingService _settingService;
     private readonly IStoreContext _storeContext;
     private readonly LicenseServerClient _licenseServer;
@@ -21,13 +25,96 @@ public class TestDataPlugin : BasePlugin, IMiscPlugin
 
     #region Ctor
 
-    public TestDataPlugin(ISettingService settingService,
+    public TestDataPlugin(IScheduleTaskService scheduleTaskService,
+        ISettingService settingService,
         IStoreContext storeContext,
         LicenseServerClient licenseServer)
     {
+        _scheduleTaskService = scheduleTaskService;
         _settingService = settingService;
         _storeContext = storeContext;
         _licenseServer = licenseServer;
+    }
+
+    #endregion
+
+    #region Methods
+
+    public override string GetConfigurationPageUrl()
+    {
+        return "/Admin/XeroAccountingSettings/Configure";
+    }
+
+    /// <summary>
+    /// Save the default settings, add the locale resources and the two schedule tasks
+    /// </summary>
+    public override async Task InstallAsync()
+    {
+        await _settingService.SaveSettingAsync(new XeroAccountingSettings
+        {
+            ConnectionType = XeroConnectionType.WebApp,
+            ExportTrigger = ExportTrigger.OrderPaid,
+            ExportFromDateUtc = DateTime.UtcNow.Date,
+            InvoiceStatus = XeroInvoiceStatus.Authorised,
+            InvoiceNumberMode = InvoiceNumberMode.OrderNumber,
+            InvoiceReferenceTemplate = "{order.number}",
+            LineAmountMode = LineAmountMode.Exclusive,
+            SendTaxAmounts = true,
+            MaxUploadAttempts = 5,
+            ContactMode = ContactMode.PerCustomer,
+            SingleContactName = XeroAccountingDefaults.SingleContactName,
+            ItemSyncMode = ItemSyncMode.Never,
+            ProductKey = ProductKey.Sku,
+            ZeroTaxType = XeroAccountingDefaults.DefaultZeroTaxType,
+            CreatePayments = true,
+            SyncRefunds = true,
+            VoidCancelledOrders = true,
+            LogMode = IntegrationLogMode.All,
+            LogRetentionDays = 30,
+            Version = PluginLog.ReleaseVersion
+        });
+
+        await InstallLocaleResources.InstallAsync();
+
+        await InsertTaskAsync(XeroAccountingDefaults.TaskType, XeroAccountingDefaults.TaskName, 300);
+        await InsertTaskAsync(XeroAccountingDefaults.StockTaskType, XeroAccountingDefaults.StockTaskName, 3600);
+
+        await base.InstallAsync();
+    }
+
+    /// <summary>
+    /// Remove the settings, the locale resources and the schedule tasks
+    /// </summary>
+    public override async Task UninstallAsync()
+    {
+        await _settingService.DeleteSettingAsync<XeroAccountingSettings>();
+        foreach (var setting in (await _settingService.GetAllSettingsAsync())
+            .Where(setting => setting.Name.StartsWith(XeroAccountingDefaults.PaymentAccountSettingPrefix, StringComparison.InvariantCultureIgnoreCase)))
+            await _settingService.DeleteSettingAsync(setting);
+
+        await InstallLocaleResources.UninstallAsync();
+
+        foreach (var taskType in new[] { XeroAccountingDefaults.TaskType, XeroAccountingDefaults.StockTaskType })
+            if (await _scheduleTaskService.GetTaskByTypeAsync(taskType) is { } task)
+                await _scheduleTaskService.DeleteTaskAsync(task);
+
+        await base.UninstallAsync();
+    }
+
+    private async Task InsertTaskAsync(string type, string name, int seconds)
+    {
+        if (await _scheduleTaskService.GetTaskByTypeAsync(type) != null)
+            return;
+
+        await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
+        {
+            Name = name,
+            Type = type,
+            Seconds = seconds,
+            Enabled = true,
+            LastEnabledUtc = DateTime.UtcNow,
+            StopOnError = false
+        });
     }
 
     #endregion

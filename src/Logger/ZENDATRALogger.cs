@@ -45,6 +45,7 @@ public class ZENDATRALogger
             try
             {
                 var fileInfo = new System.IO.FileInfo(FilePath());
+                fileInfo.Directory.Create();
                 if (fileInfo.Exists && (fileInfo.Length > MaxFileSize))
                 {
                     fileInfo.Delete();

@@ -15,6 +15,20 @@ public interface ISettingService
     /// </summary>
     Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new();
 
+    T LoadSetting<T>(int storeId = 0) where T : ISettings, new();
+
+    /// <summary>
+    /// Saves every property of the settings object for the store.
+    /// </summary>
+    Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
+
+    /// <summary>
+    /// Deletes every property of the settings class, for all stores.
+    /// </summary>
+    Task DeleteSettingAsync<T>() where T : ISettings, new();
+
+    Task<IList<Setting>> GetAllSettingsAsync();
+
     Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true)
         where T : ISettings, new();
 
@@ -144,19 +158,52 @@ public class SettingService : ISettingService
 
     public Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new()
     {
+        return Task.FromResult(LoadSetting<T>(storeId));
+    }
+
+    public Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new()
+    {
+        foreach (var property in GetSettingProperties<T>())
+            Store(typeof(T).Name + "." + property.Name, ToStoredValue(property.GetValue(settings), property.PropertyType), storeId);
+
+        return Task.CompletedTask;
+    }
+
+    public Task DeleteSettingAsync<T>() where T : ISettings, new()
+    {
+        var keys = GetSettingProperties<T>().Select(property => NormalizeKey(typeof(T).Name + "." + property.Name)).ToHashSet();
+
+        lock (_lock)
+            foreach (var key in _settings.Keys.Where(key => keys.Contains(key.Key)).ToList())
+                _settings.Remove(key);
+
+        return Task.CompletedTask;
+    }
+
+    public Task<IList<Setting>> GetAllSettingsAsync()
+    {
+        lock (_lock)
+            return Task.FromResult<IList<Setting>>(_settings.Values.Select(Copy).ToList());
+    }
+
+    private static IEnumerable<PropertyInfo> GetSettingProperties<T>()
+    {
+        return typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            .Where(property => property.CanRead && property.CanWrite && property.GetIndexParameters().Length == 0);
+    }
+
+    public T LoadSetting<T>(int storeId = 0) where T : ISettings, new()
+    {
         var settings = new T();
 
-        foreach (var property in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance))
+        foreach (var property in GetSettingProperties<T>())
         {
-            if (!property.CanRead || !property.CanWrite || property.GetIndexParameters().Length > 0)
-                continue;
-
             var setting = Find(typeof(T).Name + "." + property.Name, storeId, true);
             if (setting is not null && TryConvert(setting.Value, property.PropertyType, out var value))
                 property.SetValue(settings, value);
         }
 
-        return Task.FromResult(settings);
+        return settings;
     }
 
     public Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true)

@@ -14,6 +14,8 @@ public interface ILocalizationService
     /// Adds the resources (key → text), replacing the text of keys already there.
     /// </summary>
     Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources);
+
+    Task DeleteLocaleResourcesAsync(IList<string> resourceNames);
 }
 
 /// <summary>
@@ -37,6 +39,16 @@ public class LocalizationService : ILocalizationService
 
         foreach (var (name, value) in resources)
             _resources[name.Trim()] = value;
+
+        return Task.CompletedTask;
+    }
+
+    public Task DeleteLocaleResourcesAsync(IList<string> resourceNames)
+    {
+        ArgumentNullException.ThrowIfNull(resourceNames);
+
+        foreach (var name in resourceNames)
+            _resources.TryRemove(name.Trim(), out _);
 
         return Task.CompletedTask;
     }

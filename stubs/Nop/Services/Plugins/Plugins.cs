@@ -63,6 +63,27 @@ public interface IMiscPlugin : IPlugin
 public abstract class BasePlugin : IPlugin
 {
     public virtual PluginDescriptor PluginDescriptor { get; set; }
+
+    /// <summary>
+    /// The address of the plug-in's settings page, or null when it has none.
+    /// </summary>
+    public virtual string GetConfigurationPageUrl()
+    {
+        return null;
+    }
+
+    /// <summary>
+    /// Called by the host after it has run the plug-in's migrations.
+    /// </summary>
+    public virtual Task InstallAsync()
+    {
+        return Task.CompletedTask;
+    }
+
+    public virtual Task UninstallAsync()
+    {
+        return Task.CompletedTask;
+    }
 }
 
 public interface IPluginService
