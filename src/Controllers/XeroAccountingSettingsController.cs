@@ -113,7 +113,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     private static async Task<IList<SelectListItem>> GetEnumSelectListAsync<TEnum>(TEnum _) where TEnum : struct, Enum
     {
         return await Enum.GetValues(typeof(TEnum)).OfType<object>()
-            .Select(enumValue => new SelectListItem(((TEnum)enumValue).ToDescriptionLocalized(), enumValue.ToString()))
+            .Select(enumValue => new SelectListItem(((TEnum)enumValue).ToDescriptionLocalized(), Convert.ToInt32(enumValue).ToString()))
             .ToListAsync();
     }
 

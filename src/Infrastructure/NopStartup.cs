@@ -1,6 +1,7 @@
 using MelveVo.Plugin.Misc.XeroAccounting.Logger;
 using MelveVo.Plugin.Misc.XeroAccounting.Services;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Infrastructure;
@@ -15,6 +16,8 @@ public class NopStartup : INopStartup
 {
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
+        //the models are compiled with nullable annotations: a string left out of a form is not an error
+        services.Configure<MvcOptions>(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
         services.AddScoped(serviceProvider => new ZENDATRALogger(serviceProvider.GetRequiredService<ISettingService>().LoadSetting<XeroAccountingSettings>().showDebugInfo));
         services.AddScoped<LicenseServerClient>();
         services.AddScoped<TestDataPlugin>();

@@ -858,11 +858,11 @@ public class XeroHttpClient
     }
 
     /// <summary>
-    /// List requested revenue accounts in stable account-code order.
+    /// List the accounts in stable account-code order.
     /// </summary>
     public virtual Task<XeroResponse<XeroEnvelope>> GetAccountsAsync(XeroConnection connection)
     {
-        return SendAccountingAsync(connection, HttpMethod.Get, "/Accounts", new List<KeyValuePair<string, string>> { new("order", "Code ASC"), new("where", "Type==\"REVENUE\"") });
+        return SendAccountingAsync(connection, HttpMethod.Get, "/Accounts", new List<KeyValuePair<string, string>> { new("order", "Code ASC") });
     }
 
     /// <summary>
