@@ -22,7 +22,7 @@ public interface IXeroOrderSyncService
     Task<IList<XeroOrderSync>> GetDueAsync(int storeId, DateTime nowUtc, int count);
 
     /// <summary>
-    /// Get the uploaded records of a store whose pending or failed payment is due, oldest first
+    /// Get the uploaded records of a store whose pending payment is due, oldest first
     /// </summary>
     Task<IList<XeroOrderSync>> GetDuePaymentsAsync(int storeId, DateTime nowUtc, int count);
 
