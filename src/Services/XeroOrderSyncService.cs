@@ -34,6 +34,19 @@ public class XeroOrderSyncService : IXeroOrderSyncService
     #region Order records
 
     /// <summary>
+    /// Get the uploaded records of a store that have an invoice but no payment, in the payment status
+    /// </summary>
+    protected virtual IQueryable<XeroOrderSync> GetInvoicesWithoutPayment(int storeId, XeroPaymentStatus paymentStatus)
+    {
+        return _orderSyncRepository.Table
+            .Where(record => record.StoreId == storeId
+                && record.StatusId == (int)XeroSyncStatus.Uploaded
+                && record.InvoiceId != null && record.InvoiceId != string.Empty
+                && (record.PaymentId == null || record.PaymentId == string.Empty)
+                && record.PaymentStatusId == (int)paymentStatus);
+    }
+
+    /// <summary>
     /// Get the record of the order, or create one with the status and the source when there is none
     /// </summary>
     public virtual async Task<XeroOrderSync> GetOrCreateAsync(Order order, XeroSyncStatus status, UploadSource source)
@@ -96,13 +109,8 @@ public class XeroOrderSyncService : IXeroOrderSyncService
     /// </summary>
     public virtual async Task<IList<XeroOrderSync>> GetDuePaymentsAsync(int storeId, DateTime nowUtc, int count)
     {
-        return await _orderSyncRepository.Table
-            .Where(record => record.StoreId == storeId
-                && record.StatusId == (int)XeroSyncStatus.Uploaded
-                && record.InvoiceId != null && record.InvoiceId != string.Empty
-                && (record.PaymentId == null || record.PaymentId == string.Empty)
-                && record.PaymentStatusId == (int)XeroPaymentStatus.Pending
-                && (record.NextAttemptOnUtc == null || record.NextAttemptOnUtc <= nowUtc))
+        return await GetInvoicesWithoutPayment(storeId, XeroPaymentStatus.Pending)
+            .Where(record => record.NextAttemptOnUtc == null || record.NextAttemptOnUtc <= nowUtc)
             .OrderBy(record => record.CreatedOnUtc).ThenBy(record => record.Id)
             .Take(count)
             .ToListAsync();
@@ -114,14 +122,9 @@ public class XeroOrderSyncService : IXeroOrderSyncService
     public virtual async Task QueueMissingPaymentsAsync(int storeId, int count)
     {
         var paidStatusIds = new[] { (int)PaymentStatus.Paid, (int)PaymentStatus.PartiallyPaid };
-        var records = await (from record in _orderSyncRepository.Table
+        var records = await (from record in GetInvoicesWithoutPayment(storeId, XeroPaymentStatus.Skipped)
                              join order in _orderRepository.Table on record.OrderId equals order.Id
-                             where record.StoreId == storeId
-                                 && record.StatusId == (int)XeroSyncStatus.Uploaded
-                                 && record.InvoiceId != null && record.InvoiceId != string.Empty
-                                 && (record.PaymentId == null || record.PaymentId == string.Empty)
-                                 && record.PaymentStatusId == (int)XeroPaymentStatus.Skipped
-                                 && !order.Deleted && paidStatusIds.Contains(order.PaymentStatusId)
+                             where !order.Deleted && paidStatusIds.Contains(order.PaymentStatusId)
                                  && order.PaidDateUtc > record.UpdatedOnUtc
                              orderby record.CreatedOnUtc, record.Id
                              select record).Take(count).ToListAsync();
