@@ -40,20 +40,20 @@ public static class StoreSeed
 
     public static async Task SeedAsync(IServiceProvider services, string storeUrl)
     {
-        T Repository<T>() => services.GetRequiredService<T>();
+        T Service<T>() => services.GetRequiredService<T>();
 
-        await Repository<IRepository<Store>>().InsertAsync(new Store { Name = "Example store", Url = storeUrl.Split(';')[0].TrimEnd('/') + "/" });
+        await Service<IRepository<Store>>().InsertAsync(new Store { Name = "Example store", Url = storeUrl.Split(';')[0].TrimEnd('/') + "/" });
 
         var currency = new Currency { CurrencyCode = "NZD" };
-        await Repository<IRepository<Currency>>().InsertAsync(currency);
+        await Service<IRepository<Currency>>().InsertAsync(currency);
 
         var country = new Country { Name = "New Zealand", Published = true };
-        await Repository<IRepository<Country>>().InsertAsync(country);
+        await Service<IRepository<Country>>().InsertAsync(country);
         var states = new List<StateProvince>();
         foreach (var name in new[] { "Auckland", "Wellington", "Canterbury" })
         {
             var state = new StateProvince { CountryId = country.Id, Name = name, Published = true };
-            await Repository<IRepository<StateProvince>>().InsertAsync(state);
+            await Service<IRepository<StateProvince>>().InsertAsync(state);
             states.Add(state);
         }
 
@@ -61,9 +61,9 @@ public static class StoreSeed
         var shipping = new TaxCategory { Name = "Shipping" };
         var exempt = new TaxCategory { Name = "Exempt" };
         foreach (var category in new[] { standard, shipping, exempt })
-            await Repository<IRepository<TaxCategory>>().InsertAsync(category);
+            await Service<IRepository<TaxCategory>>().InsertAsync(category);
 
-        var settings = Repository<ISettingService>();
+        var settings = Service<ISettingService>();
         await settings.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = currency.Id });
         await settings.SaveSettingAsync(new TaxSettings
         {
@@ -73,13 +73,13 @@ public static class StoreSeed
         });
 
         //nopCommerce's own texts that the plug-in's pages show
-        await Repository<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        await Service<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
         {
             ["Admin.Plugins.Saved"] = "The plugin has been saved.",
             ["Admin.Configuration.Settings.GeneralCommon.None"] = "None"
         });
 
-        var products = Repository<IRepository<Product>>();
+        var products = Service<IRepository<Product>>();
         var widget = new Product
         {
             Name = "Widget", ShortDescription = "A widget in two colours", Price = 19.95m, TaxCategoryId = standard.Id,
@@ -104,7 +104,7 @@ public static class StoreSeed
             OverriddenPrice = 24.50m
         };
         foreach (var combination in new[] { red, blue })
-            await Repository<IRepository<ProductAttributeCombination>>().InsertAsync(combination);
+            await Service<IRepository<ProductAttributeCombination>>().InsertAsync(combination);
 
         var customers = new List<Customer>();
         foreach (var (first, last, company, state, city, street) in new[]
@@ -115,8 +115,8 @@ public static class StoreSeed
         {
             var email = $"{first}.{last}@example.com".ToLowerInvariant();
             var customer = new Customer { Email = email };
-            await Repository<IRepository<Customer>>().InsertAsync(customer);
-            await Repository<IRepository<Address>>().InsertAsync(new Address
+            await Service<IRepository<Customer>>().InsertAsync(customer);
+            await Service<IRepository<Address>>().InsertAsync(new Address
             {
                 FirstName = first, LastName = last, Email = email, Company = company, CountryId = country.Id,
                 StateProvinceId = state.Id, City = city, Address1 = street, ZipPostalCode = "1010", PhoneNumber = "021 555 0100"
@@ -130,7 +130,7 @@ public static class StoreSeed
         paid.PaymentStatus = PaymentStatus.Paid;
         paid.PaidDateUtc = paid.CreatedOnUtc;
         paid.OrderStatus = OrderStatus.Processing;
-        await Repository<IRepository<Order>>().UpdateAsync(paid);
+        await Service<IRepository<Order>>().UpdateAsync(paid);
         await PlaceOrderAsync(services, customers[0], ManualPaymentMethod.SystemName, [new(gnome, null, 1)]);
     }
 

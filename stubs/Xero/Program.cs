@@ -4,16 +4,31 @@
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using XeroStandIn;
 
-var builder = WebApplication.CreateBuilder(args);
-builder.Services.TryAddSingleton(TimeProvider.System);
-builder.Services.AddSingleton<StandInState>();
-
-var app = builder.Build();
-app.Services.GetRequiredService<StandInState>();
-app.MapIdentity();
-app.MapAccounting();
+var app = WebApplication.CreateBuilder(args).BuildStandIn();
 app.Run();
 
 public partial class Program
 {
+}
+
+namespace XeroStandIn
+{
+    public static class StandInHost
+    {
+        /// <summary>
+        /// Registers the stand-in's state, builds the app and maps the identity and Accounting API endpoints.
+        /// </summary>
+        public static WebApplication BuildStandIn(this WebApplicationBuilder builder)
+        {
+            builder.Services.TryAddSingleton(TimeProvider.System);
+            builder.Services.AddSingleton<StandInState>();
+
+            var app = builder.Build();
+            app.Services.GetRequiredService<StandInState>();
+            app.MapIdentity();
+            app.MapAccounting();
+
+            return app;
+        }
+    }
 }
