@@ -99,7 +99,8 @@ public partial class XeroAccountingService : IXeroAccountingService
             }
             else
             {
-                creditNote.LineAmountTypes = "Exclusive";
+                //the refunded amount includes the tax, as the order total does
+                creditNote.LineAmountTypes = "Inclusive";
                 creditNote.LineItems = new List<XeroLineItem>
                 {
                     _xeroDocumentService.PreparePartialRefundLine(
