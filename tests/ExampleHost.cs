@@ -1,3 +1,4 @@
+using System.Net;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
 using Example;
@@ -88,6 +89,25 @@ public class ExampleHost : WebApplicationFactory<CheckMoneyOrderPaymentMethod>
         }.Concat(more).ToArray());
     }
 
+    /// <summary>
+    /// Press Connect for the web app and let the stand-in sign in; answers the plug-in's callback address (path and query)
+    /// </summary>
+    public async Task<string> AuthorizeAsync(HttpClient client)
+    {
+        var connect = await client.PressAsync(await client.GetPageAsync(SettingsPage), "connect",
+            ("ConnectionTypeId", "0"), ("ClientId", WebClientId), ("ClientSecret", WebClientSecret));
+        Assert.Equal(HttpStatusCode.Redirect, connect.StatusCode);
+        var authorize = connect.Headers.Location!;
+        Assert.StartsWith("https://login.xero.com/identity/connect/authorize?", authorize.AbsoluteUri);
+
+        var signIn = await Xero.GetTestServer().CreateClient().GetAsync(authorize.PathAndQuery);
+        Assert.Equal(HttpStatusCode.Redirect, signIn.StatusCode);
+        var callback = signIn.Headers.Location!;
+        Assert.Equal("/Admin/XeroAccountingSettings/CallbackAuth", callback.AbsolutePath);
+
+        return callback.PathAndQuery;
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
@@ -114,6 +134,17 @@ public static class Pages
     /// </summary>
     public static async Task<IHtmlDocument> SubmitAsync(this HttpClient client, IHtmlDocument page, string button, params (string Field, string Value)[] changes)
     {
+        var response = await client.PressAsync(page, button, changes);
+        response.EnsureSuccessStatusCode();
+
+        return await ReadAsync(response);
+    }
+
+    /// <summary>
+    /// Fill in the page's form and press the button as a browser does, without reading the answer
+    /// </summary>
+    public static async Task<HttpResponseMessage> PressAsync(this HttpClient client, IHtmlDocument page, string button, params (string Field, string Value)[] changes)
+    {
         var form = page.Forms.First();
         foreach (var (field, value) in changes)
         {
@@ -127,10 +158,7 @@ public static class Pages
         var content = new StreamContent(submission.Body);
         content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(submission.Headers["Content-Type"]);
 
-        var response = await client.PostAsync(submission.Target.Href, content);
-        response.EnsureSuccessStatusCode();
-
-        return await ReadAsync(response);
+        return await client.PostAsync(submission.Target.Href, content);
     }
 
     public static void Fill(IHtmlFormElement form, string field, string value)
@@ -171,7 +199,7 @@ public static class Pages
     public static IList<string> Options(this IHtmlDocument page, string field) =>
         ((IHtmlSelectElement)page.Forms.First().Elements[field]!).Options.Select(option => option.Value).ToList();
 
-    private static async Task<IHtmlDocument> ReadAsync(HttpResponseMessage response)
+    public static async Task<IHtmlDocument> ReadAsync(HttpResponseMessage response)
     {
         var document = await new HtmlParser().ParseDocumentAsync(await response.Content.ReadAsStringAsync());
         //links and form targets resolve against the address the page came from
