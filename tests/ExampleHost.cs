@@ -18,8 +18,8 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Tests;
 /// <summary>
 /// The example host as it starts, with the Xero stand-in hosted in-process on a test server and the migrations on a
 /// database file of its own. The licence server's stand-in refuses, unless the host is made with the granting double.
+/// A type of the example's assembly names the entry point to start.
 /// </summary>
-//a type of the example's assembly names the entry point to start
 public class ExampleHost : WebApplicationFactory<CheckMoneyOrderPaymentMethod>
 {
     public const string SettingsPage = "/Admin/XeroAccountingSettings/Configure";
@@ -111,8 +111,11 @@ public class ExampleHost : WebApplicationFactory<CheckMoneyOrderPaymentMethod>
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        if (disposing)
-            Xero.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        if (!disposing)
+            return;
+
+        Xero.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        File.Delete(Database);
     }
 }
 
