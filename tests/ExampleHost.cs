@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
 using Example;
@@ -8,6 +9,8 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Data;
+using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Services;
 using XeroStandIn;
 
@@ -73,6 +76,14 @@ public class ExampleHost : WebApplicationFactory<CheckMoneyOrderPaymentMethod>
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// Run the export as the schedule task does, waiting for a run that is already going
+    /// </summary>
+    public Task<XeroRunResult> RunExportAsync() =>
+        InScopeAsync<IXeroAccountingService, XeroRunResult>(service => service.ExportOrdersAsync(waitForRun: true));
+
+    public XeroOrderSync Record(int orderId) => Get<IRepository<XeroOrderSync>>().Table.SingleOrDefault(record => record.OrderId == orderId);
 
     /// <summary>
     /// Connect the current store by the custom connection and choose the stand-in's tenant and accounts, as an admin
@@ -185,6 +196,19 @@ public static class Pages
             default:
                 throw new InvalidOperationException($"The form has no field {field}.");
         }
+    }
+
+    /// <summary>
+    /// Post one of the host's actions under /Admin/Example/ and read its answer
+    /// </summary>
+    public static async Task<JsonNode> ActAsync(this HttpClient client, string action) =>
+        await ReadJsonAsync(await client.PostAsync("/Admin/Example/" + action, null));
+
+    public static async Task<JsonNode> ReadJsonAsync(HttpResponseMessage response)
+    {
+        response.EnsureSuccessStatusCode();
+
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
     public static IList<string> Notifications(this IHtmlDocument page) =>

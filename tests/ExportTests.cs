@@ -34,7 +34,7 @@ public class ExportTests
     {
         using var host = await ConnectedAsync();
         await CallAsync(host, service => service.ExportOrderManuallyAsync(3));
-        await ActAsync(host, "MarkPaid/3");
+        await host.CreateClient().ActAsync("MarkPaid/3");
 
         var (record, result) = await CallAsync(host, service => service.CreatePaymentManuallyAsync(3));
 
@@ -51,7 +51,7 @@ public class ExportTests
         //without payments the invoice stays open, so the credit can be allocated to it
         using var host = await ConnectedAsync(("CreatePayments", "false"));
         var (record, _) = await CallAsync(host, service => service.ExportOrderManuallyAsync(2));
-        await ActAsync(host, "Refund/2?amount=10");
+        await host.CreateClient().ActAsync("Refund/2?amount=10");
         var refundId = Refund(host, 2).Id;
 
         var (refund, error) = await CallAsync(host, service => service.SyncRefundAsync(refundId));
@@ -71,13 +71,13 @@ public class ExportTests
     public async Task RefundRecordedBeforeTheExportIsSentOnceTheInvoiceIsUploaded()
     {
         using var host = await ConnectedAsync(("CreatePayments", "false"));
-        await ActAsync(host, "Refund/2?amount=10");
-        await RunAsync(host);
+        await host.CreateClient().ActAsync("Refund/2?amount=10");
+        await host.RunExportAsync();
         Assert.Equal(XeroRefundStatus.Skipped, Refund(host, 2).Status);
 
         await CallAsync(host, service => service.ExportOrderManuallyAsync(2));
         Assert.Equal(XeroRefundStatus.Pending, Refund(host, 2).Status);
-        Assert.Equal(1, (await RunAsync(host)).RefundsCreated);
+        Assert.Equal(1, (await host.RunExportAsync()).RefundsCreated);
         Assert.Equal(Refund(host, 2).CreditNoteId, (string)Single(host, "CreditNotes")["CreditNoteID"]);
     }
 
@@ -89,30 +89,30 @@ public class ExportTests
     {
         using var host = await ConnectedAsync(("InvoiceStatusId", invoiceStatus));
         await CallAsync(host, service => service.ExportOrderManuallyAsync(3));
-        await ActAsync(host, action);
+        await host.CreateClient().ActAsync(action);
 
-        var run = await RunAsync(host);
+        var run = await host.RunExportAsync();
 
         Assert.Equal(1, run.RefundsCreated);
         Assert.Equal(XeroRefundType.Void, Refund(host, 3).RefundType);
         Assert.Equal(expected, (string)Single(host, "Invoices")["Status"]);
-        Assert.Equal(XeroSyncStatus.Voided, Record(host, 3).Status);
+        Assert.Equal(XeroSyncStatus.Voided, host.Record(3).Status);
     }
 
     [Fact]
     public async Task QueueOrdersQueuesExportableOrdersAndCountsTheOthersAsSkipped()
     {
         using var host = await ConnectedAsync();
-        await ActAsync(host, "Cancel/1");
+        await host.CreateClient().ActAsync("Cancel/1");
 
         //1 is cancelled, 77 does not exist; the unpaid 3 may be queued by hand
         var (queued, skipped) = await CallAsync(host, service => service.QueueOrdersAsync([1, 2, 3, 77], UploadSource.Bulk));
 
         Assert.Equal((2, 2), (queued, skipped));
-        Assert.Null(Record(host, 1));
-        Assert.Equal([XeroSyncStatus.Pending, XeroSyncStatus.Pending], new[] { Record(host, 2).Status, Record(host, 3).Status });
-        Assert.Equal(1, (await RunAsync(host)).Succeeded);
-        Assert.Equal(XeroSyncStatus.Uploaded, Record(host, 2).Status);
+        Assert.Null(host.Record(1));
+        Assert.Equal([XeroSyncStatus.Pending, XeroSyncStatus.Pending], new[] { host.Record(2).Status, host.Record(3).Status });
+        Assert.Equal(1, (await host.RunExportAsync()).Succeeded);
+        Assert.Equal(XeroSyncStatus.Uploaded, host.Record(2).Status);
     }
 
     [Theory]
@@ -122,19 +122,19 @@ public class ExportTests
     public async Task FailedUploadIsRetriedWhenDueAndAbandonedAfterTheLastAttempt(string field, string value)
     {
         using var host = await ConnectedAsync((field, value), ("MaxUploadAttempts", "2"));
-        await ActAsync(host, "MarkPaid/1");
+        await host.CreateClient().ActAsync("MarkPaid/1");
 
-        Assert.Equal(1, (await RunAsync(host)).Failed);
-        var record = Record(host, 1);
+        Assert.Equal(1, (await host.RunExportAsync()).Failed);
+        var record = host.Record(1);
         Assert.Equal((XeroSyncStatus.Failed, 1), (record.Status, record.Attempts));
         Assert.True(record.NextAttemptOnUtc > DateTime.UtcNow);
-        Assert.Equal(0, (await RunAsync(host)).Processed);
+        Assert.Equal(0, (await host.RunExportAsync()).Processed);
 
         await ComeDueAsync(host, record);
-        await RunAsync(host);
-        await RunAsync(host);
+        await host.RunExportAsync();
+        await host.RunExportAsync();
 
-        record = Record(host, 1);
+        record = host.Record(1);
         Assert.Equal((XeroSyncStatus.Abandoned, 2, null), (record.Status, record.Attempts, record.NextAttemptOnUtc));
         Assert.Empty(List(host, "Invoices"));
 
@@ -149,24 +149,24 @@ public class ExportTests
         using var host = await ConnectedAsync(("MaxUploadAttempts", "2"));
         //the bank account chosen on the settings page is archived in Xero afterwards
         SetBankAccount(host, "ARCHIVED");
-        await ActAsync(host, "MarkPaid/1");
+        await host.CreateClient().ActAsync("MarkPaid/1");
 
-        await RunAsync(host);
-        var record = Record(host, 1);
+        await host.RunExportAsync();
+        var record = host.Record(1);
         Assert.Equal((XeroSyncStatus.Uploaded, XeroPaymentStatus.Pending, 1), (record.Status, record.PaymentStatus, record.Attempts));
         Assert.True(record.NextAttemptOnUtc > DateTime.UtcNow);
 
         await ComeDueAsync(host, record);
-        await RunAsync(host);
-        await RunAsync(host);
-        record = Record(host, 1);
+        await host.RunExportAsync();
+        await host.RunExportAsync();
+        record = host.Record(1);
         Assert.Equal((XeroPaymentStatus.Failed, 2, null), (record.PaymentStatus, record.Attempts, record.NextAttemptOnUtc));
         Assert.Empty(List(host, "Payments"));
 
         SetBankAccount(host, "ACTIVE");
         Assert.Equal((1, 0), await CallAsync(host, service => service.QueueOrdersAsync([1], UploadSource.Bulk)));
-        Assert.Equal(1, (await RunAsync(host)).PaymentsCreated);
-        Assert.Equal(XeroPaymentStatus.Created, Record(host, 1).PaymentStatus);
+        Assert.Equal(1, (await host.RunExportAsync()).PaymentsCreated);
+        Assert.Equal(XeroPaymentStatus.Created, host.Record(1).PaymentStatus);
     }
 
     [Fact]
@@ -174,17 +174,17 @@ public class ExportTests
     {
         using var host = await ConnectedAsync(("CreatePayments", "false"), ("RefundAccountCode", "265"), ("MaxUploadAttempts", "2"));
         await CallAsync(host, service => service.ExportOrderManuallyAsync(2));
-        await ActAsync(host, "Refund/2?amount=10");
+        await host.CreateClient().ActAsync("Refund/2?amount=10");
 
-        Assert.Equal(1, (await RunAsync(host)).RefundsFailed);
+        Assert.Equal(1, (await host.RunExportAsync()).RefundsFailed);
         var refund = Refund(host, 2);
         Assert.Equal((XeroRefundStatus.Failed, 1), (refund.Status, refund.Attempts));
         Assert.True(refund.NextAttemptOnUtc > DateTime.UtcNow);
 
         refund.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(-1);
         await host.Get<IRepository<XeroRefundSync>>().UpdateAsync(refund);
-        await RunAsync(host);
-        await RunAsync(host);
+        await host.RunExportAsync();
+        await host.RunExportAsync();
 
         refund = Refund(host, 2);
         Assert.Equal((XeroRefundStatus.Abandoned, 2, null), (refund.Status, refund.Attempts, refund.NextAttemptOnUtc));
@@ -197,7 +197,7 @@ public class ExportTests
     public async Task CancelledOrRefundedOrderIsSkippedNotExported(string action)
     {
         using var host = await ConnectedAsync();
-        await ActAsync(host, action);
+        await host.CreateClient().ActAsync(action);
 
         var (record, result) = await CallAsync(host, service => service.ExportOrderManuallyAsync(1));
 
@@ -214,9 +214,9 @@ public class ExportTests
         using var host = await ConnectedAsync(("ExportTriggerId", "3"),
             ("ExportFromDateUtc", startsLater ? "2999-01-01T00:00:00" : DateTime.UtcNow.Date.ToString("s")));
 
-        await RunAsync(host);
+        await host.RunExportAsync();
 
-        Assert.Equal(startsLater ? null : XeroSyncStatus.Uploaded, Record(host, 2)?.Status);
+        Assert.Equal(startsLater ? null : XeroSyncStatus.Uploaded, host.Record(2)?.Status);
         Assert.Equal(startsLater ? 0 : 1, host.Get<IRepository<XeroOrderSync>>().Table.Count());
     }
 
@@ -243,15 +243,7 @@ public class ExportTests
         return host;
     }
 
-    private static async Task ActAsync(ExampleHost host, string action) =>
-        (await host.CreateClient().PostAsync("/Admin/Example/" + action, null)).EnsureSuccessStatusCode();
-
     private static Task<T> CallAsync<T>(ExampleHost host, Func<IXeroAccountingService, Task<T>> call) => host.InScopeAsync(call);
-
-    private static Task<XeroRunResult> RunAsync(ExampleHost host) => CallAsync(host, service => service.ExportOrdersAsync(waitForRun: true));
-
-    private static XeroOrderSync Record(ExampleHost host, int orderId) =>
-        host.Get<IRepository<XeroOrderSync>>().Table.SingleOrDefault(record => record.OrderId == orderId);
 
     private static XeroRefundSync Refund(ExampleHost host, int orderId) =>
         host.Get<IRepository<XeroRefundSync>>().Table.Single(refund => refund.OrderId == orderId);

@@ -12,8 +12,8 @@ public class LicenceTests
         using var host = new ExampleHost();
         var client = host.CreateClient();
         await host.ConnectAsync(client, ("DownloadStock", "true"));
-        await client.PostAsync("/Admin/Example/MarkPaid/1", null);
-        await client.PostAsync("/Admin/Example/Refund/2?amount=10", null);
+        await client.ActAsync("MarkPaid/1");
+        await client.ActAsync("Refund/2?amount=10");
         var refundId = host.Get<IRepository<XeroRefundSync>>().Table.Single().Id;
         var message = await host.InScopeAsync<TestDataPlugin, string>(plugin => plugin.GetMessageAboutLicenceAsync());
         var calls = host.XeroTenant.DayCalls.Count;

@@ -19,7 +19,7 @@ public class OrderEventTests
         var client = host.CreateClient();
         await host.ConnectAsync(client, ("ExportTriggerId", trigger));
 
-        var answer = await PostAsync(client, "PlaceOrder?customerId=1&productId=3&paymentMethod=Payments.Manual");
+        var answer = await client.ActAsync("PlaceOrder?customerId=1&productId=3&paymentMethod=Payments.Manual");
 
         Assert.Equal(queued, answer["exports"]!.AsArray().Count(export => (string)export!["status"]! == "Pending"));
     }
@@ -36,7 +36,7 @@ public class OrderEventTests
         if (field != null)
             await host.ConnectAsync(client, (field, value));
 
-        var answer = await PostAsync(client, "MarkPaid/1");
+        var answer = await client.ActAsync("MarkPaid/1");
 
         Assert.Equal(queued, answer["exports"]!.AsArray().Count(export => (string)export!["status"]! == "Pending"));
     }
@@ -47,10 +47,10 @@ public class OrderEventTests
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client, ("ExportTriggerId", "1"));
-        await PostAsync(client, "PlaceOrder?customerId=1&productId=3&paymentMethod=Payments.Manual");
-        await PostAsync(client, ExportTask);
+        await client.ActAsync("PlaceOrder?customerId=1&productId=3&paymentMethod=Payments.Manual");
+        await client.ActAsync(ExportTask);
 
-        var answer = await PostAsync(client, "MarkPaid/4");
+        var answer = await client.ActAsync("MarkPaid/4");
 
         var export = answer["exports"]![0]!;
         Assert.Equal(("Uploaded", "Pending"), ((string)export["status"]!, (string)export["paymentStatus"]!));
@@ -63,10 +63,10 @@ public class OrderEventTests
         var client = host.CreateClient();
         await host.ConnectAsync(client);
 
-        Assert.Equal(["Void"], Refunds(await PostAsync(client, "Refund/3")));
-        Assert.Equal(["Refund"], Refunds(await PostAsync(client, "Refund/2?amount=10")));
+        Assert.Equal(["Void"], Refunds(await client.ActAsync("Refund/3")));
+        Assert.Equal(["Refund"], Refunds(await client.ActAsync("Refund/2?amount=10")));
         //once part is refunded, refunding the rest is another refund, not a void
-        Assert.Equal(["Refund", "Refund"], Refunds(await PostAsync(client, "Refund/2")));
+        Assert.Equal(["Refund", "Refund"], Refunds(await client.ActAsync("Refund/2")));
     }
 
     [Fact]
@@ -75,12 +75,12 @@ public class OrderEventTests
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client, ("ExportTriggerId", "1"));
-        await PostAsync(client, "PlaceOrder?customerId=1&productId=3&paymentMethod=Payments.Manual");
-        await PostAsync(client, ExportTask);
+        await client.ActAsync("PlaceOrder?customerId=1&productId=3&paymentMethod=Payments.Manual");
+        await client.ActAsync(ExportTask);
 
-        Assert.Empty((await PostAsync(client, "Cancel/3"))["refunds"]!.AsArray());
-        Assert.Equal(["Void"], Refunds(await PostAsync(client, "Cancel/4")));
-        await PostAsync(client, ExportTask);
+        Assert.Empty((await client.ActAsync("Cancel/3"))["refunds"]!.AsArray());
+        Assert.Equal(["Void"], Refunds(await client.ActAsync("Cancel/4")));
+        await client.ActAsync(ExportTask);
 
         Assert.Equal("VOIDED", (string)host.XeroTenant.List("Invoices").Single()!["Status"]!);
     }
@@ -91,14 +91,14 @@ public class OrderEventTests
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client);
-        await PostAsync(client, "MarkPaid/1");
+        await client.ActAsync("MarkPaid/1");
         var log = host.Get<IRepository<XeroLog>>();
         await log.InsertAsync(new XeroLog { Message = "old", CreatedOnUtc = DateTime.UtcNow.AddDays(-31) });
 
-        await PostAsync(client, ExportTask);
+        await client.ActAsync(ExportTask);
 
         Assert.Single(host.XeroTenant.List("Invoices"));
-        Assert.Equal("Uploaded", (string)(await GetAsync(client, "Orders"))[0]!["exports"]![0]!["status"]!);
+        Assert.Equal("Uploaded", (string)(await Pages.ReadJsonAsync(await client.GetAsync("/Admin/Example/Orders")))[0]!["exports"]![0]!["status"]!);
         Assert.DoesNotContain(log.Table, record => record.Message == "old");
         Assert.NotEmpty(log.Table);
     }
@@ -115,11 +115,11 @@ public class OrderEventTests
         IList<(int, decimal?)> Combinations() =>
             combinations.Table.AsEnumerable().OrderBy(c => c.Id).Select(c => (c.StockQuantity, c.OverriddenPrice)).ToList();
 
-        await PostAsync(client, StockTask);
+        await client.ActAsync(StockTask);
         Assert.Equal([(20, null), (5, 24.5m)], Combinations());
 
         await client.SubmitAsync(await client.GetPageAsync(ExampleHost.SettingsPage), "save", ("DownloadStock", "true"), ("DownloadPrices", "true"));
-        await PostAsync(client, StockTask);
+        await client.ActAsync(StockTask);
 
         //Xero has 25 red at 19.95 and 3 blue; the store's orders 1 (2 red) and 2 (1 blue) are not in Xero yet
         Assert.Equal([(red, 19.95m), (blue, 24.5m)], Combinations());
@@ -133,23 +133,11 @@ public class OrderEventTests
         using var host = new ExampleHost(licensed);
         var client = host.CreateClient();
 
-        var answer = await GetAsync(client, "SystemWarnings");
+        var answer = await Pages.ReadJsonAsync(await client.GetAsync("/Admin/Example/SystemWarnings"));
 
         Assert.Equal(warnings, answer.AsArray().Count(warning => ((string)warning!["text"]!).StartsWith(PluginLog.SystemName)));
     }
 
     private static IList<string> Refunds(JsonNode answer) =>
         answer["refunds"]!.AsArray().Select(refund => (string)refund!["refundType"]!).ToList();
-
-    private static async Task<JsonNode> PostAsync(HttpClient client, string action) =>
-        await ReadAsync(await client.PostAsync("/Admin/Example/" + action, null));
-
-    private static async Task<JsonNode> GetAsync(HttpClient client, string action) =>
-        await ReadAsync(await client.GetAsync("/Admin/Example/" + action));
-
-    private static async Task<JsonNode> ReadAsync(HttpResponseMessage response)
-    {
-        response.EnsureSuccessStatusCode();
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
-    }
 }

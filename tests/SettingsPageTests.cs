@@ -155,7 +155,7 @@ public class SettingsPageTests
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client, ("Enabled", "true"));
-        (await client.PostAsync("/Admin/Example/MarkPaid/1", null)).EnsureSuccessStatusCode();
+        await client.ActAsync("MarkPaid/1");
 
         var answer = await RunNowAsync(client, 0);
 
@@ -287,12 +287,7 @@ public class SettingsPageTests
         Assert.StartsWith("The authorization answer does not belong", Assert.Single(page.Notifications()));
     }
 
-    private static async Task<JsonNode> RunNowAsync(HttpClient client, int taskId)
-    {
-        var response = await client.PostAsync(Settings + "ManualRunTask",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["taskid"] = taskId.ToString() }));
-        response.EnsureSuccessStatusCode();
-
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
-    }
+    private static async Task<JsonNode> RunNowAsync(HttpClient client, int taskId) =>
+        await Pages.ReadJsonAsync(await client.PostAsync(Settings + "ManualRunTask",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["taskid"] = taskId.ToString() })));
 }

@@ -3,7 +3,6 @@ using MelveVo.Plugin.Misc.XeroAccounting.Api;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Nop.Data;
 using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.XeroAccounting.Tests;
@@ -16,19 +15,19 @@ public class XeroHttpClientTests
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client);
-        await client.PostAsync("/Admin/Example/MarkPaid/1", null);
+        await client.ActAsync("MarkPaid/1");
         var tenant = host.XeroTenant;
         //use up the rest of the day's calls, Xero answers the next one with 429 and a Retry-After of about a day
         lock (host.XeroState.Gate)
             while (tenant.DayCalls.Count < host.XeroState.DayLimit)
                 tenant.DayCalls.Enqueue(host.XeroState.Now);
 
-        var run = await ExportAsync(host);
+        var run = await host.RunExportAsync();
 
         Assert.True(run.DailyLimitReached);
         Assert.Equal((1, 0), (run.Processed, run.Failed));
         Assert.Single(run.Errors);
-        var record = Record(host, 1);
+        var record = host.Record(1);
         Assert.Equal((XeroSyncStatus.Pending, 0), (record.Status, record.Attempts));
         Assert.True(record.NextAttemptOnUtc > DateTime.UtcNow.AddHours(23));
         Assert.True(XeroHttpClient.IsDailyLimitReached(tenant.Id));
@@ -36,13 +35,13 @@ public class XeroHttpClientTests
         //Xero would answer again, but nothing is sent for the tenant before the retry time
         lock (host.XeroState.Gate)
             tenant.DayCalls.Clear();
-        await client.PostAsync("/Admin/Example/MarkPaid/3", null);
-        run = await ExportAsync(host);
+        await client.ActAsync("MarkPaid/3");
+        run = await host.RunExportAsync();
         var direct = await host.InScopeAsync<XeroHttpClient, XeroResponse<XeroEnvelope>>(async xero => await xero.GetOrganisationAsync(await ConnectionAsync(host)));
 
         Assert.True(run.DailyLimitReached);
         Assert.Equal(0, run.Processed);
-        var waiting = Record(host, 3);
+        var waiting = host.Record(3);
         Assert.Equal((XeroSyncStatus.Pending, 0, null), (waiting.Status, waiting.Attempts, waiting.LastError));
         Assert.True(direct.DailyLimitReached);
         Assert.True(direct.RetryAtUtc > DateTime.UtcNow.AddHours(23));
@@ -56,16 +55,16 @@ public class XeroHttpClientTests
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client);
-        await client.PostAsync("/Admin/Example/MarkPaid/1", null);
+        await client.ActAsync("MarkPaid/1");
         //the minute's calls were all made 59 seconds ago: Xero asks to wait one second
         FillMinute(host, host.XeroState.Now.AddSeconds(-59));
 
         var watch = Stopwatch.StartNew();
-        var run = await ExportAsync(host);
+        var run = await host.RunExportAsync();
 
         Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(0.9));
         Assert.Equal((1, 0), (run.Succeeded, run.Failed));
-        Assert.Equal(XeroSyncStatus.Uploaded, Record(host, 1).Status);
+        Assert.Equal(XeroSyncStatus.Uploaded, host.Record(1).Status);
         Assert.Single(host.XeroTenant.List("Invoices"));
     }
 
@@ -75,17 +74,17 @@ public class XeroHttpClientTests
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client);
-        await client.PostAsync("/Admin/Example/MarkPaid/1", null);
+        await client.ActAsync("MarkPaid/1");
         //Xero asks to wait 90 seconds, longer than the client waits in a run
         FillMinute(host, host.XeroState.Now.AddSeconds(30));
 
         var watch = Stopwatch.StartNew();
-        var run = await ExportAsync(host);
+        var run = await host.RunExportAsync();
 
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
         Assert.False(run.DailyLimitReached);
         Assert.Equal((1, 0), (run.Processed, run.Failed));
-        var record = Record(host, 1);
+        var record = host.Record(1);
         Assert.Equal((XeroSyncStatus.Pending, 0), (record.Status, record.Attempts));
         Assert.InRange(record.NextAttemptOnUtc!.Value, DateTime.UtcNow.AddSeconds(140), DateTime.UtcNow.AddSeconds(160));
         Assert.False(XeroHttpClient.IsDailyLimitReached(host.XeroTenant.Id));
@@ -137,12 +136,6 @@ public class XeroHttpClientTests
                 host.XeroTenant.MinuteCalls.Enqueue(madeAt);
         }
     }
-
-    private static Task<XeroRunResult> ExportAsync(ExampleHost host) =>
-        host.InScopeAsync<IXeroAccountingService, XeroRunResult>(service => service.ExportOrdersAsync(waitForRun: true));
-
-    private static XeroOrderSync Record(ExampleHost host, int orderId) =>
-        host.Get<IRepository<XeroOrderSync>>().Table.Single(record => record.OrderId == orderId);
 
     private static async Task<XeroConnection> ConnectionAsync(ExampleHost host)
     {
