@@ -83,8 +83,9 @@ public class ExportTests
 
     [Theory]
     [InlineData("Refund/3", "2", "VOIDED")]
-    //a draft invoice cannot be voided, it is deleted
+    //a draft or submitted invoice cannot be voided, it is deleted
     [InlineData("Cancel/3", "0", "DELETED")]
+    [InlineData("Cancel/3", "1", "DELETED")]
     public async Task CancelledOrFullyRefundedExportedOrderHasItsInvoiceVoided(string action, string invoiceStatus, string expected)
     {
         using var host = await ConnectedAsync(("InvoiceStatusId", invoiceStatus));

@@ -104,13 +104,20 @@ public class OrderEventTests
     }
 
     [Theory]
-    [InlineData("0", 23, 2)]
-    [InlineData("2", 20, 5)] //two-way item sync leaves the stock to the store
-    public async Task StockTaskPullsQuantitiesAndPricesFromXeroItemsOnceEnabled(string itemSync, int red, int blue)
+    [InlineData("0", false, 23, 2)]
+    //order 1 is in Xero with its item codes: Xero has counted its 2 red already
+    [InlineData("1", true, 23, 2)]
+    [InlineData("2", false, 20, 5)] //two-way item sync leaves the stock to the store
+    public async Task StockTaskPullsQuantitiesAndPricesFromXeroItemsOnceEnabled(string itemSync, bool exported, int red, int blue)
     {
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
         await host.ConnectAsync(client, ("ItemSyncModeId", itemSync));
+        if (exported)
+        {
+            await client.ActAsync("MarkPaid/1");
+            await host.RunExportAsync();
+        }
         var combinations = host.Get<IRepository<ProductAttributeCombination>>();
         IList<(int, decimal?)> Combinations() =>
             combinations.Table.AsEnumerable().OrderBy(c => c.Id).Select(c => (c.StockQuantity, c.OverriddenPrice)).ToList();
@@ -121,7 +128,7 @@ public class OrderEventTests
         await client.SubmitAsync(await client.GetPageAsync(ExampleHost.SettingsPage), "save", ("DownloadStock", "true"), ("DownloadPrices", "true"));
         await client.ActAsync(StockTask);
 
-        //Xero has 25 red at 19.95 and 3 blue; the store's orders 1 (2 red) and 2 (1 blue) are not in Xero yet
+        //Xero has 25 red at 19.95 and 3 blue; unless exported, the store's orders 1 (2 red) and 2 (1 blue) are not in Xero yet
         Assert.Equal([(red, 19.95m), (blue, 24.5m)], Combinations());
     }
 

@@ -163,16 +163,18 @@ public class SettingsPageTests
         Assert.Single(host.XeroTenant.List("Invoices"));
     }
 
-    [Fact]
-    public async Task RunNowDownloadsStockBehindTheLicence()
+    [Theory]
+    [InlineData("true", "items have been downloaded from Xero")]
+    [InlineData("false", "Neither stock nor price download is enabled.")]
+    public async Task RunNowDownloadsStockBehindTheLicence(string downloadStock, string message)
     {
         using var host = new ExampleHost(licensed: true);
         var client = host.CreateClient();
-        await host.ConnectAsync(client, ("Enabled", "true"), ("DownloadStock", "true"));
+        await host.ConnectAsync(client, ("Enabled", "true"), ("DownloadStock", downloadStock));
 
         var answer = await RunNowAsync(client, 1);
 
-        Assert.Contains("items have been downloaded from Xero", (string)answer["message"]);
+        Assert.Contains(message, (string)answer["message"]);
     }
 
     [Fact]

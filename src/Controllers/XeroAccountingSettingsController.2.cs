@@ -47,7 +47,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
             else
             {
                 var syncMessage = await n.DownloadStockAsync();
-                return Json(new { success = true, message = syncMessage });
+                return Json(new { success = true, message = await btn.GetResourceAsync(syncMessage) });
             }
         }
         catch (System.Exception exc)
@@ -96,7 +96,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     {
         if (await o.RenewTrialPeriodAsync())
         {
-            btp.SuccessNotification(XeroAccountingDefaults.LocaleResources.TrialPeriodExtended);
+            btp.SuccessNotification(await btn.GetResourceAsync(XeroAccountingDefaults.LocaleResources.TrialPeriodExtended));
         }
         else
         {

@@ -170,7 +170,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Controllers
 
             var tenantError = await _xeroAccountingService.InstallTenantAsync(model.TenantId, storeScope);
             if (!string.IsNullOrEmpty(tenantError))
-                _notificationService.ErrorNotification(tenantError);
+                _notificationService.ErrorNotification(await _localizationService.GetResourceAsync(tenantError));
         }
 
         #endregion

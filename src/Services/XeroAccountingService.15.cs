@@ -53,7 +53,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                 && !_xeroOrderSyncRepository.Table.Any(sync =>
                     sync.OrderId == combined.order.Id
                     && sync.StatusId == uploadedId
-                    && (
+                    && !(
                         sync.InvoiceStatus == "VOIDED"
                         || sync.InvoiceStatus == "ERROR"
                     )

@@ -65,7 +65,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         }
 
         //an approved invoice can only be voided, a draft one is deleted
-        var newStatus = status == "SUBMITTED" || status == "AUTHORISED" ? "VOIDED" : "DELETED";
+        var newStatus = status == "AUTHORISED" ? "VOIDED" : "DELETED";
 
         var response = await t.UpdateInvoiceStatusAsync(connection, record.InvoiceId, newStatus);
         if (!response.IsSuccess)
