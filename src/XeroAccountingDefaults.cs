@@ -114,7 +114,7 @@ public static partial class XeroAccountingDefaults
         if (string.IsNullOrWhiteSpace(shortCode))
             return UrlDomain + path;
 
-        return UrlDomain + "/" + Uri.EscapeDataString(shortCode.Trim()) + "/" + Uri.EscapeDataString(path);
+        return UrlDomain + Uri.EscapeDataString(shortCode.Trim()) + "/" + path;
     }
 
     #endregion

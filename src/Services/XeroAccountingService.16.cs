@@ -75,7 +75,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             .OrderBy(c => !string.Equals(
                 c.ContactStatus,
                 XeroAccountingDefaults.ContactStatus.Archived,
-                StringComparison.InvariantCultureIgnoreCase) ? 1 : 0)
+                StringComparison.InvariantCultureIgnoreCase) ? 0 : 1)
             .FirstOrDefault();
         if (found != null && !string.IsNullOrWhiteSpace(found.ContactID))
         {

@@ -258,7 +258,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
         await r.UpdateRefundAsync(refund);
 
-        await q.LogAsync(settings, refund.StoreId, XeroLogType.Invoice, XeroLogLevel.Error,
+        await q.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote, XeroLogLevel.Error,
             $"Refund waiting: {error} Retrying after {refund.NextAttemptOnUtc:yyyy-MM-dd HH:mm}.",
             null,
             refund.OrderId);

@@ -438,9 +438,9 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         {
             return invoice != null
                 && string.Equals(invoice.Contact?.ContactID, draft.Invoice.Contact?.ContactID, StringComparison.InvariantCultureIgnoreCase)
-                && (invoice.Total == draft.ExpectedTotal
-                    || (!string.IsNullOrWhiteSpace(draft.Invoice.Reference)
-                        && string.Equals(invoice.Reference, draft.Invoice.Reference, StringComparison.InvariantCulture)));
+                && (string.IsNullOrWhiteSpace(draft.Invoice.Reference)
+                    ? invoice.Total == draft.ExpectedTotal
+                    : string.Equals(invoice.Reference, draft.Invoice.Reference, StringComparison.InvariantCulture));
         }
 
         /// <summary>
