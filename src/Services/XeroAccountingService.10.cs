@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             var connection = await CreateConnectionAsync(settings, storeScope);
 
-            var tenantsResponse = await _xeroApiClient.GetTenantsAsync(connection);
+            var tenantsResponse = await _xeroHttpClient.GetTenantsAsync(connection);
             var tenant = tenantsResponse.Data?.FirstOrDefault();
             if (!tenantsResponse.IsSuccess || tenant == null)
             {
@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             connection.TenantId = tenant.TenantId;
 
-            var organisationResponse = await _xeroApiClient.GetOrganisationAsync(connection);
+            var organisationResponse = await _xeroHttpClient.GetOrganisationAsync(connection);
             var organisation = organisationResponse.Data?.Organisations?.FirstOrDefault();
 
             await SaveOrganisationAsync(storeScope, tenant.TenantId, tenant.TenantName, organisation, true);

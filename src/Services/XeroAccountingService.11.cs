@@ -42,7 +42,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             return result;
         }
 
-        order ??= await orderService.GetOrderByIdAsync(record.OrderId);
+        order ??= await _orderService.GetOrderByIdAsync(record.OrderId);
         var paymentOutcome = new PaymentOutcome { Status = XeroPaymentStatus.Skipped };
         if (order == null || order.Deleted)
         {
@@ -74,7 +74,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             return result;
         }
 
-        var invoiceResponse = await client.GetInvoiceAsync(connection, record.InvoiceId);
+        var invoiceResponse = await _xeroHttpClient.GetInvoiceAsync(connection, record.InvoiceId);
         var invoice = invoiceResponse.Data?.Invoices?.FirstOrDefault();
         if (!invoiceResponse.IsSuccess || invoice == null)
         {
@@ -109,20 +109,20 @@ public partial class XeroAccountingService : IXeroAccountingService
         if (string.IsNullOrWhiteSpace(accountCode))
         {
             outcome.Status = XeroPaymentStatus.Skipped;
-            outcome.Error = $"No Xero bank account configured for payment method {await invoiceBuilder.GetPaymentMethodNameAsync(order)}.";
+            outcome.Error = $"No Xero bank account configured for payment method {await _invoiceBuilder.GetPaymentMethodNameAsync(order)}.";
             return outcome;
         }
 
         decimal? rate = null;
         if (!string.IsNullOrWhiteSpace(record.CurrencyCode) &&
             string.Equals(record.CurrencyCode, order.CustomerCurrencyCode, StringComparison.InvariantCultureIgnoreCase))
-            rate = await invoiceBuilder.GetXeroCurrencyRateAsync(settings, order.CurrencyRate);
+            rate = await _invoiceBuilder.GetXeroCurrencyRateAsync(settings, order.CurrencyRate);
 
         var payment = new XeroPayment
         {
             Invoice = new XeroInvoiceRef { InvoiceID = invoiceId },
             Account = ToAccountRef(accountCode),
-            Date = XeroHttpClient.FormatDate(invoiceBuilder.ToStoreDate(order.PaidDateUtc ?? DateTime.UtcNow)),
+            Date = XeroHttpClient.FormatDate(_invoiceBuilder.ToStoreDate(order.PaidDateUtc ?? DateTime.UtcNow)),
             Amount = amount,
             CurrencyRate = rate,
             Reference = CommonHelper.EnsureMaximumLength(
@@ -130,7 +130,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                 !string.IsNullOrWhiteSpace(order.AuthorizationTransactionId) ? order.AuthorizationTransactionId! :
                 "Order " + order.CustomOrderNumber, 255)
         };
-        var response = await client.CreatePaymentAsync(connection, payment, NewIdempotencyKey("nop-payment", order.Id));
+        var response = await _xeroHttpClient.CreatePaymentAsync(connection, payment, NewIdempotencyKey("nop-payment", order.Id));
         outcome.Details = response.FormatDetails();
         var createdPayment = response.Data?.Payments?.FirstOrDefault();
         if (response.IsSuccess && createdPayment != null && createdPayment.HasValidationErrors != true &&

@@ -36,7 +36,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
 
         //get current xero connection if any
-        var currentStoreId = await _dataProvider.GetValueStoreIdAsync(Defaults.TenantIdSettingPath, storeScope);
+        var currentStoreId = await _stateService.GetValueStoreIdAsync(Defaults.TenantIdSettingPath, storeScope);
         var settingStoreId = await GetSettingStoreAsync(settings, p => p.TenantId, storeScope);
 
         //check error status
@@ -60,17 +60,17 @@ public partial class XeroAccountingService : IXeroAccountingService
             {
                 //retrieve xero account
                 xeroConnection = await CreateConnectionAsync(settings, storeScope);
-                var connections = await _xeroClient.GetTenantsAsync(xeroConnection);
+                var connections = await _xeroHttpClient.GetTenantsAsync(xeroConnection);
                 var connection = connections.Data?.FirstOrDefault(c => c.TenantId == settings.TenantId);
                 if (connection is not null)
                 {
-                    var response = await _xeroClient.DeleteTenantConnectionAsync(xeroConnection, connection.Id);
+                    var response = await _xeroHttpClient.DeleteTenantConnectionAsync(xeroConnection, connection.Id);
                     if (!response.IsSuccess)
                         error = response.Error;
                 }
 
                 //revoke refresh token
-                var accessToken = await _xeroClient.RevokeRefreshTokenAsync(settings.ClientId, settings.ClientSecret, xeroConnection.RefreshToken);
+                var accessToken = await _xeroHttpClient.RevokeRefreshTokenAsync(settings.ClientId, settings.ClientSecret, xeroConnection.RefreshToken);
                 if (!string.IsNullOrEmpty(accessToken))
                     error = accessToken;
 
@@ -85,7 +85,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         //delete setting on xero tenant connection
         if(storeScope == 0)
         {
-            await _dataProvider.SetValueAsync(Defaults.TenantIdSettingPath, string.Empty);
+            await _stateService.SetValueAsync(Defaults.TenantIdSettingPath, string.Empty);
 
             settings.TenantId = string.Empty;
             settings.TenantName = string.Empty;
@@ -100,7 +100,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         else
         {
             if (isSameStore)
-                await _dataProvider.SetValueAsync<string>(Defaults.TenantIdSettingPath, null, storeScope);
+                await _stateService.SetValueAsync<string>(Defaults.TenantIdSettingPath, null, storeScope);
 
             await _settingService.DeleteSettingAsync(settings, p => p.TenantId, storeScope);
             await _settingService.DeleteSettingAsync(settings, p => p.TenantName, storeScope);

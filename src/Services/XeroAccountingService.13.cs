@@ -24,7 +24,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 			record.Status = XeroSyncStatus.Uploaded;
 			record.LastError = null;
 			record.NextAttemptOnUtc = null;
-			await _syncRecordRepository.UpdateAsync(record);
+			await _orderSyncRepository.UpdateAsync(record);
 			return GetExistingResult(record);
 		}
 
@@ -44,7 +44,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 		connection ??= await CreateConnectionAsync(settings, order.StoreId);
 		record.LastSource = source;
 
-		var draft = await _invoiceFactory.BuildInvoiceAsync(order, settings, store);
+		var draft = await _invoiceBuilder.BuildInvoiceAsync(order, settings, store);
 		if (!string.IsNullOrEmpty(draft.Error))
 			return await FailUploadAsync(record, order, settings, draft.Error, null, draft.FailedStep, retryable: draft.Retryable, sku: draft.Sku);
 
@@ -68,7 +68,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 		}
 
 		await ResolveItemsAsync(draft, settings, connection, order);
-		var response = await _xeroApi.CreateInvoiceAsync(connection, draft.Invoice, NewIdempotencyKey("invoice", order.Id));
+		var response = await _xeroHttpClient.CreateInvoiceAsync(connection, draft.Invoice, NewIdempotencyKey("invoice", order.Id));
 		var created = response.Data?.Invoices?.FirstOrDefault();
         if (response.IsSuccess && !string.IsNullOrWhiteSpace(created?.InvoiceID) && created.HasValidationErrors != true)
 			return await LinkUploadedAsync(record, order, settings, connection, created, draft, response);
@@ -89,7 +89,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 				return await FailUploadAsync(record, order, settings, postSaveSummary + " - confirm it is linked to its own Xero invoice", response.FormatDetails(), XeroLogType.OrderUpload, retryable: false);
 			}
 		}
-		await _staticCache.RemoveAsync(XeroCacheKeys.ContactIdCacheKey, connection.TenantId, contact.CacheKey);
+		await _staticCacheManager.RemoveAsync(XeroCacheKeys.ContactIdCacheKey, connection.TenantId, contact.CacheKey);
 
 		var failureMessage = XeroHttpClient.FormatValidationErrors(created?.ValidationErrors) ?? response.Error ?? "Xero OMG! rejected this invoice";
 		return await FailUploadAsync(record, order, settings, failureMessage, response.FormatDetails(), XeroLogType.OrderUpload, retryable: true);

@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
                 return lookup;
             }
 
-            var response = await _accountingClient.FindInvoicesAsync(connection, where);
+            var response = await _xeroHttpClient.FindInvoicesAsync(connection, where);
 
             if (!response.IsSuccess)
             {
@@ -102,7 +102,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
             switch (productKey)
             {
                 case ProductKey.Gtin:
-                    combination = await _productAttributeCombinationRepository.Table.FirstOrDefaultAsync(item => item.Gtin == code);
+                    combination = await _combinationRepository.Table.FirstOrDefaultAsync(item => item.Gtin == code);
 
                     if (combination != null)
                     {
@@ -113,7 +113,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
                     break;
                 case ProductKey.ManufacturerPartNumber:
-                    combination = await _productAttributeCombinationRepository.Table.FirstOrDefaultAsync(item => item.ManufacturerPartNumber == code);
+                    combination = await _combinationRepository.Table.FirstOrDefaultAsync(item => item.ManufacturerPartNumber == code);
 
                     if (combination != null)
                     {
@@ -131,7 +131,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
                     break;
                 default:
-                    combination = await _productAttributeCombinationService.GetProductAttributeCombinationBySkuAsync(code);
+                    combination = await _productAttributeService.GetProductAttributeCombinationBySkuAsync(code);
 
                     if (combination != null)
                     {

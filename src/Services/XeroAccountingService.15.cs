@@ -50,7 +50,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                 combined => !combined.order.Deleted
                 && combined.order.OrderStatusId != cancelledId
                 && combined.order.CreatedOnUtc >= createdFromUtc
-                && !_xeroOrderSyncRepository.Table.Any(sync =>
+                && !_orderSyncRepository.Table.Any(sync =>
                     sync.OrderId == combined.order.Id
                     && sync.StatusId == uploadedId
                     && !(
@@ -87,7 +87,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         if (!connectionResult.CanAuthorize)
             return (new List<XeroTenantConnection>(), null);
 
-        var tenantsResponse = await _xeroAccountingApi.GetTenantsAsync(connectionResult);
+        var tenantsResponse = await _xeroHttpClient.GetTenantsAsync(connectionResult);
 
         if (!tenantsResponse.IsSuccess)
             return (new List<XeroTenantConnection>(), tenantsResponse.Error);

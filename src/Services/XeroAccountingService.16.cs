@@ -29,7 +29,7 @@ public partial class XeroAccountingService : IXeroAccountingService
     /// </summary>
     private async Task<ContactOutcome> ResolveContactAsync(Order order, XeroAccountingSettings settings, XeroConnection connection)
     {
-        var contact = await _xeroDocumentFactory.PrepareContactAsync(order, settings);
+        var contact = await _invoiceBuilder.PrepareContactAsync(order, settings);
         var singleContact = settings.ContactMode == ContactMode.SingleContact || string.IsNullOrWhiteSpace(contact.EmailAddress);
 
         var outcome = new ContactOutcome();
@@ -61,7 +61,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         }
 
         // 1) Search Xero for an existing contact.
-        var search = await _client.FindContactsAsync(connection, where);
+        var search = await _xeroHttpClient.FindContactsAsync(connection, where);
         if (!search.IsSuccess)
         {
             outcome.Error = search.Error;
@@ -89,7 +89,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         {
             var key = NewIdempotencyKey(XeroAccountingDefaults.ResourcePath.Contacts, order.Id);
 
-            var create = await _client.CreateContactAsync(connection, contact, key);
+            var create = await _xeroHttpClient.CreateContactAsync(connection, contact, key);
             var created = create.Data?.Contacts?.FirstOrDefault();
             if (create.IsSuccess && !string.IsNullOrWhiteSpace(created?.ContactID))
             {

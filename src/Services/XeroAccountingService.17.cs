@@ -42,7 +42,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         currentConnection.TenantId = currentTenant.TenantId;
 
         //get organisation by tenant
-        var organisation = (await _accountingApi.GetOrganisationAsync(currentConnection)).Data?.Organisations?.FirstOrDefault();
+        var organisation = (await _xeroHttpClient.GetOrganisationAsync(currentConnection)).Data?.Organisations?.FirstOrDefault();
 
         //save organisation
         await SaveOrganisationAsync(storeScope, currentTenant.TenantId, currentTenant.TenantName, organisation, true);
@@ -51,7 +51,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         await ClearCacheAsync();
 
         //log result
-        await _xeroLogService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Success,
+        await _logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Success,
             $"Plugins.Misc.XeroAccounting.Connection.Message {organisation?.Name ?? currentTenant.TenantName}");
 
         //no errors, return null

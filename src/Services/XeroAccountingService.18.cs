@@ -56,13 +56,13 @@ public partial class XeroAccountingService : IXeroAccountingService
                 return (null, false);
             }
 
-            var primaryCurrencyCode = await _currencyService.GetPrimaryCurrencyCodeAsync();
+            var primaryCurrencyCode = await _invoiceBuilder.GetPrimaryCurrencyCodeAsync();
             var invoiceCurrencyRate = !string.Equals(invoice.CurrencyCode, primaryCurrencyCode, StringComparison.InvariantCultureIgnoreCase) &&
                 string.Equals(invoice.CurrencyCode, order.CustomerCurrencyCode, StringComparison.InvariantCultureIgnoreCase) &&
                 order.CurrencyRate > decimal.Zero
                 ? order.CurrencyRate
                 : decimal.One;
-            var orderRefunds = await _xeroRefundSyncService.GetRefundsByOrderIdAsync(order.Id);
+            var orderRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
             var refundIndex = orderRefunds.Where(item => item.RefundType != XeroRefundType.Void).Select(item => item.Id).ToList().IndexOf(refund.Id) + 1;
             var creditNote = new XeroCreditNote
             {
@@ -75,7 +75,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                         $"{record.InvoiceNumber}-CN{Math.Max(1, refundIndex)}",
                         255),
                 Reference = GetCreditNoteReference(refund, order, record),
-                Date = XeroHttpClient.FormatDate(_dateTimeHelper.ToStoreDate(DateTime.UtcNow)),
+                Date = XeroHttpClient.FormatDate(_invoiceBuilder.ToStoreDate(DateTime.UtcNow)),
                 Status = "AUTHORISED",
                 CurrencyCode = invoice.CurrencyCode,
                 CurrencyRate = invoice.CurrencyRate,
@@ -103,7 +103,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                 creditNote.LineAmountTypes = "Inclusive";
                 creditNote.LineItems = new List<XeroLineItem>
                 {
-                    _xeroDocumentService.PreparePartialRefundLine(
+                    _invoiceBuilder.PreparePartialRefundLine(
                         order,
                         settings,
                         refund.Amount * invoiceCurrencyRate,
@@ -190,7 +190,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             refund.CreditNoteId = CommonHelper.EnsureMaximumLength(xeroCreditNote.CreditNoteID, 100);
             refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(xeroCreditNote.CreditNoteNumber, 255);
             refund.TenantId = connection.TenantId;
-            await _xeroRefundSyncService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
             openingCredit = xeroCreditNote.Total ?? decimal.Zero;
             remainingCredit = xeroCreditNote.RemainingCredit ?? openingCredit;
@@ -216,7 +216,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             remainingCredit = existingCreditNote.RemainingCredit ?? decimal.Zero;
         }
 
-        var date = XeroHttpClient.FormatDate(_dateTimeHelper.ToStoreDate(DateTime.UtcNow));
+        var date = XeroHttpClient.FormatDate(_invoiceBuilder.ToStoreDate(DateTime.UtcNow));
         var allocationAmount = Math.Min(Math.Max(invoice.AmountDue ?? decimal.Zero, decimal.Zero), remainingCredit);
 
         if (allocationAmount > decimal.Zero)

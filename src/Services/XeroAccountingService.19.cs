@@ -15,7 +15,7 @@ public partial class XeroAccountingService : IXeroAccountingService
     public async Task<(XeroRefundSync Sync, string Error)> SyncRefundAsync(int refundId)
     {
         //get the sync entry, the owning store and its settings
-        var sync = await _xeroRefundService.GetRefundByIdAsync(refundId);
+        var sync = await _orderSyncService.GetRefundByIdAsync(refundId);
         if (sync is null)
             return (null, "Refund sync entry not found.");
 
@@ -74,7 +74,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         if (!response.IsSuccess || organisation is null)
         {
             var error = response.IsSuccess ? "Xero returned no organisation." : response.Error;
-            await _xeroLogService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Error,
+            await _logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Error,
                 "Connection test failed: " + error, response.FormatDetails(), 0, null);
 
             return (null, error);
@@ -93,7 +93,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             ? $"; daily calls left: {response.DayLimitRemaining}"
             : string.Empty;
 
-        await _xeroLogService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Information,
+        await _logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Information,
             message + dayLimit, null, 0, null);
 
         return (organisation, null);

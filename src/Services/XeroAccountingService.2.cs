@@ -43,7 +43,7 @@ public partial class XeroAccountingService : IXeroAccountingService
     {
         var paymentAccount = string.IsNullOrWhiteSpace(order.PaymentMethodSystemName)
             ? null
-            : await m.GetSettingByKeyAsync<string>(
+            : await _settingService.GetSettingByKeyAsync<string>(
                 $"{XeroAccountingDefaults.PaymentAccountSettingPrefix}{order.PaymentMethodSystemName}",
                 string.Empty,
                 order.StoreId,
@@ -69,10 +69,10 @@ public partial class XeroAccountingService : IXeroAccountingService
     protected virtual async Task<(Dictionary<string, XeroItem> ItemsByCode, string? DailyLimitError, bool LimitReached)> GetItemsByCodeAsync(
         XeroConnection connection)
     {
-        var cacheKey = n.PrepareKeyForDefaultCache(XeroCacheKeys.ItemsCacheKey, connection.TenantId);
+        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(XeroCacheKeys.ItemsCacheKey, connection.TenantId);
         cacheKey.CacheTime = (int)TimeSpan.FromMinutes(10).TotalMinutes;
 
-        var cachedItems = await n.GetAsync<List<XeroItem>?>(cacheKey, null);
+        var cachedItems = await _staticCacheManager.GetAsync<List<XeroItem>?>(cacheKey, null);
         if (cachedItems is not null)
         {
             var cachedItemsByCode = cachedItems
@@ -83,14 +83,14 @@ public partial class XeroAccountingService : IXeroAccountingService
             return (cachedItemsByCode, null, false);
         }
 
-        var response = await t.GetItemsAsync(connection);
+        var response = await _xeroHttpClient.GetItemsAsync(connection);
         if (!response.IsSuccess)
         {
             return (new Dictionary<string, XeroItem>(StringComparer.InvariantCultureIgnoreCase), response.Error, response.DailyLimitReached);
         }
 
         var items = response.Data?.Items ?? [];
-        await n.SetAsync(cacheKey, items);
+        await _staticCacheManager.SetAsync(cacheKey, items);
         return (items
             .Where(item => !string.IsNullOrWhiteSpace(item.Code))
             .GroupBy(item => item.Code!.Trim(), StringComparer.InvariantCultureIgnoreCase)
@@ -153,12 +153,12 @@ public partial class XeroAccountingService : IXeroAccountingService
             })
             .ToList();
 
-        var response = await t
+        var response = await _xeroHttpClient
             .CreateItemsAsync(connection, createItems, NewIdempotencyKey("item", order.Id));
         if (!response.IsSuccess)
         {
             draft.Warnings.Add($"Unable to create Xero item(s) {string.Join(", ", missingCodes)} and fallback is Create if missing: {response.Error}");
-            await q.LogAsync(settings, order.StoreId, XeroLogType.Item, XeroLogLevel.Warning,
+            await _logService.LogAsync(settings, order.StoreId, XeroLogType.Item, XeroLogLevel.Warning,
                 $"Order {order.CustomOrderNumber} could not create Xero item(s): {response.Error}", response.FormatDetails(), order.Id, string.Join(", ", missingCodes));
             return;
         }
@@ -182,8 +182,8 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         if (created.Any())
         {
-            await n.RemoveAsync(XeroCacheKeys.ItemsCacheKey, connection.TenantId);
-            await q.LogAsync(settings, order.StoreId, XeroLogType.Item, XeroLogLevel.Success,
+            await _staticCacheManager.RemoveAsync(XeroCacheKeys.ItemsCacheKey, connection.TenantId);
+            await _logService.LogAsync(settings, order.StoreId, XeroLogType.Item, XeroLogLevel.Success,
                 $"Created Xero item(s) {string.Join(", ", created)} for order {order.CustomOrderNumber}", response.FormatDetails(), order.Id, string.Join(", ", created));
         }
     }

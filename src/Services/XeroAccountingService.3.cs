@@ -203,7 +203,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         //notify the customer by email when configured and the invoice is approved
         if (settings.SendInvoiceEmail && string.Equals(invoice.Status, "AUTHORISED", StringComparison.InvariantCultureIgnoreCase))
         {
-            var emailResponse = await _httpClient.EmailInvoiceAsync(connection, invoice.InvoiceID);
+            var emailResponse = await _xeroHttpClient.EmailInvoiceAsync(connection, invoice.InvoiceID);
 
             if (!emailResponse.IsSuccess)
             {

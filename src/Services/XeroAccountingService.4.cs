@@ -24,7 +24,7 @@ public partial class XeroAccountingService : IXeroAccountingService {
         record.Attempts = 0;
         record.LastError = null;
         record.NextAttemptOnUtc = null;
-        await _recordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
         await _logService.LogAsync(settings, record.StoreId, XeroLogType.OrderUpload, XeroLogLevel.Information, $"Order {order.CustomOrderNumber} is already linked to invoice {record.InvoiceNumber} in status {record.InvoiceStatus} ({comment})", null, record.OrderId);
         await AddOrderNoteAsync(order.Id, $"Your service will soon be linked to Xero invoice {record.InvoiceNumber} (id {record.InvoiceId})");
         var result = GetExistingResult(record);
@@ -40,7 +40,7 @@ public partial class XeroAccountingService : IXeroAccountingService {
         record.Status = XeroSyncStatus.Skipped;
         record.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
         record.NextAttemptOnUtc = null;
-        await _recordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
         await _logService.LogAsync(settings, record.StoreId, XeroLogType.OrderUpload, XeroLogLevel.Warning, $"Order {GetOrderNumber(order, record)} skipped: {reason}", null, record.OrderId);
 
         return new XeroUploadResult {
@@ -52,7 +52,7 @@ public partial class XeroAccountingService : IXeroAccountingService {
     protected virtual async Task<XeroUploadResult> PostponeAsync(XeroOrderSync record, Order order, XeroAccountingSettings settings, string error, DateTime? retryAtUtc) {
         record.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         record.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
-        await _recordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
         await _logService.LogAsync(settings, record.StoreId, XeroLogType.Connection, XeroLogLevel.Warning, $"Xero is not reachable ({error}), waiting with order {GetOrderNumber(order, record)} (next attempt {record.NextAttemptOnUtc:yyyy-MM-dd HH:mm} UTC)", null, record.OrderId);
 
         return new XeroUploadResult {
@@ -68,7 +68,7 @@ public partial class XeroAccountingService : IXeroAccountingService {
         var abandoned = RegisterFailedAttempt(record, settings, error, retryable);
 
         record.Status = abandoned ? XeroSyncStatus.Abandoned : XeroSyncStatus.Failed;
-        await _recordService.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
         await _logService.LogAsync(settings, record.StoreId, logType, XeroLogLevel.Warning, $"Order {GetOrderNumber(order, record)} - attempt {record.Attempts} of {maxAttempts} failed: {error}", details, record.OrderId, sku);
 
         await AddOrderNoteAsync(record.OrderId, $"Unfortunately your invoice wasn't sent to Xero yet (attempt {record.Attempts} of {maxAttempts}): {error}." + (abandoned
@@ -98,11 +98,11 @@ public partial class XeroAccountingService : IXeroAccountingService {
 
         do {
             var orders = await _orderService.SearchOrdersAsync(store.Id, 0, 0, 0, 0, 0, 0, null, createdFromUtc, null, orderStatusIds, paymentStatusIds, null, null, null, pageIndex: pageIndex, pageSize: 200);
-            var records = (await _recordService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray())).ToDictionary(record => record.OrderId);
+            var records = (await _orderSyncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray())).ToDictionary(record => record.OrderId);
 
             foreach (var order in orders)
                 if (!records.TryGetValue(order.Id, out var record)) {
-                    await _recordService.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Scheduled);
+                    await _orderSyncService.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Scheduled);
                     continue;
                 }
                 else if (record.Status == XeroSyncStatus.Skipped) {
@@ -111,7 +111,7 @@ public partial class XeroAccountingService : IXeroAccountingService {
                     record.Status = XeroSyncStatus.Pending;
                     record.NextAttemptOnUtc = null;
                     record.LastSource = UploadSource.Scheduled;
-                    await _recordService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                 }
             if (!orders.HasNextPage)
                 break;

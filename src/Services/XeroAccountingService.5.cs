@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         /// </returns>
         protected virtual async Task ExportOrdersPerStoreAsync(Store store, XeroRunResult runResult, bool waitForRun)
         {
-            var settings = await m.LoadSettingAsync<XeroAccountingSettings>(store.Id);
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(store.Id);
 
             if (!await IsEnabledAndConfiguredAsync(settings, store.Id))
                 return;
@@ -62,14 +62,14 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
                     await ScanOrdersAsync(store, settings);
 
                 if (settings.CreatePayments)
-                    await r.QueueMissingPaymentsAsync(store.Id, 50);
+                    await _orderSyncService.QueueMissingPaymentsAsync(store.Id, 50);
 
                 var now = DateTime.UtcNow;
-                var dueRecords = await r.GetDueAsync(store.Id, now, 50);
+                var dueRecords = await _orderSyncService.GetDueAsync(store.Id, now, 50);
                 IList<XeroOrderSync> duePayments = settings.CreatePayments
-                    ? await r.GetDuePaymentsAsync(store.Id, now, 50)
+                    ? await _orderSyncService.GetDuePaymentsAsync(store.Id, now, 50)
                     : new List<XeroOrderSync>();
-                var dueRefunds = await r.GetDueRefundsAsync(store.Id, now, 50);
+                var dueRefunds = await _orderSyncService.GetDueRefundsAsync(store.Id, now, 50);
                 if (!dueRecords.Any() && !duePayments.Any() && !dueRefunds.Any())
                     return;
 
@@ -173,11 +173,11 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 			var licenseError = await CheckLicenseAsync();
 			if (!string.IsNullOrEmpty(licenseError))
 			{
-				await c.WarningAsync(licenseError);
+				await _logger.WarningAsync(licenseError);
 				runResult.Errors.Add(licenseError);
 				return runResult;
 			}
-            var stores = await o.GetAllStoresAsync();
+            var stores = await _storeService.GetAllStoresAsync();
             foreach (var store in stores)
             {
                 if (storeId.HasValue && store.Id != storeId.Value)
@@ -191,9 +191,9 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
                 {
                     runResult.Errors.Add(store.Name + ": " + exception.Message);
 
-                    await c.ErrorAsync($"Xero Accounting export failure for store {store.Id} ({store.Name})", exception);
-                    var storeSettings = await m.LoadSettingAsync<XeroAccountingSettings>(store.Id);
-                    await q.LogAsync(storeSettings, store.Id, XeroLogType.Connection, XeroLogLevel.Error,
+                    await _logger.ErrorAsync($"Xero Accounting export failure for store {store.Id} ({store.Name})", exception);
+                    var storeSettings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(store.Id);
+                    await _logService.LogAsync(storeSettings, store.Id, XeroLogType.Connection, XeroLogLevel.Error,
                         "Xero Accounting export failure for store " + store.Name + ": " + exception.Message, exception.ToString());
                 }
             }
@@ -211,11 +211,11 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         /// </returns>
         public virtual async Task<(XeroOrderSync Record, XeroUploadResult Result)> ExportOrderManuallyAsync(int orderId)
         {
-            var order = await d.GetOrderByIdAsync(orderId);
+            var order = await _orderService.GetOrderByIdAsync(orderId);
             if (order is null || order.Deleted)
                 return (null, ErrorResult($"Order {orderId} could not be found."));
 
-            var settings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
             if (!await IsEnabledAndConfiguredAsync(settings, order.StoreId))
                 return (null, ErrorResult("The Xero Accounting plugin is disabled or incomplete for this store."));
 
@@ -229,7 +229,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             try
             {
-                var record = await r.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Manual);
+                var record = await _orderSyncService.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Manual);
                 if (record.Status == XeroSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(record.InvoiceId))
                     return (record, GetExistingResult(record));
                 if (record.Status == XeroSyncStatus.Abandoned || record.Status == XeroSyncStatus.Skipped)
@@ -255,11 +255,11 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         /// </returns>
         public virtual async Task<(XeroOrderSync Record, XeroUploadResult Result)> CreatePaymentManuallyAsync(int orderId)
         {
-            var order = await d.GetOrderByIdAsync(orderId);
+            var order = await _orderService.GetOrderByIdAsync(orderId);
             if (order is null || order.Deleted)
                 return (null, ErrorResult($"Order {orderId} could not be found."));
 
-            var settings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
             if (!await IsEnabledAndConfiguredAsync(settings, order.StoreId))
                 return (null, ErrorResult("The Xero Accounting plugin is disabled or incomplete for this store."));
 
@@ -273,7 +273,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             try
             {
-                var record = await r.GetByOrderIdAsync(order.Id);
+                var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
                 if (record == null || record.Status != XeroSyncStatus.Uploaded || string.IsNullOrWhiteSpace(record.InvoiceId))
                     return (record, ErrorResult("The order must be uploaded to Xero before payment can be created."));
 
@@ -290,7 +290,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
                 var paymentSettings = settings;
                 if (!settings.CreatePayments)
                 {
-                    paymentSettings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+                    paymentSettings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
                     paymentSettings.CreatePayments = true;
                 }
 

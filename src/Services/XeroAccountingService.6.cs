@@ -36,18 +36,18 @@ public partial class XeroAccountingService : IXeroAccountingService
         var queued = 0;
         var settingsByStore = new Dictionary<int, XeroAccountingSettings>();
 
-        foreach (var order in await d.GetOrdersByIdsAsync(ids))
+        foreach (var order in await _orderService.GetOrdersByIdsAsync(ids))
         {
             if (!settingsByStore.TryGetValue(order.StoreId, out var settings))
             {
-                settings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+                settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
                 settingsByStore[order.StoreId] = settings;
             }
 
             if (!await IsEnabledAndConfiguredAsync(settings, order.StoreId))
                 continue;
 
-            var record = await r.GetByOrderIdAsync(order.Id);
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (record?.Status == XeroSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(record.InvoiceId))
             {
                 var requeued = false;
@@ -61,12 +61,12 @@ public partial class XeroAccountingService : IXeroAccountingService
                     record.Attempts = 0;
                     record.NextAttemptOnUtc = null;
                     record.LastSource = source;
-                    await r.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                     requeued = true;
                 }
 
                 // Failed, Abandoned or Skipped refunds need to go back to Pending before the sweep will touch them.
-                foreach (var refund in await r.GetRefundsByOrderIdAsync(order.Id))
+                foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(order.Id))
                 {
                     if (refund.Status == XeroRefundStatus.Failed || refund.Status == XeroRefundStatus.Abandoned
                         || refund.Status == XeroRefundStatus.Skipped)
@@ -74,7 +74,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                         refund.Status = XeroRefundStatus.Pending;
                         refund.Attempts = 0;
                         refund.NextAttemptOnUtc = null;
-                        await r.UpdateRefundAsync(refund);
+                        await _orderSyncService.UpdateRefundAsync(refund);
                         requeued = true;
                     }
                 }
@@ -88,14 +88,14 @@ public partial class XeroAccountingService : IXeroAccountingService
             if (GetExportBlocker(order, settings, source) != null)
                 continue;
 
-            record ??= await r.GetOrCreateAsync(order, XeroSyncStatus.Pending, source);
+            record ??= await _orderSyncService.GetOrCreateAsync(order, XeroSyncStatus.Pending, source);
             // Skipped and Abandoned records start over with a fresh attempt count when queued manually.
             if (record.Status == XeroSyncStatus.Abandoned || record.Status == XeroSyncStatus.Skipped)
                 record.Attempts = 0;
             record.Status = XeroSyncStatus.Pending;
             record.NextAttemptOnUtc = null;
             record.LastSource = source;
-            await r.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
             queued++;
             settings = null;
         }
@@ -113,14 +113,14 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         try
         {
-            var settings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
             if (settings.ExportTrigger != ExportTrigger.OrderPlaced || order.CreatedOnUtc < settings.ExportFromDateUtc)
                 return;
             if (!await IsEnabledAndConfiguredAsync(settings, order.StoreId))
                 return;
 
             // The task sweeps any Pending/Failed record, so registering the row here is enough.
-            await r.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Event);
+            await _orderSyncService.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Event);
         }
         catch (Exception ex)
         {
@@ -138,13 +138,13 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         try
         {
-            var settings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
             if (!await IsEnabledAndConfiguredAsync(settings, order.StoreId))
                 return;
 
             // Payment backfill is independent of the export trigger and the export start date —
             // an invoice already in Xero simply gets its payment appended.
-            var existing = await r.GetByOrderIdAsync(order.Id);
+            var existing = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (existing?.Status == XeroSyncStatus.Uploaded && !string.IsNullOrWhiteSpace(existing.InvoiceId))
             {
                 // Only re-arm a payment that has no PaymentId yet and is neither pending nor already created.
@@ -156,7 +156,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                     existing.Attempts = 0;
                     existing.NextAttemptOnUtc = null;
                     existing.LastSource = UploadSource.Event;
-                    await r.UpdateAsync(existing);
+                    await _orderSyncService.UpdateAsync(existing);
                 }
 
                 return;
@@ -167,7 +167,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 
             if (existing == null)
             {
-                await r.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Event);
+                await _orderSyncService.GetOrCreateAsync(order, XeroSyncStatus.Pending, UploadSource.Event);
                 return;
             }
 
@@ -178,7 +178,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                 existing.Attempts = 0;
                 existing.NextAttemptOnUtc = null;
                 existing.LastSource = UploadSource.Event;
-                await r.UpdateAsync(existing);
+                await _orderSyncService.UpdateAsync(existing);
             }
         }
         catch (Exception ex)
@@ -217,9 +217,9 @@ public partial class XeroAccountingService : IXeroAccountingService
         refund.Status = XeroRefundStatus.Skipped;
         refund.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
         refund.NextAttemptOnUtc = null;
-        await r.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await q.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote, XeroLogLevel.Warning,
+        await _logService.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote, XeroLogLevel.Warning,
             $"{DescribeRefund(refund, order)} skipped: {reason}",
             null,
             refund.OrderId);
@@ -231,11 +231,11 @@ public partial class XeroAccountingService : IXeroAccountingService
         var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
         var abandoned = RegisterFailedAttempt(refund, settings, error, retryable);
         refund.Status = abandoned ? XeroRefundStatus.Abandoned : XeroRefundStatus.Failed;
-        await r.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
         var description = DescribeRefund(refund, order);
 
-        await q.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote, XeroLogLevel.Error,
+        await _logService.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote, XeroLogLevel.Error,
             $"{description} failed (attempt {refund.Attempts} of {maxAttempts}): {error}",
             details,
             refund.OrderId);
@@ -256,9 +256,9 @@ public partial class XeroAccountingService : IXeroAccountingService
     {
         refund.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
-        await r.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await q.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote, XeroLogLevel.Error,
+        await _logService.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote, XeroLogLevel.Error,
             $"Refund waiting: {error} Retrying after {refund.NextAttemptOnUtc:yyyy-MM-dd HH:mm}.",
             null,
             refund.OrderId);
@@ -288,9 +288,9 @@ public partial class XeroAccountingService : IXeroAccountingService
         refund.LastError = string.IsNullOrEmpty(warning) ? null : CommonHelper.EnsureMaximumLength(warning, 4000);
         refund.NextAttemptOnUtc = null;
         refund.CompletedOnUtc = DateTime.UtcNow;
-        await r.UpdateRefundAsync(refund);
+        await _orderSyncService.UpdateRefundAsync(refund);
 
-        await q.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote,
+        await _logService.LogAsync(settings, refund.StoreId, XeroLogType.CreditNote,
             string.IsNullOrEmpty(warning) ? XeroLogLevel.Information : XeroLogLevel.Warning,
             message + (string.IsNullOrEmpty(warning) ? string.Empty : $" {warning}"),
             details,
@@ -305,7 +305,7 @@ public partial class XeroAccountingService : IXeroAccountingService
     /// </summary>
     protected virtual async Task RequeueSkippedRefundsAsync(int orderId)
     {
-        foreach (var refund in await r.GetRefundsByOrderIdAsync(orderId))
+        foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(orderId))
         {
             if (refund.Status != XeroRefundStatus.Skipped || !string.IsNullOrWhiteSpace(refund.CreditNoteId) || refund.RefundType == XeroRefundType.Void)
                 continue;
@@ -313,7 +313,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             refund.Status = XeroRefundStatus.Pending;
             refund.Attempts = 0;
             refund.NextAttemptOnUtc = null;
-            await r.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
         }
     }
 }

@@ -48,7 +48,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             //already gone, nothing left in Xero
             record.Status = XeroSyncStatus.Voided;
             record.InvoiceStatus = status;
-            await r.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             await CompleteRefundAsync(refund, order, settings, $"Invoice {record.InvoiceNumber} is already {status} in Xero");
 
@@ -67,7 +67,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         //an approved invoice can only be voided, a draft one is deleted
         var newStatus = status == "AUTHORISED" ? "VOIDED" : "DELETED";
 
-        var response = await t.UpdateInvoiceStatusAsync(connection, record.InvoiceId, newStatus);
+        var response = await _xeroHttpClient.UpdateInvoiceStatusAsync(connection, record.InvoiceId, newStatus);
         if (!response.IsSuccess)
         {
             if (response.IsConnectionProblem)
@@ -83,7 +83,7 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         record.Status = XeroSyncStatus.Voided;
         record.InvoiceStatus = newStatus;
-        await r.UpdateAsync(record);
+        await _orderSyncService.UpdateAsync(record);
 
         //remember which tenant the invoice lives in
         refund.TenantId = connection.TenantId;
@@ -106,21 +106,21 @@ public partial class XeroAccountingService : IXeroAccountingService
     protected virtual async Task<(bool? RefundClosed, bool ConnectionProblem)> SendRefundAsync(XeroRefundSync refund,
         XeroAccountingSettings settings, XeroConnection connection, UploadSource source)
     {
-        var order = await _service.GetOrderByIdAsync(refund.OrderId);
+        var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
         if (order == null)
         {
             await FailRefundAsync(refund, null, settings, $"Order {refund.OrderId} no longer exists");
             return (false, false);
         }
 
-        var record = await r.GetByOrderIdAsync(refund.OrderId);
+        var record = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
         if (record?.Status != XeroSyncStatus.Uploaded || string.IsNullOrWhiteSpace(record.InvoiceId))
         {
             await SkipRefundAsync(refund, order, settings, $"The order has not been uploaded to Xero as a sales invoice");
             return (null, false);
         }
 
-        var invoice = await t.GetInvoiceAsync(connection, record.InvoiceId);
+        var invoice = await _xeroHttpClient.GetInvoiceAsync(connection, record.InvoiceId);
         if (!invoice.IsSuccess)
         {
             if (invoice.IsConnectionProblem)
@@ -170,11 +170,11 @@ public partial class XeroAccountingService : IXeroAccountingService
     /// <returns>The refund that was sent, and a status explaining how it went</returns>
     public virtual async Task<(XeroRefundSync Refund, string Status)> SendRefundManuallyAsync(int refundId)
     {
-        var refund = await r.GetRefundByIdAsync(refundId);
+        var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
         if (refund == null)
             return (null, $"Refund with ID: {refundId} not found");
 
-        var settings = await m.LoadSettingAsync<XeroAccountingSettings>(refund.StoreId);
+        var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(refund.StoreId);
 
         var connection = await CreateConnectionAsync(settings, refund.StoreId);
         if (connection == null || string.IsNullOrWhiteSpace(connection.TenantId))
@@ -198,11 +198,11 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         try
         {
-            var settings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
             if (!settings.Enabled || !settings.SyncRefunds)
                 return;
 
-            var existing = (await r.GetRefundsByOrderIdAsync(order.Id))
+            var existing = (await _orderSyncService.GetRefundsByOrderIdAsync(order.Id))
                 .Where(refund => refund.RefundType != XeroRefundType.Void)
                 .ToList();
 
@@ -210,7 +210,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             var voidRequest = !existing.Any() && amount >= order.OrderTotal - 0.005m;
 
             var now = DateTime.UtcNow;
-            await r.InsertRefundAsync(new XeroRefundSync
+            await _orderSyncService.InsertRefundAsync(new XeroRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
@@ -240,21 +240,21 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         try
         {
-            var settings = await m.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(order.StoreId);
             if (!settings.Enabled || !settings.VoidCancelledOrders)
                 return;
 
-            var record = await r.GetByOrderIdAsync(order.Id);
+            var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
             if (record?.Status != XeroSyncStatus.Uploaded || string.IsNullOrWhiteSpace(record.InvoiceId))
                 return;
 
             //leave orders alone that already have a void request which was not skipped
-            if ((await r.GetRefundsByOrderIdAsync(order.Id))
+            if ((await _orderSyncService.GetRefundsByOrderIdAsync(order.Id))
                 .Any(refund => refund.RefundType == XeroRefundType.Void && refund.Status != XeroRefundStatus.Skipped))
                 return;
 
             var now = DateTime.UtcNow;
-            await r.InsertRefundAsync(new XeroRefundSync
+            await _orderSyncService.InsertRefundAsync(new XeroRefundSync
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
@@ -291,7 +291,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         var quantity = 0;
         foreach (var line in quantitiesNotInXero)
         {
-            var lineCombination = await e.FindProductAttributeCombinationAsync(product, line.Code);
+            var lineCombination = await _productAttributeParser.FindProductAttributeCombinationAsync(product, line.Code);
             if (lineCombination?.Id == combination.Id)
                 quantity += line.Quantity;
         }

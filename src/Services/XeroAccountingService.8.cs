@@ -64,7 +64,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         if (downloadStock && settings.ItemSyncMode == ItemSyncMode.CreateIfMissing)
         {
             downloadStock = false;
-            await _xeroLogService.LogAsync(settings, storeId, XeroLogType.Stock, XeroLogLevel.Warning,
+            await _logService.LogAsync(settings, storeId, XeroLogType.Stock, XeroLogLevel.Warning,
                 "Downloading stock is skipped because the \"Two-way\" item synchronization mode is enabled. Use the \"One-way\" mode to avoid keeping the two in sync.");
 
             if (!globalSettings.DownloadPrices)
@@ -73,14 +73,14 @@ public partial class XeroAccountingService : IXeroAccountingService
 
         if (tenants.Count > 1)
         {
-            await _xeroLogService.LogAsync(settings, storeId, XeroLogType.System, XeroLogLevel.Information,
+            await _logService.LogAsync(settings, storeId, XeroLogType.System, XeroLogLevel.Information,
                 $"{tenants.Count} Xero companies are configured for this nopCommerce installation: the first configured enabled store is used ({settings.TenantName}).");
         }
 
         var response = await _xeroHttpClient.GetItemsAsync(await CreateConnectionAsync(settings, storeId));
         if (!response.IsSuccess)
         {
-            await _xeroLogService.LogAsync(settings, storeId, XeroLogType.Stock, XeroLogLevel.Error, "Stock and price synchronization failed" + response.Error, response.FormatDetails());
+            await _logService.LogAsync(settings, storeId, XeroLogType.Stock, XeroLogLevel.Error, "Stock and price synchronization failed" + response.Error, response.FormatDetails());
 
             return "Stock and price synchronization failed" + response.Error;
         }
@@ -178,7 +178,7 @@ public partial class XeroAccountingService : IXeroAccountingService
             (notFound.Any() ? $", {notFound.Count} not found in nopCommerce" : string.Empty) +
             (notManaged.Any() ? $", {notManaged.Count} with no managed stock or price in nopCommerce" : string.Empty) + ".";
 
-        await _xeroLogService.LogAsync(settings, storeId, XeroLogType.Stock, XeroLogLevel.Success, summary,
+        await _logService.LogAsync(settings, storeId, XeroLogType.Stock, XeroLogLevel.Success, summary,
             string.Join(Environment.NewLine, changes.Concat(notFound.Any() ? new[] { string.Empty, "Not found: " + string.Join(", ", notFound) } : Array.Empty<string>()).Concat(
                 notManaged.Any() ? new[] { string.Empty, "Stock or price not managed: " + string.Join(", ", notManaged) } : Array.Empty<string>())));
 

@@ -26,13 +26,13 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
     {
         public async Task<(bool Success, string Message)> CompleteAuthorizationAsync(int storeScope, Store store, string code)
         {
-            var settings = await settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
-            var (tokens, exchangeMessage) = await oauthService.ExchangeCodeAsync(settings.ClientId, settings.ClientSecret,
+            var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
+            var (tokens, exchangeMessage) = await _xeroHttpClient.ExchangeCodeAsync(settings.ClientId, settings.ClientSecret,
                 code, GetRedirectUri(store));
 
             if (tokens == null)
             {
-                await logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Error,
+                await _logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Error,
                     $"Authorization did not return an access token. {exchangeMessage}");
 
                 return (false, exchangeMessage);
@@ -40,11 +40,11 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             XeroHttpClient.ClearAccessTokens();
             await ClearCacheAsync();
-            await settingValueService.SetValueAsync(XeroHttpClient.RefreshTokenSettingName, tokens.RefreshToken.Trim(), storeScope);
+            await _stateService.SetValueAsync(XeroHttpClient.RefreshTokenSettingName, tokens.RefreshToken.Trim(), storeScope);
             var connection = await CreateConnectionAsync(settings, storeScope);
             XeroHttpClient.RememberAccessToken(connection, tokens);
 
-            var tenantsResult = await oauthService.GetTenantsAsync(connection);
+            var tenantsResult = await _xeroHttpClient.GetTenantsAsync(connection);
             var allTenants = tenantsResult.Data?.Where(tenant =>
                 string.Equals(tenant.TenantType, "ORGANISATION", StringComparison.InvariantCultureIgnoreCase)).ToList() ?? new List<XeroTenantConnection>();
 
@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
                     ? "Xero authentication completed, but no organisations were returned."
                     : tenantsResult.Error;
 
-                await logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Error,
+                await _logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Error,
                     $"Xero authenticated the user, but organisation discovery failed. {warningMessage}", tenantsResult.FormatDetails());
 
                 return (false, warningMessage);
@@ -69,11 +69,11 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             connection.TenantId = tenantConnection.TenantId;
 
-            var organisationResponse = await oauthService.GetOrganisationAsync(connection);
+            var organisationResponse = await _xeroHttpClient.GetOrganisationAsync(connection);
             var organisation = organisationResponse.Data?.Organisations?.FirstOrDefault();
             await SaveOrganisationAsync(storeScope, tenantConnection.TenantId, tenantConnection.TenantName, organisation, true);
 
-            await logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Information,
+            await _logService.LogAsync(settings, storeScope, XeroLogType.Connection, XeroLogLevel.Information,
                 $"Connected to Xero organisation {organisation?.Name ?? tenantConnection.TenantName}. Access scope: {allTenants.Count} organisation(s), {tokens.Scope}");
 
             return (true, allTenants.Count <= 1
