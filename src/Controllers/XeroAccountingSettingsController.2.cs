@@ -31,14 +31,14 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         {
             if (taskid == 0)
             {
-                var result = await n.ExportOrdersAsync(null, true);
+                var result = await _xeroAccountingService.ExportOrdersAsync(null, true);
                 var message = result.IsBusy && result.Processed == 0
-                    ? await btn.GetResourceAsync(XeroAccountingDefaults.LocaleResources.AlreadyRunning)
-                    : string.Format(await btn.GetResourceAsync(XeroAccountingDefaults.LocaleResources.RunSummaryFormat), result.Processed, result.Succeeded, result.Failed, result.Skipped, result.PaymentsCreated, result.RefundsCreated);
+                    ? await _localizationService.GetResourceAsync(XeroAccountingDefaults.LocaleResources.AlreadyRunning)
+                    : string.Format(await _localizationService.GetResourceAsync(XeroAccountingDefaults.LocaleResources.RunSummaryFormat), result.Processed, result.Succeeded, result.Failed, result.Skipped, result.PaymentsCreated, result.RefundsCreated);
                 if (result.IsBusy && result.Processed != 0)
-                    message += " " + await btn.GetResourceAsync(XeroAccountingDefaults.LocaleResources.AlreadyRunning);
+                    message += " " + await _localizationService.GetResourceAsync(XeroAccountingDefaults.LocaleResources.AlreadyRunning);
                 if (result.DailyLimitReached)
-                    message += " " + await btn.GetResourceAsync(XeroAccountingDefaults.LocaleResources.DailyLimitReached);
+                    message += " " + await _localizationService.GetResourceAsync(XeroAccountingDefaults.LocaleResources.DailyLimitReached);
                 if (result.Errors.Any())
                     message += " " + string.Join(" ", result.Errors);
 
@@ -46,8 +46,8 @@ public partial class XeroAccountingSettingsController : BaseAdminController
             }
             else
             {
-                var syncMessage = await n.DownloadStockAsync();
-                return Json(new { success = true, message = await btn.GetResourceAsync(syncMessage) });
+                var syncMessage = await _xeroAccountingService.DownloadStockAsync();
+                return Json(new { success = true, message = await _localizationService.GetResourceAsync(syncMessage) });
             }
         }
         catch (System.Exception exc)
@@ -63,11 +63,11 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         try
         {
             await InstallLocaleResources.InstallAsync();
-            btp.SuccessNotification(await btn.GetResourceAsync(XeroAccountingDefaults.LocaleResources.RestoreAllResources));
+            _notificationService.SuccessNotification(await _localizationService.GetResourceAsync(XeroAccountingDefaults.LocaleResources.RestoreAllResources));
         }
         catch (System.Exception exc)
         {
-            await btp.ErrorNotificationAsync(exc);
+            await _notificationService.ErrorNotificationAsync(exc);
         }
 
         return GetConfigurationRoute();
@@ -76,7 +76,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public IActionResult ClearLogFile()
     {
-        btl.ClearLogFile();
+        _zendatraLogger.ClearLogFile();
 
         return GetConfigurationRoute();
     }
@@ -84,10 +84,10 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> GetLogFile()
     {
-        var logData = await btl.ReadAllBytesAsync();
+        var logData = await _zendatraLogger.ReadAllBytesAsync();
 
         return logData is not null
-            ? File(logData, MimeTypes.TextPlain, bto.GetFileName(btl.GetLogFilePath()))
+            ? File(logData, MimeTypes.TextPlain, _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()))
             : GetConfigurationRoute();
     }
 
@@ -96,7 +96,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     {
         if (await o.RenewTrialPeriodAsync())
         {
-            btp.SuccessNotification(await btn.GetResourceAsync(XeroAccountingDefaults.LocaleResources.TrialPeriodExtended));
+            _notificationService.SuccessNotification(await _localizationService.GetResourceAsync(XeroAccountingDefaults.LocaleResources.TrialPeriodExtended));
         }
         else
         {
@@ -104,7 +104,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
             {
                 foreach (var error in o.GetErrors())
                 {
-                    btp.ErrorNotification(error);
+                    _notificationService.ErrorNotification(error);
                 }
             }
         }

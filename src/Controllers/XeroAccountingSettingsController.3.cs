@@ -15,10 +15,10 @@ public partial class XeroAccountingSettingsController : BaseAdminController
 {
     public async Task<ConfigurationModel> GetConfigurationModelAsync(int storeScope, Store store)
 	{
-        var settings = await settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
-        var globalSettings = storeScope > 0 ? await settingService.LoadSettingAsync<XeroAccountingSettings>() : settings;
-        var unspecifiedLabel = await localizationService.GetResourceAsync(XeroAccountingDefaults.ResourceKeyUnspecified);
-        var connection = await _xeroService.CreateConnectionAsync(settings, storeScope);
+        var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
+        var globalSettings = storeScope > 0 ? await _settingService.LoadSettingAsync<XeroAccountingSettings>() : settings;
+        var unspecifiedLabel = await _localizationService.GetResourceAsync(XeroAccountingDefaults.ResourceKeyUnspecified);
+        var connection = await _xeroAccountingService.CreateConnectionAsync(settings, storeScope);
         var model = new ConfigurationModel
         {
             ActiveStoreScopeConfiguration = storeScope,
@@ -27,9 +27,9 @@ public partial class XeroAccountingSettingsController : BaseAdminController
             ClientId = settings.ClientId,
             ClientSecret = settings.ClientSecret,
             UseLegacyScopes = settings.UseLegacyScopes,
-            RedirectUri = _xeroService.GetRedirectUri(store),
+            RedirectUri = _xeroAccountingService.GetRedirectUri(store),
             Scopes = XeroHttpClient.GetScopes(settings.ConnectionType, settings.UseLegacyScopes),
-            IsConnected = await _xeroService.IsConnectedAsync(settings, storeScope),
+            IsConnected = await _xeroAccountingService.IsConnectedAsync(settings, storeScope),
             HasAuthorization = !string.IsNullOrWhiteSpace(settings.ClientId)
                 && !string.IsNullOrWhiteSpace(settings.ClientSecret)
                 && (settings.ConnectionType == XeroConnectionType.CustomConnection
@@ -98,7 +98,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         var availableErrors = new List<string>();
         if (model.HasAuthorization)
         {
-            var (tenantConnections, tenantsError) = await _xeroService.GetTenantsAsync(storeScope);
+            var (tenantConnections, tenantsError) = await _xeroAccountingService.GetTenantsAsync(storeScope);
             if (!string.IsNullOrEmpty(tenantsError))
                 availableErrors.Add(tenantsError);
             model.AvailableTenants = tenantConnections
@@ -112,7 +112,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
 
         if (model.IsConnected)
         {
-            var (accounts, accountsError) = await _xeroService.GetAccountsAsync(settings, storeScope);
+            var (accounts, accountsError) = await _xeroAccountingService.GetAccountsAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(accountsError)) availableErrors.Add(accountsError);
 
             model.AvailableAccounts = accounts.Where(account => !string.IsNullOrWhiteSpace(account.Code)
@@ -129,7 +129,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
                     ? account.Name : $"{account.Name} ({account.Code})", account.AccountID))
                 .ToList();
 
-            var (taxRates, taxRatesError) = await _xeroService.GetTaxRatesAsync(settings, storeScope);
+            var (taxRates, taxRatesError) = await _xeroAccountingService.GetTaxRatesAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(taxRatesError))
                 availableErrors.Add(taxRatesError);
             model.AvailableTaxRates = taxRates
@@ -138,7 +138,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
                 .Select(taxRate => new SelectListItem($"{taxRate.Name} ({taxRate.EffectiveRate:0.00})", taxRate.TaxType))
                 .ToList();
 
-            var (trackingCategories, trackingError) = await _xeroService.GetTrackingCategoriesAsync(settings, storeScope);
+            var (trackingCategories, trackingError) = await _xeroAccountingService.GetTrackingCategoriesAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(trackingError))
                 availableErrors.Add(trackingError);
             model.AvailableTrackings = trackingCategories.SelectMany(category => (category.Options ?? [])
@@ -147,7 +147,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
                     $"{category.Name} | {option.Name}",
                     $"{category.Name}|{option.Name}"))).ToList();
 
-            var (brandingThemes, brandingThemesError) = await _xeroService.GetBrandingThemesAsync(settings, storeScope);
+            var (brandingThemes, brandingThemesError) = await _xeroAccountingService.GetBrandingThemesAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(brandingThemesError))
                 availableErrors.Add(brandingThemesError);
             model.AvailableBrandingThemes = brandingThemes
@@ -194,11 +194,11 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         model.AvailableTrackings.Insert(0, new SelectListItem(unspecifiedLabel, string.Empty));
         model.AvailableBrandingThemes.Insert(0, new SelectListItem(unspecifiedLabel, string.Empty));
 
-        var paymentMethods = await pluginManager.LoadAllPluginsAsync();
+        var paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
         foreach (var paymentMethod in paymentMethods)
         {
             var systemName = paymentMethod.PluginDescriptor.SystemName;
-            var selectedPaymentMethodAccountCode = await settingService.GetSettingByKeyAsync<string>(
+            var selectedPaymentMethodAccountCode = await _settingService.GetSettingByKeyAsync<string>(
                 $"{XeroAccountingDefaults.PaymentMethodAccountSettingsPrefix}{systemName}",
                 string.Empty, storeScope, true);
             SetSelectedAccount(model.AvailablePaymentAccounts, selectedPaymentMethodAccountCode);
@@ -215,46 +215,46 @@ public partial class XeroAccountingSettingsController : BaseAdminController
 
         if (storeScope > 0)
         {
-            model.Enabled_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.Enabled, storeScope);
-            model.ConnectionTypeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ConnectionType, storeScope);
-            model.ClientId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ClientId, storeScope);
-            model.ClientSecret_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ClientSecret, storeScope);
-            model.UseLegacyScopes_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.UseLegacyScopes, storeScope);
-            model.ExportTriggerId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ExportTrigger, storeScope);
-            model.ExportFromDateUtc_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ExportFromDateUtc, storeScope);
-            model.InvoiceStatusId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceStatus, storeScope);
-            model.InvoiceNumberModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceNumberMode, storeScope);
-            model.InvoiceNumberPrefix_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceNumberPrefix, storeScope);
-            model.InvoiceReferenceTemplate_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceReferenceTemplate, storeScope);
-            model.InvoiceDateSourceId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.InvoiceDateSource, storeScope);
-            model.DueDays_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DueDays, storeScope);
-            model.LineAmountModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.LineAmountMode, storeScope);
-            model.SendTaxAmounts_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SendTaxAmounts, storeScope);
-            model.UseOrderCurrency_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.UseOrderCurrency, storeScope);
-            model.BrandingThemeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.BrandingThemeId, storeScope);
-            model.SendInvoiceEmail_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SendInvoiceEmail, storeScope);
-            model.Tracking_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.TrackingCategoryName, storeScope);
-            model.MaxUploadAttempts_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.MaxUploadAttempts, storeScope);
-            model.ContactModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ContactMode, storeScope);
-            model.SingleContactName_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SingleContactName, storeScope);
-            model.UseCompanyAsContactName_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.UseCompanyAsContactName, storeScope);
-            model.ItemSyncModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ItemSyncMode, storeScope);
-            model.ProductKeyId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ProductKey, storeScope);
-            model.SalesAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SalesAccountCode, storeScope);
-            model.ShippingAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ShippingAccountCode, storeScope);
-            model.PaymentFeeAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.PaymentFeeAccountCode, storeScope);
-            model.DiscountAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DiscountAccountCode, storeScope);
-            model.GiftCardAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.GiftCardAccountCode, storeScope);
-            model.RoundingAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RoundingAccountCode, storeScope);
-            model.RefundAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RefundAccountCode, storeScope);
-            model.DefaultTaxType_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DefaultTaxType, storeScope);
-            model.ShippingTaxType_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ShippingTaxType, storeScope);
-            model.ZeroTaxType_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ZeroTaxType, storeScope);
-            model.CreatePayments_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.CreatePayments, storeScope);
-            model.DefaultPaymentAccountCode_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DefaultPaymentAccountCode, storeScope);
-            model.SyncRefunds_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SyncRefunds, storeScope);
-            model.VoidCancelledOrders_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.VoidCancelledOrders, storeScope);
-            model.LogModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.LogMode, storeScope);
+            model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.Enabled, storeScope);
+            model.ConnectionTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ConnectionType, storeScope);
+            model.ClientId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ClientId, storeScope);
+            model.ClientSecret_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ClientSecret, storeScope);
+            model.UseLegacyScopes_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.UseLegacyScopes, storeScope);
+            model.ExportTriggerId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ExportTrigger, storeScope);
+            model.ExportFromDateUtc_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ExportFromDateUtc, storeScope);
+            model.InvoiceStatusId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceStatus, storeScope);
+            model.InvoiceNumberModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceNumberMode, storeScope);
+            model.InvoiceNumberPrefix_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceNumberPrefix, storeScope);
+            model.InvoiceReferenceTemplate_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceReferenceTemplate, storeScope);
+            model.InvoiceDateSourceId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.InvoiceDateSource, storeScope);
+            model.DueDays_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DueDays, storeScope);
+            model.LineAmountModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.LineAmountMode, storeScope);
+            model.SendTaxAmounts_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SendTaxAmounts, storeScope);
+            model.UseOrderCurrency_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.UseOrderCurrency, storeScope);
+            model.BrandingThemeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.BrandingThemeId, storeScope);
+            model.SendInvoiceEmail_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SendInvoiceEmail, storeScope);
+            model.Tracking_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.TrackingCategoryName, storeScope);
+            model.MaxUploadAttempts_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.MaxUploadAttempts, storeScope);
+            model.ContactModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ContactMode, storeScope);
+            model.SingleContactName_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SingleContactName, storeScope);
+            model.UseCompanyAsContactName_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.UseCompanyAsContactName, storeScope);
+            model.ItemSyncModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ItemSyncMode, storeScope);
+            model.ProductKeyId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ProductKey, storeScope);
+            model.SalesAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SalesAccountCode, storeScope);
+            model.ShippingAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ShippingAccountCode, storeScope);
+            model.PaymentFeeAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.PaymentFeeAccountCode, storeScope);
+            model.DiscountAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DiscountAccountCode, storeScope);
+            model.GiftCardAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.GiftCardAccountCode, storeScope);
+            model.RoundingAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RoundingAccountCode, storeScope);
+            model.RefundAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RefundAccountCode, storeScope);
+            model.DefaultTaxType_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DefaultTaxType, storeScope);
+            model.ShippingTaxType_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ShippingTaxType, storeScope);
+            model.ZeroTaxType_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ZeroTaxType, storeScope);
+            model.CreatePayments_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.CreatePayments, storeScope);
+            model.DefaultPaymentAccountCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DefaultPaymentAccountCode, storeScope);
+            model.SyncRefunds_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SyncRefunds, storeScope);
+            model.VoidCancelledOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.VoidCancelledOrders, storeScope);
+            model.LogModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.LogMode, storeScope);
         }
 
         return model;

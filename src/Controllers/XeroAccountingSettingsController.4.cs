@@ -139,7 +139,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Controllers
             await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.VoidCancelledOrders, model.VoidCancelledOrders_OverrideForStore, storeScope, false);
             await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.LogMode, model.LogModeId_OverrideForStore, storeScope, false);
 
-            foreach (var paymentMethod in await _pluginManager.LoadAllPluginsAsync())
+            foreach (var paymentMethod in await _paymentPluginManager.LoadAllPluginsAsync())
             {
                 var settingKey = $"{XeroAccountingDefaults.PaymentAccountSettingPrefix}{paymentMethod.PluginDescriptor.SystemName}";
                 var accountCode = form[$"PaymentMapping_{paymentMethod.PluginDescriptor.SystemName}"].ToString()?.Trim() ?? string.Empty;
@@ -163,7 +163,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Controllers
             }
 
             await _settingService.ClearCacheAsync();
-            await _cacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             if (string.IsNullOrWhiteSpace(model.TenantId) || string.Equals(model.TenantId, settings.TenantId, StringComparison.InvariantCultureIgnoreCase))
                 return;

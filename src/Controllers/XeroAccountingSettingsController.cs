@@ -49,19 +49,8 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     private readonly IXeroAccountingService _xeroAccountingService;
     private readonly TestDataPlugin _testDataPlugin;
 
-    private IXeroAccountingService n => _xeroAccountingService;
-    private IXeroAccountingService _xeroService => _xeroAccountingService;
-    private ILocalizationService btn => _localizationService;
-    private ILocalizationService localizationService => _localizationService;
-    private INotificationService btp => _notificationService;
-    private ZENDATRALogger btl => _zendatraLogger;
-    private INopFileProvider bto => _fileProvider;
     private TestDataPlugin o => _testDataPlugin;
     private TestDataPlugin _licenseService => _testDataPlugin;
-    private ISettingService settingService => _settingService;
-    private IPaymentPluginManager pluginManager => _paymentPluginManager;
-    private IPaymentPluginManager _pluginManager => _paymentPluginManager;
-    private IStaticCacheManager _cacheManager => _staticCacheManager;
 
     #endregion
 
