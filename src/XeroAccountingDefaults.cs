@@ -105,6 +105,30 @@ public static partial class XeroAccountingDefaults
 
     public const string StockTaskName = "Xero Accounting (download stock quantities)";
 
+    /// <summary>
+    /// Gets the Accounting API address without its last '/', since the paths start with one
+    /// </summary>
+    public static string APIAddress => ApiBaseUrl.TrimEnd('/');
+
+    public const string OpenIdScopes = "openid profile email " + OfflineAccessScope;
+
+    public const string OAuthCallbackPath = "Admin/XeroAccountingSettings/CallbackAuth";
+
+    /// <summary>
+    /// Gets the address of Xero's web application, where the documents open in the browser
+    /// </summary>
+    public const string UrlDomain = "https://go.xero.com/";
+
+    /// <summary>
+    /// Gets the value of a payment method's account that falls back to the default payment account
+    /// </summary>
+    public const string PaymentAccountNotSet = "NotSet";
+
+    public const string DefaultZeroTaxType = "NONE";
+    public const string SingleContactName = "Web store customers";
+    public const string CachePrefix = "MelveVo.XeroAccounting.";
+    public const string ResourceKeyUnspecified = "Plugins.Misc.XeroAccounting.Unspecified";
+
     #endregion
 
     #region URL building
@@ -115,6 +139,50 @@ public static partial class XeroAccountingDefaults
             return UrlDomain + path;
 
         return UrlDomain + Uri.EscapeDataString(shortCode.Trim()) + "/" + path;
+    }
+
+    #endregion
+
+    #region Nested classes
+
+    public static class LocaleResources
+    {
+        public const string AlreadyRunning = "Plugins.Misc.XeroAccounting.Sync.AlreadyRunning";
+        public const string DailyLimitReached = "Plugins.Misc.XeroAccounting.Sync.DailyLimitReached";
+        public const string RunSummaryFormat = "Plugins.Misc.XeroAccounting.Sync.RunSummary";
+        public const string RestoreAllResources = "Plugins.Misc.XeroAccounting.ResourcesRestored";
+        public const string TrialPeriodExtended = "Plugins.Misc.XeroAccounting.TrialPeriodExtended";
+        public const string Unknown = "Plugins.Misc.XeroAccounting.Errors.Unknown";
+    }
+
+    /// <summary>
+    /// Texts of Xero's validation messages that the plugin reacts to
+    /// </summary>
+    public static class XeroApi
+    {
+        public const string NameAlreadyExists = "is already assigned to another contact";
+        public const string SimilarName = "is too similar to an existing contact";
+    }
+
+    public static class WhereClause
+    {
+        public const string ContactByEmail = "EmailAddress==\"";
+    }
+
+    public static class CacheSegment
+    {
+        public const string Email = "email:";
+        public const string Name = "name:";
+    }
+
+    public static class ContactStatus
+    {
+        public const string Archived = "ARCHIVED";
+    }
+
+    public static class ResourcePath
+    {
+        public const string Contacts = "Contacts";
     }
 
     #endregion

@@ -147,5 +147,5 @@ public class XeroHttpClientTests
         host.InScopeAsync<XeroHttpClient, (string, string)>(xero => xero.GetAccessTokenAsync(connection, renew: true));
 
     private static Task<string> StoredTokenAsync(ExampleHost host) =>
-        host.InScopeAsync<IXeroAccountingStateService, string>(state => state.GetValueAsync<string>(XeroHttpClient.RefreshTokenSettingName, 1));
+        host.InScopeAsync<IXeroAccountingStateService, string>(state => state.GetValueAsync<string>(XeroAccountingDefaults.RefreshTokenStateName, 1));
 }

@@ -70,7 +70,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
             await _notificationService.ErrorNotificationAsync(exc);
         }
 
-        return GetConfigurationRoute();
+        return RedirectToConfiguration();
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -78,7 +78,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
     {
         _zendatraLogger.ClearLogFile();
 
-        return GetConfigurationRoute();
+        return RedirectToConfiguration();
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -88,7 +88,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
 
         return logData is not null
             ? File(logData, MimeTypes.TextPlain, _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()))
-            : GetConfigurationRoute();
+            : RedirectToConfiguration();
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -109,6 +109,6 @@ public partial class XeroAccountingSettingsController : BaseAdminController
             }
         }
 
-        return GetConfigurationRoute();
+        return RedirectToConfiguration();
     }
 }

@@ -156,7 +156,7 @@ public partial class XeroAccountingSettingsController : BaseAdminController
                 .ToList();
         }
 
-        SetSelectedAccount(model.AvailableAccounts, settings.SalesAccountCode);
+        AddSavedSelectOption(model.AvailableAccounts, settings.SalesAccountCode);
         foreach (var accountCode in new[]
         {
             settings.ShippingAccountCode,
@@ -167,16 +167,16 @@ public partial class XeroAccountingSettingsController : BaseAdminController
             settings.RefundAccountCode
         })
         {
-            SetSelectedAccount(model.AvailableAccounts, accountCode);
+            AddSavedSelectOption(model.AvailableAccounts, accountCode);
         }
 
-        SetSelectedAccount(model.AvailableTaxRates, settings.DefaultTaxType);
-        SetSelectedAccount(model.AvailableTaxRates, settings.ShippingTaxType);
-        SetSelectedAccount(model.AvailableTaxRates, settings.ZeroTaxType);
-        SetSelectedAccount(model.AvailablePaymentAccounts, settings.DefaultPaymentAccountCode);
+        AddSavedSelectOption(model.AvailableTaxRates, settings.DefaultTaxType);
+        AddSavedSelectOption(model.AvailableTaxRates, settings.ShippingTaxType);
+        AddSavedSelectOption(model.AvailableTaxRates, settings.ZeroTaxType);
+        AddSavedSelectOption(model.AvailablePaymentAccounts, settings.DefaultPaymentAccountCode);
 
-        SetSelectedAccount(model.AvailableTrackings, model.Tracking);
-        SetSelectedAccount(model.AvailableBrandingThemes, settings.BrandingThemeId);
+        AddSavedSelectOption(model.AvailableTrackings, model.Tracking);
+        AddSavedSelectOption(model.AvailableBrandingThemes, settings.BrandingThemeId);
 
         model.AvailableOptionalAccounts = model.AvailableAccounts
             .Select(item => new SelectListItem(item.Text, item.Value))
@@ -199,9 +199,9 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         {
             var systemName = paymentMethod.PluginDescriptor.SystemName;
             var selectedPaymentMethodAccountCode = await _settingService.GetSettingByKeyAsync<string>(
-                $"{XeroAccountingDefaults.PaymentMethodAccountSettingsPrefix}{systemName}",
+                $"{XeroAccountingDefaults.PaymentAccountSettingPrefix}{systemName}",
                 string.Empty, storeScope, true);
-            SetSelectedAccount(model.AvailablePaymentAccounts, selectedPaymentMethodAccountCode);
+            AddSavedSelectOption(model.AvailablePaymentAccounts, selectedPaymentMethodAccountCode);
             model.PaymentMethods.Add(new ConfigurationModel.PaymentMethodModel
             {
                 SystemName = systemName,

@@ -117,16 +117,11 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         list.Add(new SelectListItem($"{value} (saved)", value));
     }
 
-    private static TEnum ParseNumericEnum<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum
+    private static TEnum ToEnum<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum
     {
         return Enum.IsDefined(typeof(TEnum), value) ? (TEnum)(object)value : fallback;
     }
 
-    private static void SetSelectedAccount(IList<SelectListItem> list, string? selectedValue) => AddSavedSelectOption(list, selectedValue);
-
-    private static TEnum ToEnum<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum => ParseNumericEnum(value, fallback);
-
-    private IActionResult GetConfigurationRoute() => RedirectToConfiguration();
 
     #endregion
 

@@ -19,7 +19,6 @@ using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
-using Defaults = MelveVo.Plugin.Misc.XeroAccounting.XeroAccountingDefaults;
 
 namespace MelveVo.Plugin.Misc.XeroAccounting.Services;
 
@@ -36,7 +35,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         var settings = await _settingService.LoadSettingAsync<XeroAccountingSettings>(storeScope);
 
         //get current xero connection if any
-        var currentStoreId = await _stateService.GetValueStoreIdAsync(Defaults.TenantIdSettingPath, storeScope);
+        var currentStoreId = await _stateService.GetValueStoreIdAsync(XeroAccountingDefaults.RefreshTokenStateName, storeScope);
         var settingStoreId = await GetSettingStoreAsync(settings, p => p.TenantId, storeScope);
 
         //check error status
@@ -85,7 +84,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         //delete setting on xero tenant connection
         if(storeScope == 0)
         {
-            await _stateService.SetValueAsync(Defaults.TenantIdSettingPath, string.Empty);
+            await _stateService.SetValueAsync(XeroAccountingDefaults.RefreshTokenStateName, string.Empty);
 
             settings.TenantId = string.Empty;
             settings.TenantName = string.Empty;
@@ -100,7 +99,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         else
         {
             if (isSameStore)
-                await _stateService.SetValueAsync<string>(Defaults.TenantIdSettingPath, null, storeScope);
+                await _stateService.SetValueAsync<string>(XeroAccountingDefaults.RefreshTokenStateName, null, storeScope);
 
             await _settingService.DeleteSettingAsync(settings, p => p.TenantId, storeScope);
             await _settingService.DeleteSettingAsync(settings, p => p.TenantName, storeScope);

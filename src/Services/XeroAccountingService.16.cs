@@ -3,7 +3,6 @@ using MelveVo.Plugin.Misc.XeroAccounting.Api;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Infrastructure;
 using MelveVo.Plugin.Misc.XeroAccounting.Infrastructure.Cache;
-using XeroAccountingLocalizationKeys = MelveVo.Plugin.Misc.XeroAccounting.XeroAccountingDefaults.LocaleResources;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
@@ -111,7 +110,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                 continue;
             }
 
-            outcome.Error = create.Error ?? XeroAccountingLocalizationKeys.Unknown;
+            outcome.Error = create.Error ?? XeroAccountingDefaults.LocaleResources.Unknown;
             outcome.Details = create.FormatDetails();
             outcome.StopRun = create.IsConnectionProblem;
             outcome.RetryAtUtc = create.RetryAtUtc;

@@ -9,7 +9,6 @@ using Nop.Core.Domain.Tax;
 using Nop.Data;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Logger;
-using XeroExportTrigger = MelveVo.Plugin.Misc.XeroAccounting.Domain.ExportTrigger;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
@@ -58,7 +57,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             try
             {
-                if (settings.ExportTrigger == XeroExportTrigger.OnSchedule)
+                if (settings.ExportTrigger == ExportTrigger.OnSchedule)
                     await ScanOrdersAsync(store, settings);
 
                 if (settings.CreatePayments)

@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
 
             XeroHttpClient.ClearAccessTokens();
             await ClearCacheAsync();
-            await _stateService.SetValueAsync(XeroHttpClient.RefreshTokenSettingName, tokens.RefreshToken.Trim(), storeScope);
+            await _stateService.SetValueAsync(XeroAccountingDefaults.RefreshTokenStateName, tokens.RefreshToken.Trim(), storeScope);
             var connection = await CreateConnectionAsync(settings, storeScope);
             XeroHttpClient.RememberAccessToken(connection, tokens);
 

@@ -195,7 +195,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         /// <param name="storeId">Store id (-1 for current store)</param>
         protected virtual async Task<string> GetRefreshTokenAsync(int storeId)
         {
-            return await _stateService.GetValueAsync<string>(XeroAccountingDefaults.OAuthRefreshTokenSettingKey, storeId);
+            return await _stateService.GetValueAsync<string>(XeroAccountingDefaults.RefreshTokenStateName, storeId);
         }
 
         /// <summary>
@@ -205,8 +205,8 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
         /// <param name="refreshToken">Refresh token</param>
         protected virtual async Task SaveRefreshTokenAsync(int storeId, string refreshToken)
         {
-            var tokenStoreId = await _stateService.GetValueStoreIdAsync(XeroAccountingDefaults.OAuthRefreshTokenSettingKey, storeId);
-            await _stateService.SetValueAsync(XeroAccountingDefaults.OAuthRefreshTokenSettingKey, refreshToken, tokenStoreId);
+            var tokenStoreId = await _stateService.GetValueStoreIdAsync(XeroAccountingDefaults.RefreshTokenStateName, storeId);
+            await _stateService.SetValueAsync(XeroAccountingDefaults.RefreshTokenStateName, refreshToken, tokenStoreId);
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using Nop.Data;
 using Nop.Services.Configuration;
-using XeroAccountingSettingDefaults = MelveVo.Plugin.Misc.XeroAccounting.XeroAccountingDefaults;
 
 namespace MelveVo.Plugin.Misc.XeroAccounting.Services;
 
@@ -54,7 +53,7 @@ public class XeroAccountingStateService : IXeroAccountingStateService
 
     protected virtual async Task<string> GetLegacyValueAsync(string name, int storeId)
     {
-        var setting = await _settingService.GetSettingAsync(XeroAccountingSettingDefaults.StateSettingPrefix + name.ToLowerInvariant(), storeId, false);
+        var setting = await _settingService.GetSettingAsync(XeroAccountingDefaults.LegacyStateSettingPrefix + name.ToLowerInvariant(), storeId, false);
 
         return setting?.Value;
     }

@@ -83,7 +83,6 @@ public class XeroHttpClient
     /// <summary>
     /// The name under which the stored connection (the refresh token) is kept.
     /// </summary>
-    public const string RefreshTokenSettingName = XeroAccountingDefaults.RefreshTokenStateName;
 
     #endregion
     
@@ -203,7 +202,7 @@ public class XeroHttpClient
     /// </summary>
     protected virtual async Task<(XeroTokenResponse Token, string Error, string ErrorCode)> RequestTokenAsync(string clientId, string clientSecret, IList<KeyValuePair<string, string>> form)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, XeroAccountingDefaults.TokenAddress)
+        using var request = new HttpRequestMessage(HttpMethod.Post, XeroAccountingDefaults.TokenUrl)
         {
             Content = new FormUrlEncodedContent(form)
         };
@@ -220,7 +219,7 @@ public class XeroHttpClient
             if (!response.IsSuccessStatusCode)
             {
                 var (message, code) = ParseError((int)response.StatusCode, body);
-                await LogMessageAsync($"Token request: {grantType}, {XeroAccountingDefaults.TokenAddress}, {clientId}{Environment.NewLine}Error: {message}");
+                await LogMessageAsync($"Token request: {grantType}, {XeroAccountingDefaults.TokenUrl}, {clientId}{Environment.NewLine}Error: {message}");
                 return (null, message, code);
             }
 
@@ -230,7 +229,7 @@ public class XeroHttpClient
 
             //Refresh tokens are bearer credentials. They may be shown to administrators,
             //but they must not be written to debug logs or request diagnostics.
-            await LogMessageAsync($"Token request: {grantType}, {XeroAccountingDefaults.TokenAddress}, {clientId}, Access token: {Mask(token.AccessToken)}, Expiration: {token.ExpiresIn}, Refresh token: {Mask(token.RefreshToken)}, Scope: {token.Scope}");
+            await LogMessageAsync($"Token request: {grantType}, {XeroAccountingDefaults.TokenUrl}, {clientId}, Access token: {Mask(token.AccessToken)}, Expiration: {token.ExpiresIn}, Refresh token: {Mask(token.RefreshToken)}, Scope: {token.Scope}");
 
             return (token, null, null);
         }
@@ -406,7 +405,7 @@ public class XeroHttpClient
             new("state", state)
         };
 
-        return $"{XeroAccountingDefaults.AuthorizationUrl}{BuildQuery(parameters)}";
+        return $"{XeroAccountingDefaults.AuthorizeUrl}{BuildQuery(parameters)}";
     }
 
     /// <summary>
@@ -414,7 +413,7 @@ public class XeroHttpClient
     /// </summary>
     public static string GetScopes(XeroConnectionType connectionType, bool useLegacyScopes)
     {
-        var apiScopes = useLegacyScopes ? XeroAccountingDefaults.ScopesLegacy : XeroAccountingDefaults.Scopes;
+        var apiScopes = useLegacyScopes ? XeroAccountingDefaults.LegacyScopes : XeroAccountingDefaults.GranularScopes;
         return connectionType == XeroConnectionType.CustomConnection
             ? apiScopes
             : $"{XeroAccountingDefaults.OpenIdScopes} {apiScopes}";
@@ -620,7 +619,7 @@ public class XeroHttpClient
         if (string.IsNullOrWhiteSpace(refreshToken))
             return null;
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, XeroAccountingDefaults.RevocationAddress)
+        using var request = new HttpRequestMessage(HttpMethod.Post, XeroAccountingDefaults.RevocationUrl)
         {
             Content = new FormUrlEncodedContent(new List<KeyValuePair<string, string>>
             {
@@ -841,7 +840,7 @@ public class XeroHttpClient
 
     public virtual Task<XeroResponse<List<XeroTenantConnection>>> GetTenantsAsync(XeroConnection connection)
     {
-        return SendAsync<List<XeroTenantConnection>>(connection, HttpMethod.Get, XeroAccountingDefaults.ConnectionsAddress, sendTenant: false);
+        return SendAsync<List<XeroTenantConnection>>(connection, HttpMethod.Get, XeroAccountingDefaults.ConnectionsUrl, sendTenant: false);
     }
 
     /// <summary>
@@ -849,7 +848,7 @@ public class XeroHttpClient
     /// </summary>
     public virtual Task<XeroResponse<JToken>> DeleteTenantConnectionAsync(XeroConnection connection, string connectionId)
     {
-        return SendAsync<JToken>(connection, HttpMethod.Delete, $"{XeroAccountingDefaults.ConnectionsAddress}/{Uri.EscapeDataString(connectionId)}", sendTenant: false);
+        return SendAsync<JToken>(connection, HttpMethod.Delete, $"{XeroAccountingDefaults.ConnectionsUrl}/{Uri.EscapeDataString(connectionId)}", sendTenant: false);
     }
 
     public virtual Task<XeroResponse<XeroEnvelope>> GetOrganisationAsync(XeroConnection connection)
