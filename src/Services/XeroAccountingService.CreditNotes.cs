@@ -187,8 +187,8 @@ public partial class XeroAccountingService : IXeroAccountingService
                 }
             }
 
-            refund.CreditNoteId = CommonHelper.EnsureMaximumLength(xeroCreditNote.CreditNoteID, 100);
-            refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(xeroCreditNote.CreditNoteNumber, 255);
+            refund.CreditNoteId = CommonHelper.EnsureMaximumLength(xeroCreditNote.CreditNoteID, XeroAccountingDefaults.MaxIdLength);
+            refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(xeroCreditNote.CreditNoteNumber, XeroAccountingDefaults.MaxInvoiceNumberLength);
             refund.TenantId = connection.TenantId;
             await _orderSyncService.UpdateRefundAsync(refund);
 
@@ -303,7 +303,7 @@ public partial class XeroAccountingService : IXeroAccountingService
                     return (false, false);
                 }
 
-                refund.RefundPaymentId = CommonHelper.EnsureMaximumLength(payment.PaymentID, 100);
+                refund.RefundPaymentId = CommonHelper.EnsureMaximumLength(payment.PaymentID, XeroAccountingDefaults.MaxIdLength);
             }
         }
 

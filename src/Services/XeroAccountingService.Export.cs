@@ -61,14 +61,14 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
                     await ScanOrdersAsync(store, settings);
 
                 if (settings.CreatePayments)
-                    await _orderSyncService.QueueMissingPaymentsAsync(store.Id, 50);
+                    await _orderSyncService.QueueMissingPaymentsAsync(store.Id, XeroAccountingDefaults.QueueBatchSize);
 
                 var now = DateTime.UtcNow;
-                var dueRecords = await _orderSyncService.GetDueAsync(store.Id, now, 50);
+                var dueRecords = await _orderSyncService.GetDueAsync(store.Id, now, XeroAccountingDefaults.QueueBatchSize);
                 IList<XeroOrderSync> duePayments = settings.CreatePayments
-                    ? await _orderSyncService.GetDuePaymentsAsync(store.Id, now, 50)
+                    ? await _orderSyncService.GetDuePaymentsAsync(store.Id, now, XeroAccountingDefaults.QueueBatchSize)
                     : new List<XeroOrderSync>();
-                var dueRefunds = await _orderSyncService.GetDueRefundsAsync(store.Id, now, 50);
+                var dueRefunds = await _orderSyncService.GetDueRefundsAsync(store.Id, now, XeroAccountingDefaults.QueueBatchSize);
                 if (!dueRecords.Any() && !duePayments.Any() && !dueRefunds.Any())
                     return;
 

@@ -14,8 +14,8 @@ public partial class XeroAccountingService : IXeroAccountingService {
     //Link the record to an invoice which already exists in Xero.
     protected virtual async Task<XeroUploadResult> LinkExistingAsync(XeroOrderSync record, Order order, XeroAccountingSettings settings, XeroConnection connection, XeroInvoice invoice, string comment) {
         record.Status = XeroSyncStatus.Uploaded;
-        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.InvoiceID, 100);
-        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.InvoiceNumber, 255);
+        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.InvoiceID, XeroAccountingDefaults.MaxIdLength);
+        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.InvoiceNumber, XeroAccountingDefaults.MaxInvoiceNumberLength);
         record.InvoiceStatus = invoice.Status;
         record.InvoiceTotal = invoice.Total ?? 0;
         record.CurrencyCode = invoice.CurrencyCode;
@@ -87,7 +87,7 @@ public partial class XeroAccountingService : IXeroAccountingService {
 
     //Queue the recent orders of a store which are not known yet and queue the skipped ones again.
     protected virtual async Task ScanOrdersAsync(Store store, XeroAccountingSettings settings) {
-        var oldest = DateTime.UtcNow.AddDays(-30);
+        var oldest = DateTime.UtcNow.AddDays(-XeroAccountingDefaults.UploadRecoveryDays);
         var createdFromUtc = settings.ExportFromDateUtc > oldest ? settings.ExportFromDateUtc : oldest;
 
         //Orders are queued as soon as they are placed, otherwise only once they are paid.
@@ -97,7 +97,7 @@ public partial class XeroAccountingService : IXeroAccountingService {
         var pageIndex = 0;
 
         do {
-            var orders = await _orderService.SearchOrdersAsync(store.Id, 0, 0, 0, 0, 0, 0, null, createdFromUtc, null, orderStatusIds, paymentStatusIds, null, null, null, pageIndex: pageIndex, pageSize: 200);
+            var orders = await _orderService.SearchOrdersAsync(store.Id, 0, 0, 0, 0, 0, 0, null, createdFromUtc, null, orderStatusIds, paymentStatusIds, null, null, null, pageIndex: pageIndex, pageSize: XeroAccountingDefaults.ScanPageSize);
             var records = (await _orderSyncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray())).ToDictionary(record => record.OrderId);
 
             foreach (var order in orders)

@@ -70,7 +70,7 @@ public partial class XeroAccountingService : IXeroAccountingService
         XeroConnection connection)
     {
         var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(XeroCacheKeys.ItemsCacheKey, connection.TenantId);
-        cacheKey.CacheTime = (int)TimeSpan.FromMinutes(10).TotalMinutes;
+        cacheKey.CacheTime = XeroAccountingDefaults.ListCacheMinutes;
 
         var cachedItems = await _staticCacheManager.GetAsync<List<XeroItem>?>(cacheKey, null);
         if (cachedItems is not null)

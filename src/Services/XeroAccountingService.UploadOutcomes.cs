@@ -156,8 +156,8 @@ public partial class XeroAccountingService : IXeroAccountingService
         XeroInvoiceDraft draft, XeroResponse<XeroEnvelope> response)
     {
         record.Status = XeroSyncStatus.Uploaded;
-        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.InvoiceID, 100);
-        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.InvoiceNumber, 255);
+        record.InvoiceId = CommonHelper.EnsureMaximumLength(invoice.InvoiceID, XeroAccountingDefaults.MaxIdLength);
+        record.InvoiceNumber = CommonHelper.EnsureMaximumLength(invoice.InvoiceNumber, XeroAccountingDefaults.MaxInvoiceNumberLength);
         record.InvoiceStatus = invoice.Status;
         record.InvoiceTotal = invoice.Total ?? draft.ExpectedTotal;
         record.CurrencyCode = invoice.CurrencyCode ?? draft.Invoice.CurrencyCode;

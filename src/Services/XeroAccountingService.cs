@@ -226,7 +226,7 @@ namespace MelveVo.Plugin.Misc.XeroAccounting.Services
             }
 
             var cacheModel = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, settings.TenantId.Trim());
-            cacheModel.CacheTime = 10;
+            cacheModel.CacheTime = XeroAccountingDefaults.ListCacheMinutes;
 
             var cached = await _staticCacheManager.GetAsync(cacheModel, (List<T>?)null);
             if (cached != null)

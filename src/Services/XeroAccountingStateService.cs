@@ -40,8 +40,8 @@ public class XeroAccountingStateService : IXeroAccountingStateService
 
         name = name.Trim();
 
-        if (name.Length > 200)
-            throw new ArgumentException($"The name is too long (maximum is {200} characters).", nameof(name));
+        if (name.Length > XeroAccountingDefaults.MaxStateNameLength)
+            throw new ArgumentException($"The name is too long (maximum is {XeroAccountingDefaults.MaxStateNameLength} characters).", nameof(name));
 
         return name;
     }

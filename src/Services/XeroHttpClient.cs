@@ -706,7 +706,7 @@ public class XeroHttpClient
             if (json != null)
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(XeroAccountingDefaults.RequestTimeoutSeconds));
             
             HttpResponseMessage response = null;
             var retry = false;
@@ -782,7 +782,7 @@ public class XeroHttpClient
             catch (OperationCanceledException)
             {
                 stopwatch.Stop();
-                result.Error = $"Xero did not finish the operation in {60} seconds.";
+                result.Error = $"Xero did not finish the operation in {XeroAccountingDefaults.RequestTimeoutSeconds} seconds.";
                 result.IsTimeout = true;
                 retry = canRepeat;
             }
@@ -804,7 +804,7 @@ public class XeroHttpClient
             var delay = retry ? GetRetryDelay(response, attempt) : TimeSpan.Zero;
             response?.Dispose();
 
-            if (!retry || attempt >= 3 || delay > XeroAccountingDefaults.MaxRetryDelay)
+            if (!retry || attempt >= XeroAccountingDefaults.MaxAttemptsPerRequest || delay > XeroAccountingDefaults.MaxRetryDelay)
             {
                 //Preserve the reset time for minute-scope limits. Daily limits already
                 //have a persisted timestamp from RetryAfter.

@@ -304,7 +304,7 @@ public class XeroInvoiceBuilder
 
         var prefix = settings.InvoiceNumberPrefix?.Trim();
 
-        return CommonHelper.EnsureMaximumLength(prefix + (order.CustomOrderNumber ?? order.Id.ToString()), 255);
+        return CommonHelper.EnsureMaximumLength(prefix + (order.CustomOrderNumber ?? order.Id.ToString()), XeroAccountingDefaults.MaxInvoiceNumberLength);
     }
 
     protected static (XeroLineItem line, decimal? runningTotal) PrepareLine(XeroAccountingSettings settings,
@@ -326,7 +326,7 @@ public class XeroInvoiceBuilder
 
         var line = new XeroLineItem
         {
-            Description = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(description) ? "Item" : description.Trim(), 4000),
+            Description = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(description) ? "Item" : description.Trim(), XeroAccountingDefaults.MaxLineDescriptionLength),
             Quantity = quantity,
             UnitAmount = unitAmount,
             AccountCode = accountCode,
@@ -429,14 +429,14 @@ public class XeroInvoiceBuilder
 
                 if (string.IsNullOrWhiteSpace(itemCodeForSync))
                     draft.Warnings.Add($"'{product.Name}' has no {settings.ProductKey} value, so it is invoiced without linking a Xero item.");
-                else if (itemCodeForSync.Length > 30)
-                    draft.Warnings.Add($"Item code '{itemCodeForSync}' for '{product.Name}' is longer than 30 characters and Xero items only accept codes up to 30 characters, so it is invoiced without linking a Xero item.");
+                else if (itemCodeForSync.Length > XeroAccountingDefaults.MaxItemCodeLength)
+                    draft.Warnings.Add($"Item code '{itemCodeForSync}' for '{product.Name}' is longer than {XeroAccountingDefaults.MaxItemCodeLength} characters and Xero items only accept codes up to {XeroAccountingDefaults.MaxItemCodeLength} characters, so it is invoiced without linking a Xero item.");
                 else
                     draft.ItemCandidates.Add(new XeroItemCandidate
                     {
                         Line = prepared.line,
                         Code = itemCodeForSync,
-                        Name = CommonHelper.EnsureMaximumLength(product.Name, 50),
+                        Name = CommonHelper.EnsureMaximumLength(product.Name, XeroAccountingDefaults.MaxItemNameLength),
                         Description = CommonHelper.EnsureMaximumLength(product.ShortDescription ?? product.Name, 4000),
                         UnitPrice = Round4(orderItem.UnitPriceExclTax)
                     });
@@ -560,7 +560,7 @@ public class XeroInvoiceBuilder
             var rounding = draft.ExpectedTotal - computedTotal.Value;
             if (rounding != decimal.Zero)
             {
-                var material = Math.Abs(rounding) > 1m;
+                var material = Math.Abs(rounding) > XeroAccountingDefaults.RoundingTolerance;
                 if (material)
                     draft.Warnings.Add($"The order total is {draft.ExpectedTotal} {currencyCode} but the invoice lines total {computedTotal.Value} {currencyCode}; a rounding line of {rounding} was added so the invoice matches the order.");
 
