@@ -7,7 +7,7 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Taxes;
+using Nop.Core.Domain.Tax;
 using Nop.Services.Catalog;
 using Nop.Services.Logging;
 using Nop.Services.Configuration;
@@ -186,8 +186,6 @@ public partial class XeroAccountingService : IXeroAccountingService
     }
 
     #endregion
-
-    private static readonly ConcurrentDictionary<int, SemaphoreSlim> _locks = new ConcurrentDictionary<int, SemaphoreSlim>();
 
     #region Nested types
 

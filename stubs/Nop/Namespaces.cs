@@ -24,11 +24,6 @@ namespace Nop.Core.Domain.Shipping
     internal static class NamespaceMarker { }
 }
 
-namespace Nop.Core.Domain.Taxes
-{
-    internal static class NamespaceMarker { }
-}
-
 namespace Nop.Core.Http
 {
     internal static class NamespaceMarker { }
