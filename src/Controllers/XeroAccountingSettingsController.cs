@@ -75,11 +75,6 @@ public partial class XeroAccountingSettingsController : BaseAdminController
 
     #region Utilities
 
-    private static string Base(string content)
-    {
-        return @"<div class=""alert alert-success"">" + content + @"</div>";
-    }
-
     private IActionResult RedirectToConfiguration()
     {
         return RedirectToAction("Configure", "XeroAccountingSettings", new { area = "Admin" });
