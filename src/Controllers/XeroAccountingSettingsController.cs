@@ -117,7 +117,6 @@ public partial class XeroAccountingSettingsController : BaseAdminController
         return Enum.IsDefined(typeof(TEnum), value) ? (TEnum)(object)value : fallback;
     }
 
-
     #endregion
 
     #region Configuration actions

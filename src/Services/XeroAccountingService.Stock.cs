@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using MelveVo.Plugin.Misc.XeroAccounting.Api;
 using MelveVo.Plugin.Misc.XeroAccounting.Domain;
 using MelveVo.Plugin.Misc.XeroAccounting.Logger;
